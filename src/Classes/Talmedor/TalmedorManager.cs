@@ -1,0 +1,583 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Runtime.InteropServices;
+using System.Windows.Forms;
+using System.IO;
+using Alreno.Classes.Media;
+using Alreno.Classes.Media.Mappings;
+
+namespace Alreno.Classes.Talmedor
+{
+    /// <summary>
+    /// Single wrapper around the native video engine handle. Expected order: TalmedorInit, add media,
+    /// set style, make, play, close. The handle, callback block and context buffer are static,
+    /// shared by the whole process.
+    /// </summary>
+    public sealed class TalmedorManager
+    {
+        public delegate void StartAddMediaEvent(string filePath);
+        public delegate void FinishedAddMediaEvent();
+
+        #region Class Members
+        private static TalmedorManager talmedorManager = null;
+        public event StartAddMediaEvent StartAddMediaHandler;
+        public event FinishedAddMediaEvent FinishedAddMediaHandler;
+
+        /// <summary>
+        /// Filled in by the native init and passed to every later engine call; nothing resets it on
+        /// close.
+        /// </summary>
+        static IntPtr pHandle = IntPtr.Zero;
+        static WLibWrapper.TalmedorCallback piCallback;
+        public static TalmedorCallbackFunctions callback = new TalmedorCallbackFunctions();
+        private IntPtr pWorkArea = IntPtr.Zero;
+        public static Alreno.Classes.UI.ProgressManager progressManager = new Alreno.Classes.UI.ProgressManager();
+
+        #endregion
+
+        #region Constructor
+        private TalmedorManager()
+        {
+
+        }
+        #endregion
+
+        #region Public Property
+        /// <summary>
+        /// Lazy singleton with no locking, so first use is meant to come from one thread.
+        /// </summary>
+        public static TalmedorManager TalmedorManagerInstance
+        {
+            get
+            {
+                if (talmedorManager==null)
+                {
+                    talmedorManager = new TalmedorManager();
+                }
+                return talmedorManager;
+            }
+        }
+        #endregion
+
+        /// <summary>
+        /// Gets the Media Information of a media file
+        /// </summary>
+        /// <param name="mediaType"></param>
+        /// <param name="width"></param>
+        /// <param name="height"></param>
+        /// <param name="numFrames"></param>
+        /// <param name="nRate"></param>
+        /// <param name="nFormat"></param>
+        /// <returns></returns>
+        public WLibWrapper.TalmedorMediaInfo GetMediaInfo(WLibWrapper.TALMEDOR_MEDIA_TYPE mediaType, int width, int height, int numFrames, int nRate, int nFormat)
+        {
+            WLibWrapper.TalmedorMediaInfo MediaInfo = new WLibWrapper.TalmedorMediaInfo();
+
+            WLibWrapper.TalmedorMediaTimeStamp ts = new WLibWrapper.TalmedorMediaTimeStamp();
+
+            
+
+            try
+            {
+                // Builds numbers such as 20240131 and 103045 from the text of the current time;
+                // "hh" is a 12-hour clock, so afternoon times repeat morning values.
+                ts.ulMediaDate = Convert.ToUInt32(DateTime.Now.ToString("yyyyMMdd"));
+                ts.ulMediaTime = Convert.ToUInt32(DateTime.Now.ToString("hhmmss"));
+                
+                MediaInfo.iTimeStamp = ts;
+                MediaInfo.nMediaType = (int)mediaType;
+                MediaInfo.nDim1 = width;
+                MediaInfo.nDim2 = height;
+                MediaInfo.nDim3 = numFrames;
+                MediaInfo.nRate = nRate;
+                MediaInfo.nFormat = nFormat;
+                                            
+                return MediaInfo;
+            }
+            catch (Exception ex)
+            {
+                // A failure is only logged; the partly filled info is still returned.
+                System.Console.WriteLine("ERROR in GetMediaInfo(WLibWrapper.TALMEDOR_MEDIA_TYPE MediaType, FileInfo MediaFile): " + ex.Message);
+            }
+
+            return MediaInfo;
+        }                
+
+        /// <summary>
+        /// talmedorInit: Initialize video creation process.
+        /// </summary>
+        /// <returns></returns>
+        public int TalmedorInit()
+        {
+            // 99 is the value left when no engine call has run, distinct from both 0 and -1.
+            int returnValue = 99;
+            // Up to three tries for the 3 MB (3 * 1024 * 1024) work area; an area left from an
+            // earlier unclosed init is reused rather than allocated again.
+            for (int i = 0; i < 3 && pWorkArea == IntPtr.Zero; i++)
+                pWorkArea = WLibWrapper.AllocMem(3145728 );
+            if (pWorkArea == IntPtr.Zero)
+                throw new OutOfMemoryException("AllocMem failed.");
+            try
+            {
+                // The context and function pointers are set once per process and kept; this field
+                // is static, so later inits reuse them.
+                if (piCallback.pContext == IntPtr.Zero)
+                {
+                    piCallback.pContext = IntPtr.Zero;
+                    for (int i = 0; i < 3 && piCallback.pContext == IntPtr.Zero; i++)
+                        piCallback.pContext = WLibWrapper.AllocMem(1024);
+                    if (piCallback.pContext == IntPtr.Zero)
+                        throw new OutOfMemoryException("AllocMem failed.");
+
+                    // The native side keeps these pointers, so the delegates must stay referenced
+                    // for as long as the engine may call back; the static callback object does
+                    // that.
+                    piCallback.pfnCheckStatus = Marshal.GetFunctionPointerForDelegate(callback.pfnCheckStatus);
+                    piCallback.pfnRequestInput = Marshal.GetFunctionPointerForDelegate(callback.pfnRequestInput);
+                    piCallback.pfnGetFrame = Marshal.GetFunctionPointerForDelegate(callback.pfnGetFrame);
+                    piCallback.pfnReturnFrame = Marshal.GetFunctionPointerForDelegate(callback.pfnReturnFrame);
+                    piCallback.pfnGetOutputFrame = Marshal.GetFunctionPointerForDelegate(callback.pfnGetOutputFrame);
+                    piCallback.pfnDisplayFrame = Marshal.GetFunctionPointerForDelegate(callback.pfnDisplayFrame);
+                }
+
+                returnValue = WLibWrapper.TalmedorInit(ref pHandle, pWorkArea, 3145728, ref piCallback);
+
+                return returnValue;
+            }
+            catch (Exception e)
+            {
+                // Exceptions become -1; the thrown out-of-memory errors above sit outside this try
+                // and do reach the caller.
+                return -1;
+            }
+        }
+
+        /// <summary>
+        /// Adds the selected Video / Image files and the Music file
+        /// </summary>
+        /// <returns></returns>
+        public int TalmedorAddMediaFileUnicode()
+        {
+            FileInfo file = null;
+            WLibWrapper.TalmedorMediaInfo mediaInfo;
+            int returnValue = 99;
+
+            try
+            {
+                List<string> mediaFiles = MediaManager.talmedorSettings.SelectedMedia;
+
+                foreach (string path in mediaFiles)
+                {
+                    file = new FileInfo(path);
+                    if (file.Exists)
+                    {
+                        if (Constants.PICTURE_FORMATS.Contains(file.Extension.ToLower()))
+                        {
+                            // Pictures are always described as one 320x240 frame, whatever the
+                            // file's real size.
+                            mediaInfo = GetMediaInfo(WLibWrapper.TALMEDOR_MEDIA_TYPE.TALMEDOR_IMAGE, 320, 240, 1, 0, 1);
+
+                            if (StartAddMediaHandler != null)
+                                StartAddMediaHandler(path);
+
+                            returnValue = AnalyseAndAddImage(path, mediaInfo);
+
+                            // Stops at once on failure or when the status callback reports exit;
+                            // the finished event is then not raised for this file.
+                            if (returnValue == -1 || callback.TalmedorStatus == (int)WLibWrapper.TALMEDOR_STATUS.TALMEDOR_STATUS_EXIT)
+                            {
+                                return returnValue;
+                            }
+
+                            if (FinishedAddMediaHandler != null)
+                            {
+                                FinishedAddMediaHandler();
+                            }
+                        }
+                        else if (Constants.VIDEO_FORMATS.Contains(file.Extension.ToLower()))
+                        {
+                            int frames = 0;
+                            int vFramerate = 0;
+
+                            #region GET VIDEO INFORMATION
+                            //get video information
+                            string ext = Path.GetExtension(path);
+
+                            //identify the mappings
+                            if(MediaFactory.DefaultMapping.IsSupported(ext))
+                                TalmedorCallbackFunctions.currReader = MediaFactory.DefaultMapping[ext](path);
+
+                            //if video, type case and get the properties
+                            if (TalmedorCallbackFunctions.currReader is ASFReader)
+                            {
+                                ASFReader aReader = (ASFReader)TalmedorCallbackFunctions.currReader;
+                                frames = (int)aReader.NumFrames;
+                                vFramerate = (int)aReader.FrameRate;
+                               
+                            }
+                                #endregion
+
+                            mediaInfo = GetMediaInfo(WLibWrapper.TALMEDOR_MEDIA_TYPE.TALMEDOR_VIDEO, 320, 240, frames, vFramerate, 0);
+
+                            if (StartAddMediaHandler != null)
+                            {
+                                StartAddMediaHandler(path);
+                            }
+
+                            returnValue = AnalyseAndAddVideo(path, mediaInfo);
+
+                            if (FinishedAddMediaHandler != null)
+                            {
+                                FinishedAddMediaHandler();
+                            }
+                        }
+                    }
+                }
+
+               
+
+                //Music
+                string musicFile = MediaManager.talmedorSettings.SelectedMusic;
+
+                //we need music for a talmedor
+                if (returnValue == 0 && callback.TalmedorStatus != (int)WLibWrapper.TALMEDOR_STATUS.TALMEDOR_STATUS_EXIT && musicFile != null && !musicFile.Equals(string.Empty))
+                {
+                    file = new FileInfo(musicFile);
+                    if (Constants.AUDIO_FORMATS.Contains(file.Extension.ToLower()))
+                    {
+                        long duration = 0;
+                        long numSamples = 0;
+                        long nRate = 0;
+
+                        if (StartAddMediaHandler != null)
+                        {
+                            StartAddMediaHandler(musicFile);
+                        }
+                        #region GET AUDIO INFORMATION
+                        //get audio information
+                        string ext = Path.GetExtension(musicFile).ToLower();
+
+                        //identify the mappings
+                        if (MediaFactory.DefaultMapping.IsSupported(ext))
+                            TalmedorCallbackFunctions.currReader = MediaFactory.DefaultMapping[ext](musicFile);
+
+                        //if audio, type case and get the properties
+                        if (TalmedorCallbackFunctions.currReader is AudioReader)
+                        {
+                            AudioReader wavReader = (AudioReader)TalmedorCallbackFunctions.currReader;
+                            // Media time counts in 100-nanosecond units, so dividing by 10000
+                            // gives milliseconds: 30,000,000 becomes 3000.
+                            duration = wavReader.Duration[Duration.TIME_FORMAT_MEDIA_TIME] / 10000;
+                            numSamples = wavReader.Duration[Duration.TIME_FORMAT_SAMPLE];
+                            nRate = wavReader.AudioFormat.nSamplesPerSec;
+                        }
+                        #endregion
+
+                        // For music the dimension fields carry duration and sample count instead
+                        // of width and height; both are narrowed to int.
+                        mediaInfo = GetMediaInfo(WLibWrapper.TALMEDOR_MEDIA_TYPE.TALMEDOR_MUSIC, (int)duration, (int)numSamples, 0, (int)nRate, 5);
+
+                        if (callback.TalmedorStatus != (int)WLibWrapper.TALMEDOR_STATUS.TALMEDOR_STATUS_EXIT)
+                        {
+                            returnValue = AnalyseAndAddMusic(musicFile, mediaInfo);
+
+                            if (TalmedorCallbackFunctions.currReader is AudioReader)
+                            {
+                                ((AudioReader)(TalmedorCallbackFunctions.currReader)).ReleaseResources();
+                            }
+                        }
+
+                        if (FinishedAddMediaHandler != null)
+                        {
+                            FinishedAddMediaHandler();
+                        }
+                    }
+                }
+
+                return returnValue;
+            }
+            catch (Exception e)
+            {
+                return -1;
+            }
+        }
+
+        /// <summary>
+        /// Used for image media files
+        /// </summary>
+        /// <param name="filePath"></param>
+        /// <param name="mediaInfo"></param>
+        /// <returns></returns>
+        private int AnalyseAndAddImage(string filePath, WLibWrapper.TalmedorMediaInfo mediaInfo)
+        {
+            int returnValue = 99;
+            // 81920 / 2 is 40960 bytes, the size of the buffer offered; the engine writes back in
+            // anaSize how much it used.
+            int anaSize = 81920 / 2;
+            byte[] anaData = null;
+
+            anaData = AnalysisManager.AnalysisManagerInstance.GetAnalysisData(filePath);
+
+            if (anaData == null)
+            {
+                anaData = new byte[81920 / 2];
+
+                unsafe
+                {
+                    // fixed pins the array so the garbage collector cannot move it while the
+                    // native call writes into it.
+                    fixed (byte* pAnaData = anaData)
+                    {
+                        returnValue = WLibWrapper.TalmedorAddMediaFileUnicode(pHandle, filePath, ref mediaInfo, 1, (IntPtr)pAnaData, ref anaSize);
+                    }
+                }
+
+                if (returnValue == 0 && anaSize > 0)
+                {
+                    // Saved only on success, with the length the engine reported, so a failed run
+                    // is not cached.
+                    AnalysisManager.AnalysisManagerInstance.SaveAnalysisData(filePath, anaData, anaSize);
+                }
+            }
+            else
+            {
+                anaSize = anaData.Length;
+
+                unsafe
+                {
+                    fixed (byte* pAnaData = anaData)
+                    {
+                        returnValue = WLibWrapper.TalmedorAddMediaFileUnicode(pHandle, filePath, ref mediaInfo, 2, (IntPtr)pAnaData, ref anaSize);
+                    }
+                }
+            }
+            return returnValue;
+        }
+
+        /// <summary>
+        /// Used for Video Analysis
+        /// </summary>
+        /// <param name="filePath"></param>
+        /// <param name="mediaInfo"></param>
+        /// <returns></returns>
+        private int AnalyseAndAddVideo(string filePath, WLibWrapper.TalmedorMediaInfo mediaInfo)
+        {
+            int returnValue = 99;
+            int anaSize = 81920 / 2;
+            byte[] anaData = AnalysisManager.AnalysisManagerInstance.GetAnalysisData(filePath);
+
+            if (anaData == null)
+            {
+                anaData = new byte[81920 / 2];
+                unsafe
+                {
+                    fixed (byte* pAnaData = anaData)
+                    {
+                        returnValue = WLibWrapper.TalmedorAddMediaFileUnicode(pHandle, filePath, ref mediaInfo, 1, (IntPtr)pAnaData, ref anaSize);
+                    }
+                }
+
+                // Analysing reads through the shared reader; rewinding it lets the same reader
+                // serve frames again later.
+                if (TalmedorCallbackFunctions.currReader is ASFReader)
+                { 
+                    ((ASFReader)(TalmedorCallbackFunctions.currReader)).Reset();
+                }
+
+                if (returnValue == 0 && anaSize > 0)
+                {
+                    AnalysisManager.AnalysisManagerInstance.SaveAnalysisData(filePath, anaData, anaSize);
+                }
+            }
+            else
+            {
+                anaSize = anaData.Length;
+
+                unsafe
+                {
+                    fixed (byte* pAnaData = anaData)
+                    {
+                        returnValue = WLibWrapper.TalmedorAddMediaFileUnicode(pHandle, filePath, ref mediaInfo, 2, (IntPtr)pAnaData, ref anaSize);
+                    }
+                }
+            }
+            return returnValue;
+        }
+
+        /// <summary>
+        /// Used for Music Analysis
+        /// </summary>
+        /// <param name="filePath"></param>
+        /// <param name="mediaInfo"></param>
+        /// <returns></returns>
+        private int AnalyseAndAddMusic(string filePath, WLibWrapper.TalmedorMediaInfo mediaInfo)
+        {
+            int returnValue = 99;
+            // Sample count, carried in nDim2, goes to the progress display before analysis begins.
+            progressManager.musicSamples = mediaInfo.nDim2;
+            int anaSize = 81920 / 2;
+            byte[] anaData = AnalysisManager.AnalysisManagerInstance.GetAnalysisData(filePath);
+
+            if (anaData == null)
+            {
+                anaData = new byte[81920 / 2];
+                unsafe
+                {
+                    fixed (byte* pAnaData = anaData)
+                    {
+                        returnValue = WLibWrapper.TalmedorAddMediaFileUnicode(pHandle, filePath, ref mediaInfo, 1, (IntPtr)pAnaData, ref anaSize);
+                    }
+                }
+
+                if (returnValue == 0 && anaSize > 0)
+                {
+                    AnalysisManager.AnalysisManagerInstance.SaveAnalysisData(filePath, anaData, anaSize);
+                }
+            }
+            else
+            {
+                anaSize = anaData.Length;
+
+                unsafe
+                {
+                    fixed (byte* pAnaData = anaData)
+                    {
+                        returnValue = WLibWrapper.TalmedorAddMediaFileUnicode(pHandle, filePath, ref mediaInfo, 2, (IntPtr)pAnaData, ref anaSize);
+                    }
+                }
+            }
+            
+            return returnValue;
+        }
+
+        /// <summary>
+        /// Sets the style for the video musicfile manipulation
+        /// </summary>
+        /// <param name="stylePath"></param>
+        /// <param name="styleData"></param>
+        /// <param name="styleSize"></param>
+        /// <returns></returns>
+        public int TalmedorSetStyle(string stylePath, IntPtr styleData, int styleSize)
+        {
+            int returnValue = 99;
+
+            try
+            {
+                // The engine is given the style directory with a trailing backslash.
+                if (!stylePath.EndsWith(@"\"))
+                {
+                    stylePath += @"\";
+                }
+
+                returnValue = WLibWrapper.TalmedorSetStyleUnicode(pHandle, stylePath, styleData, styleSize);
+
+                return returnValue;
+            }
+            catch (Exception e)
+            {
+                return -1;
+            }
+        }
+
+        public int TalmedorGetDuration()
+        {
+            int duration = 0;
+            
+            try
+            {
+                WLibWrapper.TalmedorGetDuration(pHandle, ref duration);
+
+                return duration;
+            }
+            catch (Exception e)
+            {
+                return -1;
+            }
+        }
+
+        public int TalmedorSetParam(int nParam, int nValue )
+        {
+            int returnValue = 99;
+
+            try
+            {
+                returnValue = WLibWrapper.TalmedorSetParam(pHandle, nParam, nValue);
+
+                return returnValue;
+            }
+            catch (Exception e)
+            {
+                return -1;
+            }
+        }
+
+        public int TalmedorMake()
+        {
+            int returnValue = 99;
+            
+            try
+            {
+                int style=0;
+                
+                returnValue = WLibWrapper.TalmedorMake(pHandle, 0, ref style);
+
+                return returnValue;
+            }
+            catch (Exception e)
+            {
+                return -1;
+            }
+        }
+
+        public int TalmedorSave()
+        {
+            return TalmedorPlay();
+        }
+
+        /// <summary>
+        /// Sets output height (param 3) then width (param 2) from the chosen quality before
+        /// starting; their return codes are overwritten, so only the play result comes back.
+        /// TalmedorSave performs the same run.
+        /// </summary>
+        public int TalmedorPlay()
+        {
+            int returnValue = 99;
+
+            try
+            {
+                returnValue = TalmedorSetParam(3, Alreno.Classes.Configuration.ConfigurationManager.personalization.prefQuality.QualityHeight);
+                returnValue = TalmedorSetParam(2, Alreno.Classes.Configuration.ConfigurationManager.personalization.prefQuality.QualityWidth);
+               
+                returnValue = WLibWrapper.TalmedorPlay(pHandle);
+
+                return returnValue;
+            }
+            catch (Exception e)
+            {
+                return -1;
+            }
+        }
+
+        /// <summary>
+        /// Frees the work area so the next init allocates a new one; the callback context stays
+        /// allocated for reuse.
+        /// </summary>
+        public int TalmedorClose()
+        {
+            int returnValue = 99;
+
+            try
+            {
+                returnValue = WLibWrapper.TalmedorClose(pHandle);
+                WLibWrapper.FreeMem(pWorkArea);
+                pWorkArea = IntPtr.Zero;
+                return returnValue;
+            }
+            catch (Exception e)
+            {
+                return -1;
+            }
+        }
+    }
+}
