@@ -4,8 +4,6 @@ using System.ComponentModel;
 using System.Drawing;
 using System.Windows.Forms;
 using System.IO;
-using imagepro;
-using MediaDisplay;
 using Alreno.Classes;
 using Alreno.Forms;
 using Alreno.Properties;
@@ -13,8 +11,6 @@ using Alreno.Classes.Talmedor;
 using Alreno.Classes.Media;
 using Alreno.Classes.Media.Fetches;
 using Alreno.Classes.Media.Fetches.Helper;
-using Alreno.Classes.Factory;
-using Alreno.Classes.Utils;
 
 namespace Alreno.Controls
 {

@@ -152,9 +152,9 @@ namespace Alreno.Controls
 		private void LoadPersonalization()
 		{
 			ConfigurationManager.ConfigurationManagerInstance.ReadPreferences();
-			// Invoke runs the selection on the thread that owns the control, so the combos are
-			// only changed on the UI thread.
-			this.Invoke(new SetPersonalizationEvent(SetPersonalization));
+			// Called from the constructor, on the thread that creates the control, so the combos
+			// are changed on the UI thread.
+			SetPersonalization();
 
 		}
 

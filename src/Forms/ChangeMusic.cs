@@ -5,7 +5,7 @@ using Microsoft.Win32;
 using System.Runtime.InteropServices;
 using Alreno.Controls;
 using Alreno.Classes.Talmedor;
-using Alreno.Classes.Talmedor.WLibWrapper;
+using static Alreno.Classes.Talmedor.WLibWrapper;
 using Alreno.Classes.Media;
 using Alreno.Classes.Media.Fetches.Helper;
 using Alreno.Classes.Media.Fetches;

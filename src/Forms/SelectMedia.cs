@@ -111,10 +111,9 @@ namespace Alreno.Forms
                         ImageReader.RegisterClass();
                         VideoReader.RegisterClass();
                         ASFReader.RegisterClass();
-                        // When Encrypt returns false the media form runs with trial handling off
-                        // and no tries deducted; the trial checks below apply only when it returns
-                        // true.
-                        if (!ConstraintManager.Encrypt(ConstraintManager.TalmedorVersion))
+                        // A stored well-formed key runs the media form as the full version, with
+                        // no tries deducted; without one the trial checks below apply.
+                        if (ConstraintManager.Encrypt(ConstraintManager.TalmedorVersion))
                         {
                             DisplayMediaForm(false, 0);
                         }
@@ -392,7 +391,7 @@ namespace Alreno.Forms
             // Choosing the key that is already checked while ascending flips it to descending; any
             // other choice, or a second press, goes back to ascending. The same rule is used by
             // every sort item.
-            CustomImage.Order = (this.mnuDate.Checked && (CustomImage.Order == CustomImage.SortOrder.ASCENDING)) ? CustomImage.SortOrder.DESCENDING : CustomImage.SortOrder.ASCENDING;
+            CustomImage.Order = (this.mnuDate.Checked && (CustomImage.Order == CustomImage.SortOrder.Asc)) ? CustomImage.SortOrder.Desc : CustomImage.SortOrder.Asc;
             this.UncheckAll();
             this.mnuDate.Checked = true;
             this.pbox.SortThumbnails(this.mnuDate.Text);
@@ -444,7 +443,7 @@ namespace Alreno.Forms
 
         private void mnuName_Click(object sender, EventArgs e)
         {
-            CustomImage.Order = (this.mnuName.Checked && (CustomImage.Order == CustomImage.SortOrder.ASCENDING)) ? CustomImage.SortOrder.DESCENDING : CustomImage.SortOrder.ASCENDING;
+            CustomImage.Order = (this.mnuName.Checked && (CustomImage.Order == CustomImage.SortOrder.Asc)) ? CustomImage.SortOrder.Desc : CustomImage.SortOrder.Asc;
             this.UncheckAll();
             this.mnuName.Checked = true;
             this.pbox.SortThumbnails(this.mnuName.Text);
@@ -496,7 +495,7 @@ namespace Alreno.Forms
 
         private void mnuSize_Click(object sender, EventArgs e)
         {
-            CustomImage.Order = (this.mnuSize.Checked && (CustomImage.Order == CustomImage.SortOrder.ASCENDING)) ? CustomImage.SortOrder.DESCENDING : CustomImage.SortOrder.ASCENDING;
+            CustomImage.Order = (this.mnuSize.Checked && (CustomImage.Order == CustomImage.SortOrder.Asc)) ? CustomImage.SortOrder.Desc : CustomImage.SortOrder.Asc;
             this.UncheckAll();
             this.mnuSize.Checked = true;
             this.pbox.SortThumbnails(this.mnuSize.Text);
@@ -523,7 +522,7 @@ namespace Alreno.Forms
         private void mnuType_Click(object sender, EventArgs e)
         {
             this.RemovePreview();
-            CustomImage.Order = (this.mnuType.Checked && (CustomImage.Order == CustomImage.SortOrder.ASCENDING)) ? CustomImage.SortOrder.DESCENDING : CustomImage.SortOrder.ASCENDING;
+            CustomImage.Order = (this.mnuType.Checked && (CustomImage.Order == CustomImage.SortOrder.Asc)) ? CustomImage.SortOrder.Desc : CustomImage.SortOrder.Asc;
             this.UncheckAll();
             this.mnuType.Checked = true;
             this.pbox.SortThumbnails(this.mnuType.Text);

@@ -473,7 +473,7 @@ namespace Alreno.Forms
                 uint rc = MVSemaphore.WaitForMultipleObjects(2, handles, false, uint.MaxValue);
                 if (rc == 0)
                 {
-                    BufferManager manager = BufferSingleton.CreateSingleton();
+                    BufferSingleton manager = BufferSingleton.CreateSingleton();
 
                     {
                         // A signal can arrive while the video buffer is still empty. In that case
@@ -1183,8 +1183,9 @@ namespace Alreno.Forms
         }
 
         /// <summary>
-        /// The frame is converted to a bitmap once and cached on the frame object. The copy assumes
-        /// packed RGB565 data of width*height*2 bytes, for example 176x144 gives 50688 bytes.
+        /// The frame is converted to a bitmap once and cached on the frame object. The expansion
+        /// assumes packed RGB565 data of width*height*2 bytes, for example 176x144 gives 50688
+        /// bytes.
         /// </summary>
         public void DisplayFrame(CustomBmp imgFrame)
         {
@@ -1193,9 +1194,9 @@ namespace Alreno.Forms
                 imgFrame.bmp = new Bitmap(imgFrame.frame.Width, imgFrame.frame.Height);
                 System.Drawing.Imaging.BitmapData bmpData = imgFrame.bmp.LockBits(new Rectangle(0, 0, imgFrame.bmp.Width, imgFrame.bmp.Height),
                                                                                  System.Drawing.Imaging.ImageLockMode.WriteOnly, 
-                                                                                 System.Drawing.Imaging.PixelFormat.Format16bppRgb565);
+                                                                                 System.Drawing.Imaging.PixelFormat.Format32bppRgb);
                 
-                WLibWrapper.MemCpy(bmpData.Scan0, imgFrame.frame.Data, (uint) (imgFrame.bmp.Width * imgFrame.bmp.Height * 2));
+                Frame.ExpandRGB565(imgFrame.frame.Data, bmpData);
                 imgFrame.bmp.UnlockBits(bmpData);
             }
 

@@ -161,7 +161,7 @@ namespace Alreno.Forms
                 return;
             }
 
-            if (ConstraintManager.Encrypt(txtSerial.Text))
+            if (!ConstraintManager.Encrypt(txtSerial.Text))
             {
                 MessageBox.Show(Resources.InvalidSerial, Resources.GalneVex);
                 return;

@@ -10,6 +10,14 @@ namespace Alreno.Classes.Buffer
     /// </summary>
     public class BufferIndexor
     {
+        /// <summary>
+        /// Ids of the buffers kept in BufferSingleton.
+        /// </summary>
+        public enum Buffer_Type
+        {
+            Video_Type = 0
+        }
+
         Queue<Frame> frames = new Queue<Frame>();
 
         /// <summary>

@@ -19,14 +19,38 @@ namespace Alreno.Classes.Error
         #endregion
         public static void LogDebug(string filePath, string className, string methodName, string comments)
         {
+            if (Constants.DEBUG_ON)
+            {
+                Append(filePath, className + "." + methodName + ": " + comments);
+            }
         }
 
         public static void LogError(string filePath, string className, string methodName, int code, Exception ex, string comments)
         {
+            if (Constants.ERROR_ON)
+            {
+                Append(filePath, className + "." + methodName + " [" + code + "]: " + comments + (ex != null ? " " + ex : ""));
+            }
         }
 
         public static void LogInfo(string filePath, string comments)
         {
+            if (Constants.INFO_ON)
+            {
+                Append(filePath, comments);
+            }
+        }
+
+        /// <summary>
+        /// Appends a time-stamped line to the named file beside the program.
+        /// </summary>
+        private static void Append(string filePath, string line)
+        {
+            lock (mem_log)
+            {
+                string path = System.IO.Path.Combine(Alreno.Controls.Helper.ExecutingAssembly(), filePath);
+                System.IO.File.AppendAllText(path, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + " " + line + Environment.NewLine);
+            }
         }
 
         /// <summary>

@@ -1,5 +1,5 @@
 using System;
-using Alreno.Classes.Talmedor.WLibWrapper;
+using static Alreno.Classes.Talmedor.WLibWrapper;
 using Alreno.Classes.Talmedor;
 
 
@@ -78,7 +78,7 @@ namespace Alreno.Classes.Media
         {
             if (this.needRelease)
             {
-                TalmedorClipInfo.FreeMem(this.data);
+                WLibWrapper.FreeMem(this.data);
                 this.needRelease = false;
             }
         }
@@ -90,7 +90,26 @@ namespace Alreno.Classes.Media
         {
             if (this.needRelease)
             {
-                TalmedorClipInfo.FreeMem(this.data);
+                WLibWrapper.FreeMem(this.data);
+            }
+        }
+
+        /// <summary>
+        /// Copies packed RGB565 pixels into a bitmap locked as Format32bppRgb, one row at a time.
+        /// </summary>
+        public static unsafe void ExpandRGB565(IntPtr source, System.Drawing.Imaging.BitmapData target)
+        {
+            ushort* pixel = (ushort*)source;
+            for (int y = 0; y < target.Height; y++)
+            {
+                uint* row = (uint*)((byte*)target.Scan0 + y * target.Stride);
+                for (int x = 0; x < target.Width; x++, pixel++)
+                {
+                    uint r = (uint)(*pixel >> 11) * 255 / 31;
+                    uint g = (uint)((*pixel >> 5) & 0x3F) * 255 / 63;
+                    uint b = (uint)(*pixel & 0x1F) * 255 / 31;
+                    row[x] = 0xFF000000 | (r << 16) | (g << 8) | b;
+                }
             }
         }
     }

@@ -7,10 +7,8 @@ using System.Runtime.InteropServices;
 using System.Text;
 using Alreno.Classes.Talmedor;
 using Alreno.Classes.Configuration;
-using Alreno.Classes.SharedClasses;
 using Alreno.Controls;
 using Alreno.Properties;
-using Alreno.Dialogs;
 
 namespace Alreno.Classes.Media
 {
@@ -212,8 +210,7 @@ namespace Alreno.Classes.Media
 
                     if (reader != null)
                     {
-                        // Asks for RGB565 so the frame bytes can be copied as they are into a
-                        // Format16bppRgb565 bitmap.
+                        // Asks for RGB565, which is expanded into a Format32bppRgb bitmap.
                         result = reader.Read(out frame, frameSize, WLibWrapper.TalmedorFrameType.TALMEDOR_FRAMETYPE_RGB565);
 
                         // A negative result means the read failed. The reader is still released in
@@ -226,13 +223,12 @@ namespace Alreno.Classes.Media
                         System.Drawing.Imaging.BitmapData lockedBitmap = bitmap.LockBits(
                             new Rectangle(0, 0, bitmap.Width, bitmap.Height),
                             System.Drawing.Imaging.ImageLockMode.WriteOnly,
-                            System.Drawing.Imaging.PixelFormat.Format16bppRgb565);
+                            System.Drawing.Imaging.PixelFormat.Format32bppRgb);
 
-                        // Copies width * height * 2 bytes, because RGB565 uses 2 bytes per pixel.
-                        // For example, 176 x 144 gives 50688 bytes. The copy assumes the locked
-                        // stride equals width * 2 and that frame.data holds at least that many
-                        // bytes.
-                        WLibWrapper.MemCpy(lockedBitmap.Scan0, frame.data, (uint)(lockedBitmap.Width * lockedBitmap.Height * 2));
+                        // Reads width * height * 2 bytes, because RGB565 uses 2 bytes per pixel.
+                        // For example, 176 x 144 gives 50688 bytes. The copy assumes frame.data
+                        // holds at least that many bytes.
+                        Frame.ExpandRGB565(frame.data, lockedBitmap);
 
                         bitmap.UnlockBits(lockedBitmap);
 

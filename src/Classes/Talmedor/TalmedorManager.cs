@@ -5,7 +5,6 @@ using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using System.IO;
 using Alreno.Classes.Media;
-using Alreno.Classes.Media.Mappings;
 
 namespace Alreno.Classes.Talmedor
 {

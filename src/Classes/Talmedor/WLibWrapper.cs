@@ -66,6 +66,15 @@ namespace Alreno.Classes.Talmedor
 		    TALMEDOR_VGA_RGB565  = 2
 	    };
 	
+	    /// <summary>
+	    /// What the status callback is asked for while media is added: go on, or stop.
+	    /// </summary>
+	    public enum TALMEDOR_STATUS : int
+	    {
+		    TALMEDOR_STATUS_RUN  = 0,
+		    TALMEDOR_STATUS_EXIT = 1
+	    };
+	
 	    public enum TALMEDOR_MEDIA_FORMAT : int
 	    {
 		    TALMEDOR_VIDEO_WMV   = 0,

@@ -7,7 +7,7 @@ using System.Threading;
 using System.Collections.Generic;
 using Alreno.Classes.Media.Fetches.Helper;
 using Alreno.Classes.Talmedor;
-using Alreno.Classes.Talmedor.WLibWrapper;
+using static Alreno.Classes.Talmedor.WLibWrapper;
 using Alreno.Classes.Media;
 
 namespace Alreno.Classes.Media.Fetches
@@ -203,7 +203,7 @@ namespace Alreno.Classes.Media.Fetches
                     // If the DRM query fails, the file is flagged as DRM. Only the picture branch
                     // then decodes lock.gif in place of the file, and CustomImage still records
                     // the real path.
-                    int err = TalmedorClipInfo.FileDrmIsDRM(fileInfo.FullName, ref isDRMFile);
+                    int err = WLibWrapper.FileDrmIsDRM(fileInfo.FullName, ref isDRMFile);
                     if (err < 0)
                     {
                         isDRMFile = 1;
@@ -319,13 +319,13 @@ namespace Alreno.Classes.Media.Fetches
         }
 
         /// <summary>
-        /// The native decoder writes RGB565 pixels straight into the locked bitmap memory through
-        /// Scan0 and stride. Returns null if the file is missing or decoding fails.
+        /// The native decoder writes 32-bit pixels (BESTFIT) straight into the locked bitmap memory
+        /// through Scan0 and stride. Returns null if the file is missing or decoding fails.
         /// </summary>
         public static Bitmap GenerateThumbNail(String filePath, int width, int height)
         {
             Bitmap bitmp = new Bitmap(width, height);
-            BitmapData bmpData = bitmp.LockBits(new Rectangle(0, 0, bitmp.Width, bitmp.Height), ImageLockMode.WriteOnly, PixelFormat.Format16bppRgb565);
+            BitmapData bmpData = bitmp.LockBits(new Rectangle(0, 0, bitmp.Width, bitmp.Height), ImageLockMode.WriteOnly, PixelFormat.Format32bppRgb);
 
             IntPtr pDest = bmpData.Scan0;
             int stride = bmpData.Stride;
@@ -334,7 +334,7 @@ namespace Alreno.Classes.Media.Fetches
             TalmedorFrameSize sz;
             sz.nWidth = width;
             sz.nHeight = height;
-            TalmedorFrameType FrameType = TalmedorFrameType.TALMEDOR_FRAMETYPE_RGB565;
+            TalmedorFrameType FrameType = TalmedorFrameType.TALMEDOR_FRAMETYPE_BESTFIT;
 
 
 
@@ -342,7 +342,7 @@ namespace Alreno.Classes.Media.Fetches
                 return null;
 
             // get image data
-            Int32 retValue = TalmedorClipInfo.GetImage(filePath, ref pDest, ref stride, ref pNumFrames, ref sz, ref FrameType);
+            Int32 retValue = WLibWrapper.GetImage(filePath, ref pDest, ref stride, ref pNumFrames, ref sz, ref FrameType);
             // A negative result is a failure. The bitmap must be unlocked before it is disposed.
             if (retValue < 0)
             {
@@ -366,7 +366,7 @@ namespace Alreno.Classes.Media.Fetches
         public static Bitmap GenerateThumbNail_Stretch(String filePath, int width, int height)
         {
             Bitmap bitmp = new Bitmap(width, height);
-            BitmapData bmpData = bitmp.LockBits(new Rectangle(0, 0, bitmp.Width, bitmp.Height), ImageLockMode.WriteOnly, PixelFormat.Format16bppRgb565);
+            BitmapData bmpData = bitmp.LockBits(new Rectangle(0, 0, bitmp.Width, bitmp.Height), ImageLockMode.WriteOnly, PixelFormat.Format32bppRgb);
 
             IntPtr pDest = bmpData.Scan0;
             int stride = bmpData.Stride;
@@ -375,9 +375,9 @@ namespace Alreno.Classes.Media.Fetches
             TalmedorFrameSize sz;
             sz.nWidth = width;
             sz.nHeight = height;
-            TalmedorFrameType FrameType = TalmedorFrameType.TALMEDOR_FRAMETYPE_RGB565;
+            TalmedorFrameType FrameType = TalmedorFrameType.TALMEDOR_FRAMETYPE_BESTFIT;
 
-            int retValue = TalmedorClipInfo.GetImage_Stretch(filePath, ref pDest, ref stride, ref pNumFrames, ref sz, ref FrameType);
+            int retValue = WLibWrapper.GetImage_Stretch(filePath, ref pDest, ref stride, ref pNumFrames, ref sz, ref FrameType);
             if (retValue < 0)
             {
                 bitmp.UnlockBits(bmpData);

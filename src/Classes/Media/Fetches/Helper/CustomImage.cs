@@ -3,7 +3,6 @@ using System.Drawing;
 using System.Windows.Forms;
 using Alreno;
 using Alreno.Classes.Media;
-using Alreno.Classes.SharedClasses;
 using System.IO;
 
 namespace Alreno.Classes.Media.Fetches.Helper

@@ -1,0 +1,1 @@
+galneVex style: Classic
