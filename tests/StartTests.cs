@@ -1,0 +1,75 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using Alreno.Classes.Media.Fetches;
+using Alreno.Controls;
+using Alreno.Forms;
+using Xunit;
+
+namespace Alreno.Tests
+{
+    public class StartTests
+    {
+        [Fact]
+        public void FreshInstallOpensTheKeyScreenAndASecondStartExitsAtOnce()
+        {
+            UiThread.ClearLicence();
+            string opened = null;
+            UiThread.Run(delegate
+            {
+                UiThread.ResetForms();
+                Timer watch = new Timer();
+                watch.Interval = 100;
+                watch.Tick += delegate
+                {
+                    Form shown = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible);
+                    if (shown != null)
+                    {
+                        opened = shown.GetType().Name;
+                        watch.Stop();
+                        Application.Exit();
+                    }
+                };
+                watch.Start();
+                UiThread.Call(typeof(SelectMedia), "Main");
+                watch.Dispose();
+                UiThread.ResetForms();
+
+                // The first start still holds the single-instance mutex.
+                DateTime start = DateTime.Now;
+                UiThread.Call(typeof(SelectMedia), "Main");
+                Assert.True((DateTime.Now - start).TotalSeconds < 2);
+                Assert.Empty(Application.OpenForms.Cast<Form>().Where(f => f.Visible));
+            });
+            Assert.Equal("TrialExpired", opened);
+        }
+
+        [Fact]
+        public void MediaScreenShowsThumbnailsOfThePictures()
+        {
+            string folder = UiThread.NewFolder();
+            UiThread.Picture(folder, "red.png", System.Drawing.Color.Red);
+            UiThread.Picture(folder, "green.jpg", System.Drawing.Color.Green);
+            Directory.CreateDirectory(Path.Combine(folder, "sub"));
+            UiThread.Picture(Path.Combine(folder, "sub"), "blue.bmp", System.Drawing.Color.Blue);
+            File.WriteAllText(Path.Combine(folder, "notes.txt"), "not a picture");
+
+            UiThread.Run(delegate
+            {
+                UiThread.ResetForms();
+                SelectMedia form = new SelectMedia(false, 0);
+                Ctl_SelectMedia pbox = (Ctl_SelectMedia)UiThread.Field(form, "pbox");
+                pbox.Directory = new System.Collections.Generic.List<string> { folder };
+                form.Show();
+                Assert.True(UiThread.Pump(() => pbox.imageLoader.images.Count == 3 && !pbox.imageLoader.IsScanning));
+                Label footer = (Label)UiThread.Field(pbox, "lblFooter");
+                Assert.True(UiThread.Pump(() => footer.Text == "3 " + Alreno.Properties.Resources.FilesFound));
+                Assert.All(pbox.imageLoader.images, image => Assert.Equal(60, image.Picture.Width));
+                System.Drawing.Color centre = ((System.Drawing.Bitmap)pbox.imageLoader.images.First(i => i.FileName.EndsWith("red.png")).Picture).GetPixel(30, 30);
+                Assert.True(centre.R > 200 && centre.G < 50);
+                form.Dispose();
+            });
+        }
+    }
+}

@@ -1,0 +1,140 @@
+using System;
+using System.Collections.Concurrent;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using Microsoft.Win32;
+
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Alreno.Tests
+{
+    /// <summary>
+    /// Runs every test's UI work on one long-lived thread, pumps its messages while waiting, and
+    /// closes the message boxes the program shows, keeping their texts.
+    /// </summary>
+    public static class UiThread
+    {
+        private static BlockingCollection<Action> work = new BlockingCollection<Action>();
+        public static ConcurrentQueue<string> Messages = new ConcurrentQueue<string>();
+        /// <summary>
+        /// The button a message box is answered with.
+        /// </summary>
+        public static DialogResult Answer = DialogResult.OK;
+
+        static UiThread()
+        {
+            Thread thread = new Thread(delegate() { foreach (Action action in work.GetConsumingEnumerable()) action(); });
+            thread.IsBackground = true;
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+        }
+
+        public static void Run(Action action)
+        {
+            Exception failure = null;
+            ManualResetEvent done = new ManualResetEvent(false);
+            work.Add(delegate
+            {
+                System.Windows.Forms.Timer closer = new System.Windows.Forms.Timer();
+                closer.Interval = 50;
+                closer.Tick += delegate { CloseMessageBoxes(); };
+                closer.Start();
+                try { action(); }
+                catch (Exception e) { failure = e; }
+                finally { closer.Stop(); closer.Dispose(); done.Set(); }
+            });
+            done.WaitOne();
+            if (failure != null)
+                throw new Exception(failure.Message, failure);
+        }
+
+        /// <summary>
+        /// Pumps messages until the condition holds; false on time-out.
+        /// </summary>
+        public static bool Pump(Func<bool> until, int timeoutMs = 20000)
+        {
+            DateTime end = DateTime.Now.AddMilliseconds(timeoutMs);
+            while (!until())
+            {
+                if (DateTime.Now > end) return false;
+                Application.DoEvents();
+                Thread.Sleep(10);
+            }
+            Application.DoEvents();
+            return true;
+        }
+
+        public static void CloseMessageBoxes()
+        {
+            foreach (Form form in Application.OpenForms)
+            {
+                if (form.GetType().Name == "MessageBoxForm")
+                {
+                    FieldInfo text = form.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
+                    Messages.Enqueue(text != null ? (string)text.GetValue(form) : form.Text);
+                    form.DialogResult = Answer;
+                    return;
+                }
+            }
+        }
+
+        public static string NextMessage(int timeoutMs = 20000)
+        {
+            string message = null;
+            Pump(() => Messages.TryDequeue(out message), timeoutMs);
+            return message;
+        }
+
+        public static object Field(object target, string name)
+        {
+            return target.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static).GetValue(target);
+        }
+
+        public static object Call(object target, string name, params object[] args)
+        {
+            Type type = target as Type ?? target.GetType();
+            return type.GetMethod(name, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static)
+                .Invoke(target is Type ? null : target, args);
+        }
+
+        public static string NewFolder()
+        {
+            string path = Path.Combine(Path.GetTempPath(), "galneVex-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(path);
+            return path;
+        }
+
+        public static string Picture(string folder, string name, Color color, int width = 64, int height = 48)
+        {
+            string path = Path.Combine(folder, name);
+            using (Bitmap bmp = new Bitmap(width, height))
+            {
+                using (Graphics g = Graphics.FromImage(bmp)) g.Clear(color);
+                bmp.Save(path, path.EndsWith(".jpg") ? ImageFormat.Jpeg : path.EndsWith(".bmp") ? ImageFormat.Bmp : ImageFormat.Png);
+            }
+            return path;
+        }
+
+        /// <summary>
+        /// Closes the forms the program registered, so each test starts from its first screen.
+        /// </summary>
+        public static void ResetForms()
+        {
+            System.Collections.Generic.List<Form> forms = (System.Collections.Generic.List<Form>)typeof(Alreno.Classes.UI.UIManager)
+                .GetField("forms", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            foreach (Form form in forms.ToArray())
+                form.Dispose();
+            forms.Clear();
+            Alreno.Classes.UI.UIManager.FormBack = null;
+        }
+
+        public static void ClearLicence()
+        {
+            Registry.LocalMachine.DeleteSubKeyTree(@"Software\talmedor Technologies\galneVex", false);
+        }
+    }
+}
