@@ -27,6 +27,11 @@ namespace Alreno.Tests
 
         static UiThread()
         {
+            // As Main does once the libraries have loaded.
+            Alreno.Classes.Media.AudioReader.RegisterClass();
+            Alreno.Classes.Media.ImageReader.RegisterClass();
+            Alreno.Classes.Media.VideoReader.RegisterClass();
+            Alreno.Classes.Media.ASFReader.RegisterClass();
             Thread thread = new Thread(delegate() { foreach (Action action in work.GetConsumingEnumerable()) action(); });
             thread.IsBackground = true;
             thread.SetApartmentState(ApartmentState.STA);
@@ -130,6 +135,29 @@ namespace Alreno.Tests
                 form.Dispose();
             forms.Clear();
             Alreno.Classes.UI.UIManager.FormBack = null;
+        }
+
+        private static string card;
+
+        /// <summary>
+        /// A storage card of the tests' own, named in the card setting, holding the shipped styles
+        /// under Program Files\galneVex\Styles.
+        /// </summary>
+        public static string Card()
+        {
+            if (card == null)
+            {
+                card = NewFolder();
+                string styles = Path.Combine(card, "Program Files", "galneVex", "Styles");
+                foreach (string file in Directory.GetFiles(Path.Combine(Alreno.Controls.Helper.ExecutingAssembly(), "Styles"), "*", SearchOption.AllDirectories))
+                {
+                    string target = styles + file.Substring(Path.Combine(Alreno.Controls.Helper.ExecutingAssembly(), "Styles").Length);
+                    Directory.CreateDirectory(Path.GetDirectoryName(target));
+                    File.Copy(file, target);
+                }
+                Environment.SetEnvironmentVariable("GALNEVEX_CARDS", card);
+            }
+            return card;
         }
 
         public static void ClearLicence()
