@@ -663,6 +663,20 @@ namespace Alreno.Forms
             }
         }
 
+        /// <summary>
+        /// Arrow keys reach SelectMedia_KeyDown, as on the device, before the desktop's focus
+        /// navigation can take them.
+        /// </summary>
+        protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
+        {
+            if ((keyData == Keys.Up) || (keyData == Keys.Down) || (keyData == Keys.Left) || (keyData == Keys.Right))
+            {
+                this.SelectMedia_KeyDown(this, new KeyEventArgs(keyData));
+                return true;
+            }
+            return base.ProcessCmdKey(ref msg, keyData);
+        }
+
         private void SelectMedia_Load(object sender, EventArgs e)
         {
             this.LocalizeScreen();
