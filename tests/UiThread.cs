@@ -32,6 +32,7 @@ namespace Alreno.Tests
             Alreno.Classes.Media.ImageReader.RegisterClass();
             Alreno.Classes.Media.VideoReader.RegisterClass();
             Alreno.Classes.Media.ASFReader.RegisterClass();
+            Card();
             Thread thread = new Thread(delegate() { foreach (Action action in work.GetConsumingEnumerable()) action(); });
             thread.IsBackground = true;
             thread.SetApartmentState(ApartmentState.STA);
@@ -132,8 +133,11 @@ namespace Alreno.Tests
             System.Collections.Generic.List<Form> forms = (System.Collections.Generic.List<Form>)typeof(Alreno.Classes.UI.UIManager)
                 .GetField("forms", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
             foreach (Form form in forms.ToArray())
-                form.Dispose();
+                form.Hide();
             forms.Clear();
+            // Shared by every style screen; gone once Exit has closed the forms.
+            if (Alreno.Controls.Ctl_SelectStyle.pHighlighter.IsDisposed)
+                Alreno.Controls.Ctl_SelectStyle.pHighlighter = new PictureBox();
             Alreno.Classes.UI.UIManager.FormBack = null;
         }
 

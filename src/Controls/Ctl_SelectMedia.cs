@@ -324,9 +324,9 @@ namespace Alreno.Controls
 
                 // Long paths are shortened to their first 14 characters plus the file name. For
                 // example, a 40-character path becomes 14 characters, then "...", then the text
-                // from the last backslash on.
+                // from the last directory separator on.
                 lblMessage = (image.FileName.Length > 30) ?
-                    image.FileName.Substring(0, 14) + "..." + image.FileName.Substring(image.FileName.LastIndexOf('\\')) :
+                    image.FileName.Substring(0, 14) + "..." + image.FileName.Substring(image.FileName.LastIndexOf(Path.DirectorySeparatorChar)) :
                     image.FileName;
 
                 lblFooter.Text = lblMessage;

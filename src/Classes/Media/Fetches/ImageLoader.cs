@@ -148,7 +148,7 @@ namespace Alreno.Classes.Media.Fetches
                     DirectoryInfo dir = (DirectoryInfo)tmpObj;
                     // Skips folders ending in the TalmedorFolder resource and any path containing
                     // the ProgramFilesFolder resource, ignoring case.
-                    if (dir.Exists && !dir.FullName.ToLower().EndsWith(Alreno.Properties.Resources.TalmedorFolder.ToLower()) && dir.FullName.ToLower().IndexOf(Alreno.Properties.Resources.ProgramFilesFolder.ToLower()) < 0)
+                    if (dir.Exists && !dir.FullName.Replace(Path.DirectorySeparatorChar, Constants.SEPARATOR).ToLower().EndsWith(Alreno.Properties.Resources.TalmedorFolder.ToLower()) && dir.FullName.ToLower().IndexOf(Alreno.Properties.Resources.ProgramFilesFolder.ToLower()) < 0)
                     {
                         Proc(dir);
                     }
