@@ -499,6 +499,20 @@ namespace Alreno.Forms
             this.ResetHighlighter();
         }
 
+        /// <summary>
+        /// Up and Down reach frmSelectStyle_KeyDown, as on the device, before the desktop's focus
+        /// navigation can take them.
+        /// </summary>
+        protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
+        {
+            if (keyData == Keys.Up || keyData == Keys.Down)
+            {
+                this.frmSelectStyle_KeyDown(this, new KeyEventArgs(keyData));
+                return true;
+            }
+            return base.ProcessCmdKey(ref msg, keyData);
+        }
+
         private void frmSelectStyle_KeyDown(object sender, KeyEventArgs e)
         {
             // Re-read every key press, because other screens may have changed the shared
