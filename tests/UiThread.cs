@@ -24,6 +24,10 @@ namespace Alreno.Tests
         /// The button a message box is answered with.
         /// </summary>
         public static DialogResult Answer = DialogResult.OK;
+        /// <summary>
+        /// Run on the UI thread once a message box has been answered.
+        /// </summary>
+        public static Action Answered;
 
         static UiThread()
         {
@@ -51,7 +55,7 @@ namespace Alreno.Tests
                 closer.Start();
                 try { action(); }
                 catch (Exception e) { failure = e; }
-                finally { closer.Stop(); closer.Dispose(); done.Set(); }
+                finally { closer.Stop(); closer.Dispose(); Answer = DialogResult.OK; Answered = null; done.Set(); }
             });
             done.WaitOne();
             if (failure != null)
@@ -83,6 +87,8 @@ namespace Alreno.Tests
                     FieldInfo text = form.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
                     Messages.Enqueue(text != null ? (string)text.GetValue(form) : form.Text);
                     form.DialogResult = Answer;
+                    if (Answered != null)
+                        Answered();
                     return;
                 }
             }

@@ -2,8 +2,9 @@
  * Stand-in for the device's media player TalmedorPlayer.dll (and the source filter it is fed
  * through), for running under Mono on Linux. A graph runs on its own thread: it pulls frames
  * from the source filter's GetFrame callback and, when saving, writes them to the output file in
- * a plain container of its own (a header, then each frame's time and RGB565 pixels). Nothing is
- * drawn or heard here: music plays silently for as long as its WAV file lasts.
+ * a plain container of its own (a header, then each frame's time and RGB565 pixels); a preview
+ * takes each frame at its time. Nothing is drawn or heard here: music plays silently for as long
+ * as its WAV file lasts.
  */
 #include <errno.h>
 #include <pthread.h>
@@ -154,12 +155,25 @@ static void *graph(void *arg)
     int64_t frameBytes = p->filter ? (int64_t)p->filter->info.width * p->filter->info.height * 2 : 0;
     unsigned char *copy = frameBytes ? malloc((size_t)frameBytes) : NULL;
     int deleted;
+    struct timespec start;
+    clock_gettime(CLOCK_REALTIME, &start);
     if (p->filter) {
         for (;;) {
             void *sample = NULL;
             int64_t time = 0;
             if (p->stopRequested || p->filter->getFrame(&sample, &time) != 0 || p->stopRequested) break;
             if (sample) memcpy(copy, sample, (size_t)frameBytes);
+            if (!p->file) {
+                /* A preview shows each frame at its time; a save takes them as fast as they come. */
+                struct timespec at = start;
+                at.tv_sec += time / 1000;
+                at.tv_nsec += (long)(time % 1000) * 1000000L;
+                if (at.tv_nsec >= 1000000000L) { at.tv_sec++; at.tv_nsec -= 1000000000L; }
+                pthread_mutex_lock(&p->lock);
+                while (!p->stopRequested && pthread_cond_timedwait(&p->cond, &p->lock, &at) != ETIMEDOUT)
+                    ;
+                pthread_mutex_unlock(&p->lock);
+            }
             if (p->file) {
                 int32_t t = (int32_t)time;
                 fwrite(&t, sizeof t, 1, p->file);
