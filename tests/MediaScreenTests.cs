@@ -322,7 +322,7 @@ namespace Alreno.Tests
                 Menu(form, "mnuAbout");
                 Form about = UIManager.GetForm("About");
                 Assert.True(about.Visible);
-                Assert.Contains(Resources.AboutTalmedor, ((Label)UiThread.Field(about, "lblAbout")).Text);
+                Assert.Equal(Resources.TalmedorVersion + " 1.0.0.0\n" + Resources.AboutTalmedor, ((Label)UiThread.Field(about, "lblAbout")).Text);
                 ((MenuItem)UiThread.Field(about, "mnuBack")).PerformClick();
                 Assert.True(form.Visible);
                 Assert.False(about.Visible);

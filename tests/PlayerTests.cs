@@ -121,6 +121,8 @@ namespace Alreno.Tests
                 {
                     Monitor.Enter(video);
                     held.Set();
+                    while (TalmedorManager.callback.TalmedorStatus != (int)TalmedorCallbackFunctions.TalmedorState.Saving)
+                        Thread.Sleep(5);
                     while (TalmedorManager.callback.TalmedorStatus != (int)TalmedorCallbackFunctions.TalmedorState.Stopping)
                     {
                         if (step) { step = false; Monitor.Exit(video); Thread.Sleep(1); Monitor.Enter(video); }
@@ -128,6 +130,7 @@ namespace Alreno.Tests
                     }
                     Monitor.Exit(video);
                 });
+                holder.IsBackground = true;
                 holder.Start();
                 held.WaitOne();
                 key.PerformClick();

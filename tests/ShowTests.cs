@@ -45,6 +45,7 @@ namespace Alreno.Tests
                 key.PerformClick();
                 Assert.True(UiThread.Pump(() => UIManager.GetForm("MakeAnother") != null && UIManager.GetForm("MakeAnother").Visible, 60000), "saved");
                 saved = (string)UiThread.Field(UIManager.GetForm("MakeAnother"), "absFilePath");
+                UiThread.ResetForms();
             });
             // The saved file holds every frame of the 2 s show at the High quality, 320x240.
             Assert.StartsWith(card, saved);

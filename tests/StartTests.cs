@@ -12,37 +12,23 @@ namespace Alreno.Tests
     public class StartTests
     {
         [Fact]
-        public void FreshInstallOpensTheKeyScreenAndASecondStartExitsAtOnce()
+        public void FreshInstallOpensTheKeyScreenAndASecondInstanceExitsAtOnce()
         {
             UiThread.ClearLicence();
             string opened = null;
-            UiThread.Run(delegate
-            {
-                UiThread.ResetForms();
-                Timer watch = new Timer();
-                watch.Interval = 100;
-                watch.Tick += delegate
-                {
-                    Form shown = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible);
-                    if (shown != null)
-                    {
-                        opened = shown.GetType().Name;
-                        watch.Stop();
-                        Application.Exit();
-                    }
-                };
-                watch.Start();
-                UiThread.Call(typeof(SelectMedia), "Main");
-                watch.Dispose();
-                UiThread.ResetForms();
-
-                // The first start still holds the single-instance mutex.
-                DateTime start = DateTime.Now;
-                UiThread.Call(typeof(SelectMedia), "Main");
-                Assert.True((DateTime.Now - start).TotalSeconds < 2);
-                Assert.Empty(Application.OpenForms.Cast<Form>().Where(f => f.Visible));
-            });
+            UiThread.Run(delegate { opened = UiThread.Start(); });
             Assert.Equal("TrialExpired", opened);
+
+            // A second start while this one holds the single-instance mutex exits at once.
+            System.Diagnostics.ProcessStartInfo second = new System.Diagnostics.ProcessStartInfo("mono", "galneVex.exe");
+            second.WorkingDirectory = Alreno.Controls.Helper.ExecutingAssembly();
+            second.UseShellExecute = false;
+            using (System.Diagnostics.Process process = System.Diagnostics.Process.Start(second))
+            {
+                bool exited = process.WaitForExit(15000);
+                if (!exited) process.Kill();
+                Assert.True(exited);
+            }
         }
 
         [Fact]

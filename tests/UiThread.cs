@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -37,7 +38,19 @@ namespace Alreno.Tests
             Alreno.Classes.Media.VideoReader.RegisterClass();
             Alreno.Classes.Media.ASFReader.RegisterClass();
             Card();
-            Thread thread = new Thread(delegate() { foreach (Action action in work.GetConsumingEnumerable()) action(); });
+            // Messages are pumped between tests too, so the program's worker threads that wait on
+            // the UI thread can finish.
+            Thread thread = new Thread(delegate()
+            {
+                for (;;)
+                {
+                    Action action;
+                    if (work.TryTake(out action, 10))
+                        action();
+                    else
+                        Application.DoEvents();
+                }
+            });
             thread.IsBackground = true;
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
@@ -47,6 +60,7 @@ namespace Alreno.Tests
         {
             Exception failure = null;
             ManualResetEvent done = new ManualResetEvent(false);
+            Messages = new ConcurrentQueue<string>();
             work.Add(delegate
             {
                 System.Windows.Forms.Timer closer = new System.Windows.Forms.Timer();
@@ -138,13 +152,26 @@ namespace Alreno.Tests
         {
             System.Collections.Generic.List<Form> forms = (System.Collections.Generic.List<Form>)typeof(Alreno.Classes.UI.UIManager)
                 .GetField("forms", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-            foreach (Form form in forms.ToArray())
-                form.Hide();
+            foreach (Form form in Application.OpenForms.Cast<Form>().ToArray())
+            {
+                // A player's worker threads end before its form goes.
+                foreach (string worker in new[] { "playThread", "saveThread" })
+                {
+                    FieldInfo field = form.GetType().GetField(worker, BindingFlags.NonPublic | BindingFlags.Instance);
+                    Thread thread = field != null ? (Thread)field.GetValue(form) : null;
+                    if (thread != null)
+                        Pump(() => !thread.IsAlive, 30000);
+                }
+                form.Dispose();
+            }
             forms.Clear();
-            // Shared by every style screen; gone once Exit has closed the forms.
+            Alreno.Classes.UI.UIManager.FormBack = null;
+            // Forms gone from the screen no longer hear calls.
+            ((System.Collections.IList)typeof(Microsoft.WindowsMobile.Status.SystemState)
+                .GetField("states", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
+            // Shared by every style screen; gone with the first one.
             if (Alreno.Controls.Ctl_SelectStyle.pHighlighter.IsDisposed)
                 Alreno.Controls.Ctl_SelectStyle.pHighlighter = new PictureBox();
-            Alreno.Classes.UI.UIManager.FormBack = null;
         }
 
         private static string card;
@@ -168,6 +195,35 @@ namespace Alreno.Tests
                 Environment.SetEnvironmentVariable("GALNEVEX_CARDS", card);
             }
             return card;
+        }
+
+        /// <summary>
+        /// Runs the program's Main until its first screen shows, and tells which screen it is.
+        /// </summary>
+        public static string Start()
+        {
+            ResetForms();
+            string opened = null;
+            System.Windows.Forms.Timer watch = new System.Windows.Forms.Timer();
+            watch.Interval = 100;
+            watch.Tick += delegate
+            {
+                foreach (Form form in Application.OpenForms)
+                {
+                    if (form.Visible && form.GetType().Name != "MessageBoxForm")
+                    {
+                        opened = form.GetType().Name;
+                        watch.Stop();
+                        Application.Exit();
+                        return;
+                    }
+                }
+            };
+            watch.Start();
+            Call(typeof(Alreno.Forms.SelectMedia), "Main");
+            watch.Dispose();
+            ResetForms();
+            return opened;
         }
 
         public static void ClearLicence()

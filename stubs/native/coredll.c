@@ -29,11 +29,17 @@ typedef struct {
     uint32_t dwTotalPageFile, dwAvailPageFile, dwTotalVirtual, dwAvailVirtual;
 } MEMORYSTATUS;
 
-typedef struct {
+typedef struct SyncObject {
     int named_fd;   /* >= 0: a named mutex, held through flock so one process machine-wide has it */
-    int count;
+    int count;      /* semaphore count, or how often the owning thread took the mutex */
     int max;
+    pthread_t owner;
+    int owned;
+    char name[256];
+    struct SyncObject *next;
 } SyncObject;
+
+static SyncObject *named_objects;
 
 static pthread_mutex_t sync_lock = PTHREAD_MUTEX_INITIALIZER;
 static pthread_cond_t sync_cond = PTHREAD_COND_INITIALIZER;
@@ -98,20 +104,46 @@ void *LoadLibrary(const char *file)
     return dlopen(path, RTLD_NOW | RTLD_LOCAL);
 }
 
+/* Takes a named mutex for the calling thread: again and again by its owner, by no other thread of
+ * this process, and by no other process while this one holds its lock file. */
+static int take_named(SyncObject *o)
+{
+    if (o->owned)
+        return pthread_equal(o->owner, pthread_self()) ? (o->count++, 1) : 0;
+    if (flock(o->named_fd, LOCK_EX | LOCK_NB) != 0)
+        return 0;
+    o->owned = 1;
+    o->owner = pthread_self();
+    o->count = 1;
+    return 1;
+}
+
+/* A named mutex is one object in the process, as the same name gives the same mutex. */
 void *CreateMutex(void *attributes, int initialOwner, const char *name)
 {
-    SyncObject *o = calloc(1, sizeof *o);
-    o->named_fd = -1;
-    o->count = initialOwner ? 0 : 1;
-    o->max = 1;
-    if (name && *name) {
-        char path[4096];
-        const char *dir = getenv("TMPDIR");
-        snprintf(path, sizeof path, "%s/%s.lock", dir && *dir ? dir : "/tmp", name);
-        o->named_fd = open(path, O_CREAT | O_RDWR, 0666);
-        if (initialOwner && o->named_fd >= 0)
-            flock(o->named_fd, LOCK_EX | LOCK_NB);
+    SyncObject *o;
+    pthread_mutex_lock(&sync_lock);
+    for (o = name && *name ? named_objects : NULL; o; o = o->next)
+        if (strcmp(o->name, name) == 0)
+            break;
+    if (!o) {
+        o = calloc(1, sizeof *o);
+        o->named_fd = -1;
+        o->count = initialOwner ? 0 : 1;
+        o->max = 1;
+        if (name && *name) {
+            char path[4096];
+            const char *dir = getenv("TMPDIR");
+            snprintf(path, sizeof path, "%s/%s.lock", dir && *dir ? dir : "/tmp", name);
+            o->named_fd = open(path, O_CREAT | O_RDWR, 0666);
+            snprintf(o->name, sizeof o->name, "%s", name);
+            o->next = named_objects;
+            named_objects = o;
+        }
     }
+    if (initialOwner && o->named_fd >= 0)
+        take_named(o);
+    pthread_mutex_unlock(&sync_lock);
     return o;
 }
 
@@ -160,7 +192,7 @@ uint32_t WaitForMultipleObjects(uint32_t count, void **handles, int waitAll, uin
         for (i = 0; i < count; i++) {
             SyncObject *o = handles[i];
             if (o->named_fd >= 0) {
-                if (flock(o->named_fd, LOCK_EX | LOCK_NB) == 0) {
+                if (take_named(o)) {
                     ready++;
                     if (!waitAll) { result = i; goto done; }
                 }
