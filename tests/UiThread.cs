@@ -32,6 +32,9 @@ namespace Alreno.Tests
 
         static UiThread()
         {
+            foreach (string old in Directory.GetDirectories(Path.GetTempPath(), "galneVex-*"))
+                if (Directory.GetLastWriteTime(old) < DateTime.Now.AddMinutes(-10))
+                    Directory.Delete(old, true);
             // As Main does once the libraries have loaded.
             Alreno.Classes.Media.AudioReader.RegisterClass();
             Alreno.Classes.Media.ImageReader.RegisterClass();
@@ -127,6 +130,9 @@ namespace Alreno.Tests
                 .Invoke(target is Type ? null : target, args);
         }
 
+        /// <summary>
+        /// A new folder of the test's own; a later run removes it.
+        /// </summary>
         public static string NewFolder()
         {
             string path = Path.Combine(Path.GetTempPath(), "galneVex-" + Guid.NewGuid().ToString("N"));
