@@ -7,6 +7,7 @@ using Alreno.Classes.Buffer;
 using Alreno.Classes.Media;
 using Alreno.Classes.Talmedor;
 using Alreno.Classes.UI;
+using Alreno.Controls;
 using Alreno.Forms;
 using Alreno.Properties;
 using Microsoft.WindowsMobile.Status;
@@ -137,6 +138,9 @@ namespace Alreno.Tests
                 Assert.Equal(Resources.Cancel, key.Text);
                 string file = (string)UiThread.Field(player, "saveAsFilePath");
                 Assert.True(UiThread.Pump(() => { step = true; return screen.Image != null; }));
+                Control progress = (Control)UiThread.Field(player, "ctl_ProgressBar");
+                Assert.True(progress.Visible);
+                Assert.True(UiThread.Pump(() => { step = true; return ((Ctl_ProgressBar)progress).Value > 0; }));
                 Assert.True(File.Exists(file));
                 UiThread.Answer = DialogResult.Yes;
                 key.PerformClick();
