@@ -57,20 +57,11 @@ namespace Alreno.Classes.Media
                 return WLibWrapper.TALMEDOR_NOT_SUPPORTED;
             }
 
-            frame = new Frame();
-            frame.TalmedorFrameSize = frameSize;
-            frame.TalmedorFrameType = frameType;
-            frame.Data = WLibWrapper.AllocMem((uint)(frameSize.nWidth * frameSize.nHeight * 2));
-            frame.needRelease = true;
-            int stride = frameSize.nWidth * 2;
-            int strideAlpha = 0;
-            IntPtr data = frame.Data;
-            int result = WLibWrapper.ASF_GetImage(asfReader, ref data, ref stride, ref strideAlpha, ref frame.talmedorFrameSize, ref frame.talmedorFrameType);
-            if (result < 0)
+            return ImageReader.Decode(out frame, frameSize, frameType, delegate(ref IntPtr data, ref int stride, ref int strideAlpha,
+                ref WLibWrapper.TalmedorFrameSize size, ref WLibWrapper.TalmedorFrameType type)
             {
-                frame.Release();
-            }
-            return result;
+                return WLibWrapper.ASF_GetImage(asfReader, ref data, ref stride, ref strideAlpha, ref size, ref type);
+            });
         }
 
         public void ReleaseResources()

@@ -26,7 +26,26 @@ namespace Alreno.Classes.Media
             return reader;
         }
 
+        /// <summary>
+        /// A native decoder that writes a frame into the memory at data.
+        /// </summary>
+        internal delegate int Decoder(ref IntPtr data, ref int stride, ref int strideAlpha,
+            ref WLibWrapper.TalmedorFrameSize frameSize, ref WLibWrapper.TalmedorFrameType frameType);
+
         public int Read(out Frame frame, WLibWrapper.TalmedorFrameSize frameSize, WLibWrapper.TalmedorFrameType frameType)
+        {
+            return Decode(out frame, frameSize, frameType, delegate(ref IntPtr data, ref int stride, ref int strideAlpha,
+                ref WLibWrapper.TalmedorFrameSize size, ref WLibWrapper.TalmedorFrameType type)
+            {
+                return WLibWrapper.GetImage(filePath, ref data, ref stride, ref strideAlpha, ref size, ref type);
+            });
+        }
+
+        /// <summary>
+        /// Decodes one RGB565 frame into native memory that the frame owns; the memory is freed
+        /// again when decoding fails.
+        /// </summary>
+        internal static int Decode(out Frame frame, WLibWrapper.TalmedorFrameSize frameSize, WLibWrapper.TalmedorFrameType frameType, Decoder decoder)
         {
             frame = new Frame();
             frame.TalmedorFrameSize = frameSize;
@@ -41,7 +60,7 @@ namespace Alreno.Classes.Media
             int stride = frameSize.nWidth * 2;
             int strideAlpha = 0;
             IntPtr data = frame.Data;
-            int result = WLibWrapper.GetImage(filePath, ref data, ref stride, ref strideAlpha, ref frame.talmedorFrameSize, ref frame.talmedorFrameType);
+            int result = decoder(ref data, ref stride, ref strideAlpha, ref frame.talmedorFrameSize, ref frame.talmedorFrameType);
             if (result < 0)
             {
                 frame.Release();
