@@ -14,6 +14,8 @@
 #include <string.h>
 #include <time.h>
 
+#include "common.h"
+
 #define EVENT_STOP 259
 #define GRAPH_TIMEOUT_MS 10000
 
@@ -42,22 +44,6 @@ typedef struct {
     int progress;
     pthread_t thread;
 } Player;
-
-static void to_unix_path(const char *in, char *out, size_t size)
-{
-    size_t i;
-    for (i = 0; in[i] && i + 1 < size; i++)
-        out[i] = in[i] == '\\' ? '/' : in[i];
-    out[i] = 0;
-}
-
-static void deadline_after(int ms, struct timespec *ts)
-{
-    clock_gettime(CLOCK_REALTIME, ts);
-    ts->tv_sec += ms / 1000;
-    ts->tv_nsec += (long)(ms % 1000) * 1000000L;
-    if (ts->tv_nsec >= 1000000000L) { ts->tv_sec++; ts->tv_nsec -= 1000000000L; }
-}
 
 /* Length of a PCM WAV file in ms, or -1 when it is not one. */
 static int64_t wav_length_ms(const char *fileName)

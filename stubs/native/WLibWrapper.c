@@ -12,6 +12,8 @@
 #include <string.h>
 #include <sys/stat.h>
 
+#include "common.h"
+
 #define TALMEDOR_OK 0
 #define TALMEDOR_CANCEL 1
 #define TALMEDOR_STOP 3
@@ -75,14 +77,6 @@ typedef struct {
 } Analysis;
 
 static Engine engine;
-
-static void to_unix_path(const char *in, char *out, size_t size)
-{
-    size_t i;
-    for (i = 0; in[i] && i + 1 < size; i++)
-        out[i] = in[i] == '\\' ? '/' : in[i];
-    out[i] = 0;
-}
 
 static Engine *engine_of(void *handle) { return handle == &engine && engine.open ? &engine : NULL; }
 
@@ -264,12 +258,8 @@ int TalmedorPlay(void *handle)
     return result;
 }
 
-int TalmedorSave(void *handle) { return TalmedorPlay(handle); }
-
 void *AllocMem(uint32_t size) { return malloc(size); }
 void FreeMem(void *p) { free(p); }
-void *SetMem(void *p, int c, uint32_t size) { return memset(p, c, size); }
-void *MemCpy(void *dst, const void *src, uint32_t size) { return memcpy(dst, src, size); }
 
 /* Decodes a picture into the caller's locked bitmap: fitted (or stretched) into size, centred on
  * black; RGB565, or 32-bit pixels when BESTFIT is asked for. */

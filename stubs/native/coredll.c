@@ -19,6 +19,8 @@
 #include <time.h>
 #include <unistd.h>
 
+#include "common.h"
+
 #define WAIT_OBJECT_0 0u
 #define WAIT_TIMEOUT 0x102u
 #define WAIT_FAILED 0xFFFFFFFFu
@@ -43,15 +45,6 @@ static SyncObject *named_objects;
 
 static pthread_mutex_t sync_lock = PTHREAD_MUTEX_INITIALIZER;
 static pthread_cond_t sync_cond = PTHREAD_COND_INITIALIZER;
-
-static void to_unix_path(const char *in, char *out, size_t size)
-{
-    size_t i;
-    for (i = 0; in[i] && i + 1 < size; i++)
-        out[i] = in[i] == '\\' ? '/' : in[i];
-    out[i] = 0;
-    if (i == 0 && size > 1) { out[0] = '/'; out[1] = 0; }
-}
 
 static uint32_t clamp32(uint64_t v) { return v > 0xFFFFFFFFull ? 0xFFFFFFFFu : (uint32_t)v; }
 
@@ -87,7 +80,7 @@ int GetDiskFreeSpaceEx(const char *dir, uint64_t *freeToCaller, uint64_t *total,
 {
     char path[4096];
     struct statvfs vfs;
-    to_unix_path(dir ? dir : "/", path, sizeof path);
+    to_unix_path(dir && *dir ? dir : "/", path, sizeof path);
     *freeToCaller = *total = *totalFree = 0;
     if (statvfs(path, &vfs) != 0)
         return 0;
@@ -100,7 +93,7 @@ int GetDiskFreeSpaceEx(const char *dir, uint64_t *freeToCaller, uint64_t *total,
 void *LoadLibrary(const char *file)
 {
     char path[4096];
-    to_unix_path(file, path, sizeof path);
+    to_unix_path(*file ? file : "/", path, sizeof path);
     return dlopen(path, RTLD_NOW | RTLD_LOCAL);
 }
 
@@ -169,14 +162,6 @@ int ReleaseSemaphore(void *handle, int releaseCount, int *previousCount)
     }
     pthread_mutex_unlock(&sync_lock);
     return ok;
-}
-
-static void deadline_after(uint32_t ms, struct timespec *ts)
-{
-    clock_gettime(CLOCK_REALTIME, ts);
-    ts->tv_sec += ms / 1000;
-    ts->tv_nsec += (long)(ms % 1000) * 1000000L;
-    if (ts->tv_nsec >= 1000000000L) { ts->tv_sec++; ts->tv_nsec -= 1000000000L; }
 }
 
 uint32_t WaitForMultipleObjects(uint32_t count, void **handles, int waitAll, uint32_t ms)
