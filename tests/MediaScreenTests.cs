@@ -213,17 +213,18 @@ namespace Alreno.Tests
                 {
                     SelectMedia form;
                     Ctl_SelectMedia pbox = Open(out form, folder);
+                    Environment.SetEnvironmentVariable("GALNEVEX_CARDS", card1);
+                    Menu(form, "mnuStorage");
+                    Assert.True(UiThread.Pump(() => pbox.imageLoader.images.Count == 2 && !pbox.imageLoader.IsScanning), "one card loaded");
+                    Application.DoEvents();
+                    Assert.Equal(new[] { "home.png", "one.png" }, Names(pbox).OrderBy(n => n));
+
                     Environment.SetEnvironmentVariable("GALNEVEX_CARDS", card1 + ":" + card2);
+                    Menu(form, "mnuStorage");
                     Menu(form, "mnuStorage");
                     Assert.True(UiThread.Pump(() => pbox.imageLoader.images.Count == 3 && !pbox.imageLoader.IsScanning), "cards loaded");
                     Application.DoEvents();
                     Assert.Equal(new[] { "home.png", "one.png", "two.png" }, Names(pbox).OrderBy(n => n));
-
-                    Environment.SetEnvironmentVariable("GALNEVEX_CARDS", card1);
-                    Menu(form, "mnuStorage");
-                    Menu(form, "mnuStorage");
-                    Assert.Equal(Resources.StorageCardNotFound, UiThread.NextMessage());
-                    Assert.True(UiThread.Pump(() => !pbox.imageLoader.IsScanning));
                     form.Dispose();
                 });
             }

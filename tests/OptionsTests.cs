@@ -40,7 +40,7 @@ namespace Alreno.Tests
                     Assert.Equal(Resources.Low, quality.SelectedItem);
                     Assert.Equal(Resources.Window, preview.SelectedItem);
                     Assert.Equal(Resources.MainMemory, memory.SelectedItem);
-                    Assert.Contains(UiThread.Card(), memory.Items.Cast<object>());
+                    Assert.Equal(new object[] { Resources.MainMemory, UiThread.Card() }, memory.Items.Cast<object>());
 
                     quality.SelectedItem = Resources.High;
                     preview.SelectedItem = Resources.FullScreen;

@@ -1,8 +1,10 @@
 /*
  * Stand-in for Windows CE's coredll.dll (the OS calls the program makes), for running under
  * Mono on Linux. Memory and disk figures come from this machine; mutexes, semaphores and waits
- * are real; power, window and idle calls are plain successes. Storage cards are the existing
- * folders listed, separated by ':', in the environment variable GALNEVEX_CARDS (none when unset).
+ * are real; power, window and idle calls are plain successes. The card list holds first the
+ * device's own store, an entry with an empty name, as on the device, then the storage cards: the
+ * existing folders listed, separated by ':', in the environment variable GALNEVEX_CARDS (none
+ * when unset).
  */
 #include <dlfcn.h>
 #include <errno.h>
@@ -233,19 +235,19 @@ int GetDeviceUniqueID(const uint8_t *salt, int saltLength, int version, uint8_t 
     return 0;
 }
 
-/* Storage cards: the existing folders named in GALNEVEX_CARDS, as UTF-16 strings. */
+/* The device's own store (empty name), then the existing folders named in GALNEVEX_CARDS, as
+ * UTF-16 strings. */
 int FindFlashCards(uint16_t ***names, int **lengths)
 {
     const char *setting = getenv("GALNEVEX_CARDS");
     char *copy, *item, *save = NULL;
-    int count = 0;
-    *names = NULL;
-    *lengths = NULL;
-    if (!setting || !*setting)
-        return 0;
-    copy = strdup(setting);
+    int count = 1;
     *names = calloc(64, sizeof(uint16_t *));
     *lengths = calloc(64, sizeof(int));
+    (*names)[0] = calloc(1, sizeof(uint16_t));
+    if (!setting || !*setting)
+        return count;
+    copy = strdup(setting);
     for (item = strtok_r(copy, ":", &save); item && count < 64; item = strtok_r(NULL, ":", &save)) {
         struct stat st;
         size_t len = strlen(item), i, k = 0;
