@@ -150,7 +150,7 @@ namespace Alreno.Tests
                 UiThread.Call(pbox, "pbox_Click", second.CtlPictureBox, EventArgs.Empty);
                 Assert.True(pbox.PreviewDisplayed);
                 Assert.Same(second, pbox.selectedImage);
-                Assert.Equal(second.FileName.Length > 30 ? footer.Text : second.FileName, footer.Text);
+                Assert.Equal(folder.Substring(0, 14) + "..." + Path.DirectorySeparatorChar + "b.png", footer.Text);
                 Key(form, Keys.Return);
                 Assert.False(pbox.PreviewDisplayed);
                 Assert.Equal("2 " + Resources.FilesFound, footer.Text);

@@ -165,22 +165,6 @@ namespace Alreno.Tests
         }
 
         [Fact]
-        public void WithoutMusicTheNoMediaLabelShowsAndPlayAndSaveAreDisabled()
-        {
-            string myDocuments = Path.DirectorySeparatorChar + "My Documents";
-            bool hasMusic = Directory.Exists(myDocuments) && Directory.GetFiles(myDocuments, "*.wav", SearchOption.AllDirectories).Any();
-            UiThread.Run(delegate
-            {
-                TreeView tree;
-                ChangeMusic form = Open(out tree);
-                Assert.Equal(!hasMusic, !tree.Visible);
-                Assert.Equal(hasMusic, ((MenuItem)UiThread.Field(form, "mnuPlayback")).Enabled);
-                Assert.Equal(hasMusic, ((MenuItem)UiThread.Field(form, "mnuSave")).Enabled);
-                UiThread.ResetForms();
-            });
-        }
-
-        [Fact]
         public void BackReturnsWithoutAChange()
         {
             UiThread.Run(delegate

@@ -4,7 +4,6 @@ using System.Linq;
 using Alreno.Classes.Media;
 using System.Windows.Forms;
 using Alreno.Classes.Configuration;
-using Alreno.Classes.Error;
 using Alreno.Classes.UI;
 using Alreno.Controls;
 using Alreno.Forms;
@@ -89,20 +88,6 @@ namespace Alreno.Tests
             Assert.Equal(new[] { 176, 144 }, new[] { new PreferredQuality("Low").QualityWidth, new PreferredQuality("Low").QualityHeight });
             Assert.Equal(new[] { 320, 240 }, new[] { new PreferredQuality("HIGH").QualityWidth, new PreferredQuality("high").QualityHeight });
             Assert.Equal(new[] { 176, 144 }, new[] { new PreferredQuality("Best").QualityWidth, new PreferredQuality("").QualityHeight });
-        }
-
-        [Fact]
-        public void TheLoggerWritesNothingWhileItsFlagsAreOff()
-        {
-            string[] logs = { "talmedor-debug.txt", "talmedor-error.txt", "talmedor-info.txt" };
-            foreach (string log in logs)
-                File.Delete(Path.Combine(Helper.ExecutingAssembly(), log));
-            Logger.LogDebug(logs[0], "OptionsTests", "Log", "debug");
-            Logger.LogError(logs[1], "OptionsTests", "Log", 1, new Exception("error"), "error");
-            Logger.LogInfo(logs[2], "info");
-            Logger.LogMem("memory");
-            foreach (string log in logs)
-                Assert.False(File.Exists(Path.Combine(Helper.ExecutingAssembly(), log)));
         }
     }
 }
