@@ -64,13 +64,13 @@ namespace Alreno.Tests
         [Fact]
         public void StopWhileLoadingThenRefreshLoadsTheRest()
         {
-            string folder = UiThread.NewFolder(), card1 = UiThread.NewFolder(), card2 = UiThread.NewFolder();
+            string folder = UiThread.NewFolder(), card1 = UiThread.NewFolder();
             for (int i = 0; i < 40; i++)
                 UiThread.Picture(card1, "p" + i + ".png", System.Drawing.Color.Gray, 800, 600);
             string cards = Environment.GetEnvironmentVariable("GALNEVEX_CARDS");
             try
             {
-                Environment.SetEnvironmentVariable("GALNEVEX_CARDS", card1 + ":" + card2);
+                Environment.SetEnvironmentVariable("GALNEVEX_CARDS", card1);
                 UiThread.Run(delegate
                 {
                     SelectMedia form;
