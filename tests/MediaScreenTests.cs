@@ -136,6 +136,27 @@ namespace Alreno.Tests
         }
 
         [Fact]
+        public void TappingABoxTicksItsPictureAndASecondTapUnticksIt()
+        {
+            string folder = UiThread.NewFolder();
+            string picture = UiThread.Picture(folder, "a.png", System.Drawing.Color.Red);
+            UiThread.Run(delegate
+            {
+                SelectMedia form;
+                Ctl_SelectMedia pbox = Open(out form, folder);
+                CheckBox box = pbox.imageLoader.images[0].CtlCheckBox;
+                foreach (string[] selected in new[] { new[] { picture }, new string[0] })
+                {
+                    // This host gives the box the focus on mouse down, then its click on release.
+                    box.Focus();
+                    UiThread.Call(box, "OnClick", EventArgs.Empty);
+                    Assert.Equal(selected, pbox.SelectedMedia);
+                }
+                form.Dispose();
+            });
+        }
+
+        [Fact]
         public void ClickAndViewPreviewAPictureAndReturnClosesIt()
         {
             string folder = UiThread.NewFolder();

@@ -252,6 +252,8 @@ namespace Alreno.Controls
                 // Protected items get a disabled checkbox, so they cannot be ticked from the grid.
                 chkSelect.Enabled = !image.IsProtected;
                 chkSelect.GotFocus += new EventHandler(chkSelect_GotFocus);
+                // The GotFocus toggle is the only one a tap makes: the box's own click leaves it be.
+                chkSelect.AutoCheck = false;
                 chkSelect.Tag = image;
 
                 // Without a tab stop, keyboard focus stays on the pictures. A checkbox only gains
