@@ -127,10 +127,11 @@ public class Style: IComparable<Style>
                                 {
                                     string filename = Path.GetFileNameWithoutExtension(file.Name).ToLower();
                                     // Every matching .ini file is read, so the last match wins. An
-                                    // empty culture name matches every file.
+                                    // empty culture name matches every file. An empty file keeps the
+                                    // name it had.
                                     if (filename.StartsWith(UserCurrentCulture))     //UserCurrentCulture = "" if App running in C-culture
                                     {
-                                        style.name = ReadLocalizedStyleName(file.FullName);
+                                        style.name = ReadLocalizedStyleName(file.FullName) ?? style.name;
                                     }
                                 }
                             }

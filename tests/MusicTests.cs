@@ -132,8 +132,9 @@ namespace Alreno.Tests
                 string tooShort = Wav(folder, "short.wav", 14.9);
                 string tooLong = Wav(folder, "long.wav", 300.5);
                 string deleted = Wav(folder, "deleted.wav", 20);
-                string foreign = Wav(folder, "m\u00fasica.wav", 20);
-                string good = Wav(folder, "good.wav", 15);
+                // Fewer than 256 characters, but more than 256 bytes in the native code page.
+                string overlong = Wav(folder, new string('\u00fa', 120) + ".wav", 20);
+                string good = Wav(folder, "m\u00fasica.wav", 15);
                 UiThread.Run(delegate
                 {
                     TreeView tree;
@@ -146,7 +147,7 @@ namespace Alreno.Tests
                         Assert.Equal(message, UiThread.NextMessage());
                         Assert.True(form.Visible);
                     };
-                    refused(foreign, Resources.InvalidFileName);
+                    refused(overlong, Resources.InvalidFileName);
                     refused(tooShort, Resources.DurationOutOfRange);
                     refused(tooLong, Resources.DurationOutOfRange);
                     File.Delete(deleted);

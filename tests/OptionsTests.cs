@@ -55,6 +55,10 @@ namespace Alreno.Tests
                     Assert.Equal(Resources.High, ConfigurationManager.personalization.prefQuality.Quality);
                     Assert.Equal(UiThread.Card(), ConfigurationManager.personalization.prefMemory.Memory);
                     Assert.EndsWith(Path.Combine("Skins", "Default.png"), ConfigurationManager.personalization.prefSkin.SkinPath);
+
+                    // No quality given: the output falls back to the smaller size.
+                    Assert.True(ConfigurationManager.ConfigurationManagerInstance.SetPersonalization(null, Resources.Window, Resources.MainMemory));
+                    Assert.Equal(new[] { 176, 144 }, new[] { ConfigurationManager.personalization.prefQuality.QualityWidth, ConfigurationManager.personalization.prefQuality.QualityHeight });
                     UiThread.ResetForms();
                 });
             }

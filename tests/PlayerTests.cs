@@ -203,7 +203,7 @@ namespace Alreno.Tests
                 ((MenuItem)UiThread.Field(player, "mnuBack")).PerformClick();
                 Assert.False(player.Visible);
                 Assert.True(UIManager.GetForm("SelectStyle").Visible);
-                Assert.Equal(0, TalmedorManager.TalmedorManagerInstance.TalmedorGetDuration());
+                Assert.Equal(-1, TalmedorManager.TalmedorManagerInstance.TalmedorGetDuration());
                 UiThread.ResetForms();
             });
         }
@@ -232,6 +232,34 @@ namespace Alreno.Tests
                 Assert.Equal(2, UiThread.Call(player, "GetFrame", args));
                 player.Dispose();
             });
+        }
+
+        [Fact]
+        public void ABufferAskedForByThreadsAtOnceIsMadeOnce()
+        {
+            BufferSingleton buffers = BufferSingleton.CreateSingleton();
+            BufferIndexor[][] seen = new BufferIndexor[4][];
+            Exception failure = null;
+            Barrier start = new Barrier(seen.Length);
+            List<Thread> threads = new List<Thread>();
+            for (int t = 0; t < seen.Length; t++)
+            {
+                BufferIndexor[] mine = seen[t] = new BufferIndexor[5000];
+                threads.Add(new Thread(delegate()
+                {
+                    start.SignalAndWait();
+                    try { for (int id = 0; id < mine.Length; id++) mine[id] = buffers[1000 + id]; }
+                    catch (Exception e) { failure = e; }
+                }));
+                threads[t].Start();
+            }
+            threads.ForEach(thread => thread.Join());
+            Assert.Null(failure);
+            for (int id = 0; id < 5000; id++)
+            {
+                Assert.All(seen, mine => Assert.Same(buffers[1000 + id], mine[id]));
+                buffers.MediaBuffer.Remove(1000 + id);
+            }
         }
 
         [Fact]

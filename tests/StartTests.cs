@@ -38,7 +38,8 @@ namespace Alreno.Tests
             UiThread.Picture(folder, "red.png", System.Drawing.Color.Red);
             UiThread.Picture(folder, "green.jpg", System.Drawing.Color.Green);
             Directory.CreateDirectory(Path.Combine(folder, "sub"));
-            UiThread.Picture(Path.Combine(folder, "sub"), "blue.bmp", System.Drawing.Color.Blue);
+            // A name with characters of two bytes in the native code page is still valid.
+            UiThread.Picture(Path.Combine(folder, "sub"), "bl\u00e9u.bmp", System.Drawing.Color.Blue);
             File.WriteAllText(Path.Combine(folder, "notes.txt"), "not a picture");
 
             UiThread.Run(delegate

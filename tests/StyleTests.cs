@@ -110,8 +110,10 @@ namespace Alreno.Tests
                 Style(card1, "NoMusic", false);
                 Style(card2, "Alpha", true, "Moon");
                 Style(card2, "Beach");
+                // An empty language file keeps the folder's name.
+                File.WriteAllText(Path.Combine(Style(card1, "Empty", true, "x"), "Languages", "en.ini"), "");
                 List<Style> styles = MediaManager.MediaManagerInstance().AvailableStyles;
-                Assert.Equal(new[] { "Beach", "Moon", "Zeta" }, styles.Where(s => !s.Folder.StartsWith(Path.DirectorySeparatorChar + "Program")).Select(s => s.Name));
+                Assert.Equal(new[] { "Beach", "Empty", "Moon", "Zeta" }, styles.Where(s => !s.Folder.StartsWith(Path.DirectorySeparatorChar + "Program")).Select(s => s.Name));
                 Assert.All(styles, s => Assert.True(File.Exists(s.Icon) && File.Exists(s.Msd) && File.Exists(s.MusicPath)));
             });
         }

@@ -86,10 +86,14 @@ namespace Alreno.Classes.Buffer
             get
             {
                 // Reading an unknown id creates and stores an empty BufferIndexor, so the getter
-                // never returns null and the dictionary grows with every new id read.
-                if (!mediaBuffer.ContainsKey(Id))
-                    mediaBuffer[Id] = new BufferIndexor();
-                return mediaBuffer[Id];
+                // never returns null and the dictionary grows with every new id read. The engine,
+                // player and UI threads all read it, so the check and the store share one lock.
+                lock (this)
+                {
+                    if (!mediaBuffer.ContainsKey(Id))
+                        mediaBuffer[Id] = new BufferIndexor();
+                    return mediaBuffer[Id];
+                }
             }
         }
     }

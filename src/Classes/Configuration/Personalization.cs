@@ -150,10 +150,14 @@ namespace Alreno.Classes.Configuration
             this.quality = quality;
         }
 
+        /// <summary>
+        /// A null quality, which SetPersonalization allows, is kept as empty, so the sizes fall
+        /// back to QCIF.
+        /// </summary>
         public string Quality
         {
             get { return quality; }
-            set { quality = value; }
+            set { quality = value ?? string.Empty; }
         }
 
         /// <summary>
@@ -166,7 +170,7 @@ namespace Alreno.Classes.Configuration
 
         /// <summary>
         /// Low gives QCIF (176x144), high gives QVGA (320x240), and anything else falls back to
-        /// QCIF. The comparison ignores case. A null quality throws on ToLower.
+        /// QCIF. The comparison ignores case.
         /// </summary>
         public int QualityHeight
         {

@@ -217,6 +217,7 @@ namespace Alreno.Classes.Media
                         // finally.
                         if (result < 0)
                         {
+                            bitmap.Dispose();
                             return null;
                         }
 
@@ -236,6 +237,7 @@ namespace Alreno.Classes.Media
                     }
                     else
                     {
+                        bitmap.Dispose();
                         return null;
                     }
                 }

@@ -79,10 +79,10 @@ namespace Alreno.Classes.Talmedor
 
             try
             {
-                // Builds numbers such as 20240131 and 103045 from the text of the current time;
-                // "hh" is a 12-hour clock, so afternoon times repeat morning values.
+                // Builds numbers such as 20240131 and 153045 from the text of the current time,
+                // on a 24-hour clock.
                 ts.ulMediaDate = Convert.ToUInt32(DateTime.Now.ToString("yyyyMMdd"));
-                ts.ulMediaTime = Convert.ToUInt32(DateTime.Now.ToString("hhmmss"));
+                ts.ulMediaTime = Convert.ToUInt32(DateTime.Now.ToString("HHmmss"));
                 
                 MediaInfo.iTimeStamp = ts;
                 MediaInfo.nMediaType = (int)mediaType;
@@ -226,6 +226,13 @@ namespace Alreno.Classes.Talmedor
 
                             returnValue = AnalyseAndAddVideo(path, mediaInfo);
 
+                            // Stops as the picture branch does, so a later file cannot overwrite
+                            // the failure.
+                            if (returnValue == -1 || callback.TalmedorStatus == (int)WLibWrapper.TALMEDOR_STATUS.TALMEDOR_STATUS_EXIT)
+                            {
+                                return returnValue;
+                            }
+
                             if (FinishedAddMediaHandler != null)
                             {
                                 FinishedAddMediaHandler();
@@ -280,11 +287,11 @@ namespace Alreno.Classes.Talmedor
                         if (callback.TalmedorStatus != (int)WLibWrapper.TALMEDOR_STATUS.TALMEDOR_STATUS_EXIT)
                         {
                             returnValue = AnalyseAndAddMusic(musicFile, mediaInfo);
+                        }
 
-                            if (TalmedorCallbackFunctions.currReader is AudioReader)
-                            {
-                                ((AudioReader)(TalmedorCallbackFunctions.currReader)).ReleaseResources();
-                            }
+                        if (TalmedorCallbackFunctions.currReader is AudioReader)
+                        {
+                            ((AudioReader)(TalmedorCallbackFunctions.currReader)).ReleaseResources();
                         }
 
                         if (FinishedAddMediaHandler != null)
@@ -485,7 +492,10 @@ namespace Alreno.Classes.Talmedor
             
             try
             {
-                WLibWrapper.TalmedorGetDuration(pHandle, ref duration);
+                if (WLibWrapper.TalmedorGetDuration(pHandle, ref duration) < 0)
+                {
+                    return -1;
+                }
 
                 return duration;
             }

@@ -229,8 +229,8 @@ namespace Alreno.Classes.Talmedor
                 byte[] buffer = new byte[MAX_FILENAME_SIZE];
                 fixed (byte* mbsStrPtr = buffer)
                 {
-                    // The length includes one extra place for the terminating null.
-                    MBSFromString(mbsStrPtr, fileName, fileName.Length + 1);
+                    // The whole buffer is offered, as a character may take more than one byte.
+                    MBSFromString(mbsStrPtr, fileName, buffer.Length);
                 }
 
                 {

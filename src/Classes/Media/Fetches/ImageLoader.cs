@@ -281,8 +281,7 @@ namespace Alreno.Classes.Media.Fetches
                 }
                 catch (Exception) //catch for directories such as SUBST and NULL. especially imagestorage drive.
                 {
-                    this.shouldStop = true;
-                    this.thread = null;
+                    // A folder that cannot be listed is skipped, and the scan goes on.
                 }
             }
         }
@@ -302,6 +301,7 @@ namespace Alreno.Classes.Media.Fetches
             
             Graphics g = Graphics.FromImage(bitmap);
             g.DrawImage(videoIcon, bitmap.Height - videoIcon.Height - 6, 2);
+            g.Dispose();
             return bitmap;
         }
 
@@ -339,7 +339,11 @@ namespace Alreno.Classes.Media.Fetches
 
 
             if (!File.Exists(filePath))
+            {
+                bitmp.UnlockBits(bmpData);
+                bitmp.Dispose();
                 return null;
+            }
 
             // get image data
             Int32 retValue = WLibWrapper.GetImage(filePath, ref pDest, ref stride, ref pNumFrames, ref sz, ref FrameType);
