@@ -5,6 +5,7 @@ using System.Linq;
 using System.Windows.Forms;
 using Alreno.Classes.Media;
 using Alreno.Classes.Media.Fetches.Helper;
+using Alreno.Classes.Talmedor;
 using Alreno.Classes.UI;
 using Alreno.Controls;
 using Alreno.Forms;
@@ -75,6 +76,8 @@ namespace Alreno.Tests
                 {
                     SelectMedia form;
                     Ctl_SelectMedia pbox = Open(out form, folder);
+                    int steps = (int)UiThread.Field(TalmedorManager.progressManager, "stepsDone"), added = 0;
+                    pbox.imageLoader.FinishedAddMediaHandler += delegate { added++; };
                     Menu(form, "mnuStorage");
                     Assert.True(UiThread.Pump(() => pbox.imageLoader.images.Count > 0), "first loaded");
                     UiThread.Call(form, "mnuMenu_Popup", form, EventArgs.Empty);
@@ -88,6 +91,8 @@ namespace Alreno.Tests
                     Menu(form, "mnuRefresh");
                     Assert.Equal(Resources.Refresh, first.Text);
                     Assert.True(UiThread.Pump(() => !pbox.imageLoader.IsScanning && pbox.imageLoader.images.Count(i => i.FileName.StartsWith(card1)) == 40), "rest loaded");
+                    // Each load and refresh subscribes the progress again, but each file added counts once.
+                    Assert.Equal(steps + added, UiThread.Field(TalmedorManager.progressManager, "stepsDone"));
                     form.Dispose();
                 });
             }

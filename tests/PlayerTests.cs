@@ -155,6 +155,47 @@ namespace Alreno.Tests
         }
 
         [Fact]
+        public void ACancelAsTheEngineEndsStillCancelsTheSave()
+        {
+            UiThread.Run(delegate
+            {
+                MenuItem key;
+                Form player = Preview(1, out key);
+                Assert.True(Ended(key));
+                // The engine's last frame, at 15 frames a second, waits until the cancel has asked
+                // it to stop, so the engine itself ends with success.
+                int duration = TalmedorManager.TalmedorManagerInstance.TalmedorGetDuration();
+                int last = (duration * 15 / 1000 - 1) * 1000 / 15;
+                ManualResetEvent atLast = new ManualResetEvent(false);
+                BufferIndexor video = BufferSingleton.CreateSingleton()[(int)BufferIndexor.Buffer_Type.Video_Type];
+                Monitor.Enter(video);
+                key.PerformClick();
+                Assert.True(UiThread.Pump(() => TalmedorManager.callback.DisplayFrameHandler != null));
+                TalmedorCallbackFunctions.DisplayFrameEvent shown = TalmedorManager.callback.DisplayFrameHandler;
+                TalmedorManager.callback.DisplayFrameHandler = delegate(CustomBmp bmp)
+                {
+                    shown(bmp);
+                    if (bmp.frame.DisplayTime != last)
+                        return;
+                    atLast.Set();
+                    while (TalmedorManager.callback.TalmedorStatus != (int)TalmedorCallbackFunctions.TalmedorState.Stopping)
+                        Thread.Sleep(5);
+                };
+                Monitor.Exit(video);
+                Assert.True(UiThread.Pump(() => atLast.WaitOne(0)));
+                string file = (string)UiThread.Field(player, "saveAsFilePath");
+                UiThread.Answer = DialogResult.Yes;
+                key.PerformClick();
+                Assert.Equal(Resources.ConfirmCancellation, UiThread.NextMessage());
+                Assert.Equal(Resources.SaveCancelled, UiThread.NextMessage());
+                Application.DoEvents();
+                Assert.False(File.Exists(file));
+                Assert.Null(UIManager.GetForm("MakeAnother"));
+                UiThread.ResetForms();
+            });
+        }
+
+        [Fact]
         public void TheSuggestedNameIsTheFirstFreeOneAndAllTakenAsksToOverwrite()
         {
             string card = UiThread.NewFolder();
@@ -204,6 +245,10 @@ namespace Alreno.Tests
                 Assert.False(player.Visible);
                 Assert.True(UIManager.GetForm("SelectStyle").Visible);
                 Assert.Equal(-1, TalmedorManager.TalmedorManagerInstance.TalmedorGetDuration());
+
+                // The hidden player still hears a call, and has nothing left to stop.
+                SystemState.Change(SystemProperty.PhoneIncomingCall, "5550100");
+                Assert.True((bool)UiThread.Field(player, "isStopped"));
                 UiThread.ResetForms();
             });
         }

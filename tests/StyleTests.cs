@@ -123,7 +123,7 @@ namespace Alreno.Tests
         {
             WithCards(delegate(string card1, string card2)
             {
-                Style(card1, "One");
+                string one = Style(card1, "One");
                 Style(card2, "Two");
                 SelectStyle form = OpenStyles();
                 List<Style> styles = Ctl_SelectStyle.styleList;
@@ -148,6 +148,35 @@ namespace Alreno.Tests
                 MediaManager.talmedorSettings.SelectedMusic = "mine.wav";
                 UiThread.Call(form, "frmSelectStyle_KeyDown", form, new KeyEventArgs(Keys.Up));
                 Assert.Equal("mine.wav", MediaManager.talmedorSettings.SelectedMusic);
+
+                // A style whose icon has gone gets no box, and the boxes after it still match their styles.
+                File.Delete(Path.Combine(one, "One.bmp"));
+                form = OpenStyles();
+                list = (Ctl_SelectStyle)UiThread.Field(form, "selectStyles1");
+                box = ((List<PictureBox>)UiThread.Field(list, "styleListBox")).Last();
+                while (MediaManager.talmedorSettings.SelectedStyle < two)
+                    UiThread.Call(form, "frmSelectStyle_KeyDown", form, new KeyEventArgs(Keys.Down));
+                Assert.Equal("Two", ((Style)box.Tag).Name);
+                Assert.Equal(new System.Drawing.Point(box.Left - 2, box.Top - 2), Ctl_SelectStyle.pHighlighter.Location);
+                UiThread.ResetForms();
+            });
+        }
+
+        [Fact]
+        public void TheChosenStyleOfALongListIsScrolledIntoView()
+        {
+            WithCards(delegate(string card1, string card2)
+            {
+                for (int i = 0; i < 19; i++)
+                    Style(card1, "Style" + i.ToString("00"));
+                SelectStyle form = OpenStyles();
+                Control panel = (Control)UiThread.Field(UiThread.Field(form, "selectStyles1"), "pnlStyles");
+                while (MediaManager.talmedorSettings.SelectedStyle < Ctl_SelectStyle.styleList.Count - 1)
+                {
+                    UiThread.Call(form, "frmSelectStyle_KeyDown", form, new KeyEventArgs(Keys.Down));
+                    Application.DoEvents();
+                    Assert.InRange(Ctl_SelectStyle.pHighlighter.Top, 0, panel.ClientSize.Height - Ctl_SelectStyle.pHighlighter.Height);
+                }
                 UiThread.ResetForms();
             });
         }

@@ -300,8 +300,8 @@ namespace Alreno.Controls
             int col = image.ImageId % numCols;
             int xPos = 5 + (col * (imageLoader.ThumbNailWidth + HorizontalSpacing));
             // Each row holds the thumbnail, a 3-pixel gap and the 16-pixel checkbox, then the
-            // spacing.
-            int yPos = 5 + (row * (imageLoader.ThumbNailHeight + 3 + 16 + HorizontalSpacing));
+            // vertical spacing.
+            int yPos = 5 + (row * (imageLoader.ThumbNailHeight + 3 + 16 + VerticalSpacing));
 
             // AutoScrollPosition.Y is zero or negative once the panel has scrolled, so adding it
             // maps grid coordinates into the panel's current visible coordinates.
@@ -468,6 +468,13 @@ namespace Alreno.Controls
             // The footer is restored from the count saved when loading finished. Before that, Tag
             // is null and the footer keeps its current text.
             Controls.Remove(previewBox);
+            // Each preview is made afresh, so the removed one's full-size picture is freed.
+            if (previewBox != null && previewBox.Image != null)
+            {
+                Image shown = previewBox.Image;
+                previewBox.Image = null;
+                shown.Dispose();
+            }
             if (lblFooter.Tag != null)
                 lblFooter.Text = lblFooter.Tag.ToString();
         }
@@ -569,10 +576,14 @@ namespace Alreno.Controls
 
         private void PrepareLoadingMedia()
         {
-            // These handlers are added on every load, including refreshes, so each call adds one
-            // more subscription.
+            // These handlers are added on every load, including refreshes, so the earlier
+            // subscription is taken off first and each file counts once.
+            imageLoader.StartAddMediaHandler -= new ImageLoader.StartAddMediaEvent
+                (TalmedorManager.progressManager.StartAddMediaEvent);
             imageLoader.StartAddMediaHandler += new ImageLoader.StartAddMediaEvent
                 (TalmedorManager.progressManager.StartAddMediaEvent);
+            imageLoader.FinishedAddMediaHandler -= new ImageLoader.FinishedAddMediaEvent
+                (TalmedorManager.progressManager.FinishedAddMediaEvent);
             imageLoader.FinishedAddMediaHandler += new ImageLoader.FinishedAddMediaEvent
                 (TalmedorManager.progressManager.FinishedAddMediaEvent);
 

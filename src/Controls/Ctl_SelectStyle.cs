@@ -122,9 +122,9 @@ namespace Alreno.Controls
             //if the selected box is beyond the visible area sctoll the screen
             if (y+32+vOffset+ScrollY >= this.Height)
             {
-                // Scrolls once the box would sit under the bottom edge; 42 matches the row pitch
-                // used in GetStyles and 32 the box height.
-                ScrollPosition = new Point(0, y + 40);
+                // Scrolls once the box would sit under the bottom edge, so that it ends one row
+                // above it; 42 matches the row pitch used in GetStyles and 32 the box height.
+                ScrollPosition = new Point(0, y + 32 + vOffset - this.Height);
             }
             else if (y+ScrollY < 0)
             {
@@ -133,14 +133,14 @@ namespace Alreno.Controls
         }
 
         /// <summary>
-        /// The index passed in is overwritten by the stored selection, so this always highlights
-        /// the saved style and throws if that index is outside styleListBox.
+        /// The index is a position in styleList. Its box is found by the style's Id, since a style
+        /// without an icon has no box; such a style gets no highlight.
         /// </summary>
         public void Highlight(int index)
         {
-            PictureBox pbStyle = styleListBox[index];
-            pbStyle = styleListBox[MediaManager.talmedorSettings.SelectedStyle];
-            this.HighlightBox(pbStyle.Location.X - 2, pbStyle.Location.Y - 2 - ScrollY);
+            PictureBox pbStyle = styleListBox.Find(delegate(PictureBox box) { return ((Style)box.Tag).Id == index; });
+            if (pbStyle != null)
+                this.HighlightBox(pbStyle.Location.X - 2, pbStyle.Location.Y - 2 - ScrollY);
         }
 
         /// <summary>
@@ -272,6 +272,11 @@ namespace Alreno.Controls
         {
             if (disposing && (components != null))
                 components.Dispose();
+            // The thumbnails were made for this control alone.
+            if (disposing)
+                foreach (PictureBox pbStyle in styleListBox)
+                    if (pbStyle.Image != null)
+                        pbStyle.Image.Dispose();
             base.Dispose(disposing);
         }
 

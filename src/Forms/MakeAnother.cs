@@ -136,7 +136,9 @@ namespace Alreno.Forms
             this.mnuQuit.Text = Resources.Exit;
             this.lnkFolder.Text = this.absFilePath;
 
-            int lnkWidth = this.lnkFolder.Bounds.Width;
+            Graphics g = this.CreateGraphics();
+            int lnkWidth = (int)UIManager.CalcWidth(this.lnkFolder.Text, this.lnkFolder.Font, g);
+            g.Dispose();
 
             // A long path is shown as folder, a space, then "\name", so the label can wrap at the
             // space. The label height is doubled for the second line.
@@ -159,7 +161,9 @@ namespace Alreno.Forms
 
         private void ChangeLayout()
         {
-            int lnkWidth = this.lnkFolder.Bounds.Width;
+            Graphics g = this.CreateGraphics();
+            int lnkWidth = (int)UIManager.CalcWidth(this.lnkFolder.Text, this.lnkFolder.Font, g);
+            g.Dispose();
 
             if ( lnkWidth >= this.Bounds.Width - 30 )
             {
@@ -216,6 +220,7 @@ namespace Alreno.Forms
 
                 procWin.StartInfo.UseShellExecute = true;
                 procWin.Start();
+                procWin.Dispose();
             }
         }
 

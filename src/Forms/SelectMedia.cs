@@ -548,6 +548,7 @@ namespace Alreno.Forms
                     process.StartInfo.Verb = "Open";
                     process.StartInfo.UseShellExecute = true;
                     process.Start();
+                    process.Dispose();
                 }
             }
         }

@@ -310,7 +310,9 @@ namespace Alreno.Forms
             this.lblSave.Location = new Point(0, Height - lblSave.Height);
             this.lblSave.Width = Width;
 
-            int labelWidth = (int)UIManager.CalcWidth(this.lblSave.Text, this.lblSave.Font, this.CreateGraphics());
+            Graphics g = this.CreateGraphics();
+            int labelWidth = (int)UIManager.CalcWidth(this.lblSave.Text, this.lblSave.Font, g);
+            g.Dispose();
             this.ctl_ProgressBar.Location = new Point(labelWidth + 10, Height - ctl_ProgressBar.Height - 2);
             this.ctl_ProgressBar.Width = Width - this.ctl_ProgressBar.Left - 3;
 
@@ -501,7 +503,12 @@ namespace Alreno.Forms
             Bitmap emptyBitmap = new Bitmap(Player.Width, Player.Height);
             Graphics g = Graphics.FromImage(emptyBitmap);
             g.Clear(Color.Black);
+            g.Dispose();
+            // The picture it replaces, a frame or an earlier last frame, is held by nothing else.
+            Image lastImage = Player.Image;
             Player.Image = emptyBitmap;
+            if (lastImage != null)
+                lastImage.Dispose();
         }
 
         private void SetPrefPreviewMode()
@@ -645,13 +652,12 @@ namespace Alreno.Forms
                 // displaySem is checked first.
                 stopSem.Release();  
 
-                buffer = BufferSingleton.CreateSingleton()[(int) BufferIndexor.Buffer_Type.Video_Type];
+                BufferIndexor videoBuffer = buffer = BufferSingleton.CreateSingleton()[(int) BufferIndexor.Buffer_Type.Video_Type];
 
                 // This polls every 100 ms until the consumer has emptied the video buffer, and
-                // only then stops the graph. StopPlayback sets the field buffer to null, but this
-                // local loop uses the reassigned field, so a stop racing with this line can throw.
-                // The catch below then shows an error.
-                while (buffer.Count > 0)
+                // only then stops the graph. StopPlayback sets the field buffer to null, so the
+                // loop reads its own reference.
+                while (videoBuffer.Count > 0)
                 {
                     Thread.Sleep(100);
                 }
@@ -706,12 +712,11 @@ namespace Alreno.Forms
         /// <summary>
         /// Builds the preview graph: create, init, source filter fed by GetFrame, preview input
         /// with the selected music, then window, then start. It returns the first negative
-        /// HRESULT-style code, or the result of the start. It returns 0 when MP_Create yields zero,
-        /// and callers treat that as success.
+        /// HRESULT-style code, or the result of the start. It returns -1 when MP_Create yields zero.
         /// </summary>
         private int Playback()
         {
-            int hr = 0;
+            int hr = -1;
             Alreno.Classes.Error.Logger.LogMem("Before MP_Create: ", true);
 
             mp = TalmedorPlayerWrapper.MP_Create();
@@ -737,11 +742,10 @@ namespace Alreno.Forms
                                                         ConfigurationManager.personalization.prefQuality.QualityHeight,
                                                         VIDEOINFO.INTERVAL_FPS15);
                     Alreno.Classes.Error.Logger.LogMem("Before CreateTalmedorSourceFilter: ", true, "Diff: ", true);
-                    // This result is overwritten by the next call. Only the MP_SetInput_Preview
-                    // result decides whether the graph starts.
                     hr = (int)TalmedorPlayerWrapper.CreateTalmedorSourceFilter(ref videoFilter, callbackptr, ref videoInfo);
                     Alreno.Classes.Error.Logger.LogMem("After CreateTalmedorSourceFilter: ", true, "Diff: ", true);
-                    hr = TalmedorPlayerWrapper.MP_SetInput_Preview(mp, videoFilter, MediaManager.talmedorSettings.SelectedMusic);
+                    if (hr >= 0)
+                        hr = TalmedorPlayerWrapper.MP_SetInput_Preview(mp, videoFilter, MediaManager.talmedorSettings.SelectedMusic);
                     Alreno.Classes.Error.Logger.LogMem("After MP_SetInput_Preview: ", true, "Diff: ", true);
 
                     if (hr >= 0)
@@ -782,9 +786,11 @@ namespace Alreno.Forms
 
                 TalmedorManager.callback.TalmedorStatus = (int)TalmedorCallbackFunctions.TalmedorState.Stopping;
 
-                // playThread must be non-null here. This Join blocks the UI thread, so the play
-                // thread's BeginInvoke calls only run after it returns.
-                playThread.Join();
+                // playThread is null when playback failed to start or Back reset the engine. This
+                // Join blocks the UI thread, so the play thread's BeginInvoke calls only run after
+                // it returns.
+                if (playThread != null)
+                    playThread.Join();
                 SetLastFrame();
             }
         }
@@ -875,9 +881,8 @@ namespace Alreno.Forms
             Graphics tmpgraphic;
 
             long lCurrenTime = (long)Math.Ceiling((double)currTime / 1000);
-            // The integer division happens before Ceiling, so the duration is truncated. For
-            // example, 95900 ms shows as 95 s, and elapsed time is clamped to that.
-            long lDuration = (long)Math.Ceiling((double)(talmedorDuration / 1000));
+            // Rounded up as the elapsed time is. For example, 95900 ms shows as 96 s.
+            long lDuration = (long)Math.Ceiling((double)talmedorDuration / 1000);
             
             if (isStopped)
             {
@@ -1027,7 +1032,7 @@ namespace Alreno.Forms
         /// </summary>
         private int Saving()
         {
-            int hr = 0;
+            int hr = -1;
             Alreno.Classes.Error.Logger.LogMem("[Saving] Before MP_Create: ", true);
 
             mp = TalmedorPlayerWrapper.MP_Create();
@@ -1158,6 +1163,9 @@ namespace Alreno.Forms
             TalmedorManager.callback.DisplayFrameHandler = null;
             Thread.Sleep(100);
             UpdateMenuItem();
+            // Marked before the engine is told, so a save that still ends with success is not
+            // counted as done.
+            isStopped = true;
             TalmedorManager.callback.TalmedorStatus = (int)TalmedorCallbackFunctions.TalmedorState.Stopping;
 
             if (saveThread != null)

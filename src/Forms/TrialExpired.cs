@@ -97,6 +97,7 @@ namespace Alreno.Forms
 
             //Calc. dynamic widget height
             float height = UIManager.CalcHeight(lblTrial.Text, lblTrial.Font, lblTrial.Width, grph);
+            grph.Dispose();
             int trialPnlHeight = (int)height;
 
             //widget fixed height
@@ -205,6 +206,11 @@ namespace Alreno.Forms
             if (disposing && (components != null))
             {
                 components.Dispose();
+            }
+            if (disposing && keypad != null)
+            {
+                keypad.EnabledChanged -= keypad_EnabledChanged;
+                keypad.Dispose();
             }
             base.Dispose(disposing);
         }
