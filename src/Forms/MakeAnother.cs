@@ -136,9 +136,7 @@ namespace Alreno.Forms
             this.mnuQuit.Text = Resources.Exit;
             this.lnkFolder.Text = this.absFilePath;
 
-            Graphics g = this.CreateGraphics();
-            int lnkWidth = (int)UIManager.CalcWidth(this.lnkFolder.Text, this.lnkFolder.Font, g);
-            g.Dispose();
+            int lnkWidth = (int)UIManager.CalcWidth(this.lnkFolder.Text, this.lnkFolder.Font, this);
 
             // A long path is shown as folder, a space, then "\name", so the label can wrap at the
             // space. The label height is doubled for the second line.
@@ -161,9 +159,7 @@ namespace Alreno.Forms
 
         private void ChangeLayout()
         {
-            Graphics g = this.CreateGraphics();
-            int lnkWidth = (int)UIManager.CalcWidth(this.lnkFolder.Text, this.lnkFolder.Font, g);
-            g.Dispose();
+            int lnkWidth = (int)UIManager.CalcWidth(this.lnkFolder.Text, this.lnkFolder.Font, this);
 
             if ( lnkWidth >= this.Bounds.Width - 30 )
             {

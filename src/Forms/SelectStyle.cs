@@ -236,9 +236,7 @@ namespace Alreno.Forms
             // The progress bar starts just right of the label's measured text. This needs
             // LocalizeScreen to have set the text first, or the width is measured on an empty
             // label.
-            System.Drawing.Graphics g = this.CreateGraphics();
-            int x = (int)UIManager.CalcWidth(this.lblMake.Text, this.lblMake.Font, g);
-            g.Dispose();
+            int x = (int)UIManager.CalcWidth(this.lblMake.Text, this.lblMake.Font, this);
 
             this.ctl_ProgressBar.Location = new System.Drawing.Point(x + 10, this.Height - this.ctl_ProgressBar.Height - 2);
             this.ctl_ProgressBar.Width = this.Width - this.ctl_ProgressBar.Left - 3;

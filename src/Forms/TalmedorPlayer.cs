@@ -310,9 +310,7 @@ namespace Alreno.Forms
             this.lblSave.Location = new Point(0, Height - lblSave.Height);
             this.lblSave.Width = Width;
 
-            Graphics g = this.CreateGraphics();
-            int labelWidth = (int)UIManager.CalcWidth(this.lblSave.Text, this.lblSave.Font, g);
-            g.Dispose();
+            int labelWidth = (int)UIManager.CalcWidth(this.lblSave.Text, this.lblSave.Font, this);
             this.ctl_ProgressBar.Location = new Point(labelWidth + 10, Height - ctl_ProgressBar.Height - 2);
             this.ctl_ProgressBar.Width = Width - this.ctl_ProgressBar.Left - 3;
 
@@ -652,7 +650,7 @@ namespace Alreno.Forms
                 // displaySem is checked first.
                 stopSem.Release();  
 
-                BufferIndexor videoBuffer = buffer = BufferSingleton.CreateSingleton()[(int) BufferIndexor.Buffer_Type.Video_Type];
+                BufferIndexor videoBuffer = BufferSingleton.CreateSingleton()[(int) BufferIndexor.Buffer_Type.Video_Type];
 
                 // This polls every 100 ms until the consumer has emptied the video buffer, and
                 // only then stops the graph. StopPlayback sets the field buffer to null, so the

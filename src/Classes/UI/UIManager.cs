@@ -83,6 +83,17 @@ namespace Alreno.Classes.UI
             return graphics.MeasureString(text, font).Width;
         }
 
+        /// <summary>
+        /// Measures on a Graphics of the control's own, which is freed once measured.
+        /// </summary>
+        public static float CalcWidth(string text, Font font, Control control)
+        {
+            Graphics graphics = control.CreateGraphics();
+            float width = CalcWidth(text, font, graphics);
+            graphics.Dispose();
+            return width;
+        }
+
         public static float CalcHeight(string text, Font font, int width, Graphics graphics)
         {
             return graphics.MeasureString(text, font, width).Height;
