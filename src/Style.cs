@@ -79,10 +79,10 @@ public class Style: IComparable<Style>
                 string sourceDirAbs = Path.Combine(Constants.MAIN_MEMORY_ROOT, Resources.StylesFolderAbs);
                 List<DirectoryInfo> sourceDirInfos = new List<DirectoryInfo>();
 
-                DirectoryInfo di = new DirectoryInfo(sourceDirAbs);
-                if (di.Exists)
+                DirectoryInfo mainDirInfo = new DirectoryInfo(sourceDirAbs);
+                if (mainDirInfo.Exists)
                 {
-                    sourceDirInfos.Add(di);
+                    sourceDirInfos.Add(mainDirInfo);
                 }
 
                 string styleFolder = Resources.StylesFolderAbs;
@@ -94,10 +94,10 @@ public class Style: IComparable<Style>
                         if (Directory.Exists(storage))
                         {
                             string sourceDirRelative = Path.Combine(storage, styleFolder);
-                            DirectoryInfo di1 = new DirectoryInfo(sourceDirRelative);
-                            if (di1.Exists)
+                            DirectoryInfo cardDirInfo = new DirectoryInfo(sourceDirRelative);
+                            if (cardDirInfo.Exists)
                             {
-                                sourceDirInfos.Add(di1);
+                                sourceDirInfos.Add(cardDirInfo);
                             }
                         }
                     }
@@ -106,24 +106,24 @@ public class Style: IComparable<Style>
                 // Only complete styles take an id, so ids run from 0 with no gaps. After sorting
                 // they no longer match list positions.
                 int cntId = 0;
-                FileInfo[] fi = null;
-                foreach (DirectoryInfo di1 in sourceDirInfos)
+                FileInfo[] files = null;
+                foreach (DirectoryInfo sourceDirInfo in sourceDirInfos)
                 {
-                    if (di1.Exists)
+                    if (sourceDirInfo.Exists)
                     {
-                        foreach (DirectoryInfo di2 in di1.GetDirectories())
+                        foreach (DirectoryInfo styleDirInfo in sourceDirInfo.GetDirectories())
                         {
                             Style style = new Style();
                             style.id = cntId;
-                            style.name = di2.Name; //No captialized here - just to make sure case-insensitive works
-                            style.folder = di2.FullName;
+                            style.name = styleDirInfo.Name; //No captialized here - just to make sure case-insensitive works
+                            style.folder = styleDirInfo.FullName;
 
                             // Step 1: try to check if user is using localized style
-                            DirectoryInfo localeDir = new DirectoryInfo(Path.Combine(di2.FullName, Resources.LanguagesFolder));
+                            DirectoryInfo localeDir = new DirectoryInfo(Path.Combine(styleDirInfo.FullName, Resources.LanguagesFolder));
                             if (Directory.Exists(localeDir.FullName))
                             {
-                                fi = localeDir.GetFiles(Constants.DEFAULT_STYLE_LANGUAGE_EXT);
-                                foreach (FileInfo file in fi)
+                                files = localeDir.GetFiles(Constants.DEFAULT_STYLE_LANGUAGE_EXT);
+                                foreach (FileInfo file in files)
                                 {
                                     string filename = Path.GetFileNameWithoutExtension(file.Name).ToLower();
                                     // Every matching .ini file is read, so the last match wins. An
@@ -137,22 +137,22 @@ public class Style: IComparable<Style>
                             }
 
                             // Step 2: read icon
-                            fi = di2.GetFiles(Constants.DEFAULT_STYLE_ICON_EXT);
-                            if (fi.Length > 0)
+                            files = styleDirInfo.GetFiles(Constants.DEFAULT_STYLE_ICON_EXT);
+                            if (files.Length > 0)
                             {
-                                style.icon = Path.Combine(di2.FullName, fi.GetValue(0).ToString());
+                                style.icon = Path.Combine(styleDirInfo.FullName, files.GetValue(0).ToString());
                             }
                             // Step 3: read MSD
-                            fi = di2.GetFiles(Constants.DEFAULT_STYLE_MSD_EXT);
-                            if (fi.Length > 0)
+                            files = styleDirInfo.GetFiles(Constants.DEFAULT_STYLE_MSD_EXT);
+                            if (files.Length > 0)
                             {
-                                style.msd = Path.Combine(di2.FullName, fi.GetValue(0).ToString());
+                                style.msd = Path.Combine(styleDirInfo.FullName, files.GetValue(0).ToString());
                             }
                             // Step 4: read music
-                            fi = di2.GetFiles(Constants.DEFAULT_STYLE_MUSIC_EXT);
-                            if (fi.Length > 0)
+                            files = styleDirInfo.GetFiles(Constants.DEFAULT_STYLE_MUSIC_EXT);
+                            if (files.Length > 0)
                             {
-                                style.musicPath = Path.Combine(di2.FullName, fi.GetValue(0).ToString());
+                                style.musicPath = Path.Combine(styleDirInfo.FullName, files.GetValue(0).ToString());
                             }
 
                             //Make sure all the above fields are filled

@@ -53,9 +53,9 @@ namespace Alreno.Controls
         /// </summary>
         private void musicLoader_FinishedLoadingMediaHandler(MusicLoader.LoadStatus status)
         {
-            MusicLoader.FinishedLoadingMediaEvent e = new MusicLoader.FinishedLoadingMediaEvent(FinishedLoadingMedia);
-            Object[] o = { status };
-            this.Invoke(e, o);
+            MusicLoader.FinishedLoadingMediaEvent handler = new MusicLoader.FinishedLoadingMediaEvent(FinishedLoadingMedia);
+            Object[] args = { status };
+            this.Invoke(handler, args);
         }
 
         private void FinishedLoadingMedia(MusicLoader.LoadStatus status)

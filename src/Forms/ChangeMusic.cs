@@ -77,9 +77,9 @@ namespace Alreno.Forms
         {
             if (this.InvokeRequired)//try marshal to main thread if are in any worker thread
             {
-                TalmedorPlayerWrapper.GetEventCallBack g = new TalmedorPlayerWrapper.GetEventCallBack(GetEventHandler_Invoked);
-                Object[] c = { evt, p1, p2 };
-                this.Invoke(g, c);
+                TalmedorPlayerWrapper.GetEventCallBack handler = new TalmedorPlayerWrapper.GetEventCallBack(GetEventHandler_Invoked);
+                Object[] args = { evt, p1, p2 };
+                this.Invoke(handler, args);
             }
             else//already in main thread
             {

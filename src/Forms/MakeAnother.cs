@@ -19,7 +19,7 @@ namespace Alreno.Forms
         private String absFilePath = String.Empty;
 
         //File path where talmedor is generated (without the talmedor file name)
-        private String filePath = String.Empty;
+        private String folderPath = String.Empty;
         //Filename of generate talmedor (without extension)
         private String fileName = String.Empty;
 
@@ -119,7 +119,7 @@ namespace Alreno.Forms
         public MakeAnother(String filePath)
         {
             InitializeComponent();
-            this.filePath = Path.GetDirectoryName(filePath);
+            this.folderPath = Path.GetDirectoryName(filePath);
             this.fileName = Path.GetFileNameWithoutExtension(filePath);
             this.absFilePath = filePath;
         }
@@ -208,15 +208,15 @@ namespace Alreno.Forms
             {
                 lnkLabel = (LinkLabel)sender;
 
-                Process procWin = new Process();
+                Process process = new Process();
 
                 // The path is opened with the shell's default handler for the file.
-                procWin.StartInfo.FileName = lnkLabel.Tag.ToString();
-                procWin.StartInfo.Verb = "Open";
+                process.StartInfo.FileName = lnkLabel.Tag.ToString();
+                process.StartInfo.Verb = "Open";
 
-                procWin.StartInfo.UseShellExecute = true;
-                procWin.Start();
-                procWin.Dispose();
+                process.StartInfo.UseShellExecute = true;
+                process.Start();
+                process.Dispose();
             }
         }
 

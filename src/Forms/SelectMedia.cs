@@ -34,10 +34,10 @@ namespace Alreno.Forms
         [MTAThread]
         private static void Main()
         {
-            string str;
-            string[] strArray;
-            int num;
-            IntPtr ptr;
+            string programFolder;
+            string[] libraries;
+            int i;
+            IntPtr library;
             int num2;
             string str2;
             DialogResult result;
@@ -75,33 +75,33 @@ namespace Alreno.Forms
                     }
                     MediaManager.MEMORYSTATUS lpBuffer = new MediaManager.MEMORYSTATUS();
                     MediaManager.GlobalMemoryStatus(ref lpBuffer);
-                    ulong totalNumberOfFreeBytes;
+                    ulong freeBytesAvailable;
                     ulong totalNumberOfBytes;
-                    ulong num5;
-                    MediaManager.GetDiskFreeSpaceEx(Helper.ExecutingAssembly(), out totalNumberOfFreeBytes, out totalNumberOfBytes, out num5);
+                    ulong totalNumberOfFreeBytes;
+                    MediaManager.GetDiskFreeSpaceEx(Helper.ExecutingAssembly(), out freeBytesAvailable, out totalNumberOfBytes, out totalNumberOfFreeBytes);
                     // Both free virtual and free physical memory must reach 0x7a1200 bytes; if
                     // either is short the app logs and leaves Main without showing any form.
                     if ((lpBuffer.dwAvailVirtual < 0x7a1200L) || (lpBuffer.dwAvailPhys < 0x7a1200L))
                     {
                         Logger.LogError("talmedor-debug.txt", "SelectMedia", "Main()", 0x191, null, "Found (Physical): " + lpBuffer.dwAvailPhys + "; Required: " + 0x7a1200);
                     }
-                    else if (totalNumberOfFreeBytes < 0x2710L)
+                    else if (freeBytesAvailable < 0x2710L)
                     {
-                        Logger.LogError("talmedor-debug.txt", "SelectMedia", "Main()", 0x192, null, "Found: " + totalNumberOfFreeBytes + "; Required: " + 0x2710);
+                        Logger.LogError("talmedor-debug.txt", "SelectMedia", "Main()", 0x192, null, "Found: " + freeBytesAvailable + "; Required: " + 0x2710);
                     }
                     else
                     {
-                        str = Helper.ExecutingAssembly();
-                        strArray = new string[] { Path.Combine(str, "AudioConverterFilter.dll"), Path.Combine(str, "AudioOutFilter.dll"), Path.Combine(str, "FullscreenRendererFilter.dll"), Path.Combine(str, "TalmedorSourceFilter.dll"), Path.Combine(str, "TalmedorPlayer.dll"), Path.Combine(str, "WLibWrapper.dll") };
+                        programFolder = Helper.ExecutingAssembly();
+                        libraries = new string[] { Path.Combine(programFolder, "AudioConverterFilter.dll"), Path.Combine(programFolder, "AudioOutFilter.dll"), Path.Combine(programFolder, "FullscreenRendererFilter.dll"), Path.Combine(programFolder, "TalmedorSourceFilter.dll"), Path.Combine(programFolder, "TalmedorPlayer.dll"), Path.Combine(programFolder, "WLibWrapper.dll") };
                         // The libraries load in array order and the first failure returns at once,
                         // so no reader class is registered and no form is shown when any one is
                         // missing.
-                        for (num = 0; num < strArray.Length; num++)
+                        for (i = 0; i < libraries.Length; i++)
                         {
-                            ptr = TalmedorPlayerWrapper.LoadLibrary(strArray[num]);
-                            if (ptr == IntPtr.Zero)
+                            library = TalmedorPlayerWrapper.LoadLibrary(libraries[i]);
+                            if (library == IntPtr.Zero)
                             {
-                                Logger.LogDebug("talmedor-debug.txt", "SelectMedia", "Main()", "Unable to load library: " + strArray[num].ToString());
+                                Logger.LogDebug("talmedor-debug.txt", "SelectMedia", "Main()", "Unable to load library: " + libraries[i]);
                                 return;
                             }
                         }
@@ -579,11 +579,11 @@ namespace Alreno.Forms
                     }
                     else
                     {
-                        foreach (string str in storageCards)
+                        foreach (string storageCard in storageCards)
                         {
-                            if (Directory.Exists(str))
+                            if (Directory.Exists(storageCard))
                             {
-                                this.pbox.Directory.Add(str);
+                                this.pbox.Directory.Add(storageCard);
                                 // IsStorage is set only when at least one card directory exists.
                                 this.pbox.imageLoader.IsStorage = true;
                             }

@@ -878,18 +878,18 @@ namespace Alreno.Forms
             Bitmap tmp;
             Graphics tmpgraphic;
 
-            long lCurrenTime = (long)Math.Ceiling((double)currTime / 1000);
+            long lCurrentTime = (long)Math.Ceiling((double)currTime / 1000);
             // Rounded up as the elapsed time is. For example, 95900 ms shows as 96 s.
             long lDuration = (long)Math.Ceiling((double)talmedorDuration / 1000);
             
             if (isStopped)
             {
-                lCurrenTime = 0;
+                lCurrentTime = 0;
             }
 
-            if (lCurrenTime > lDuration)
+            if (lCurrentTime > lDuration)
             {
-                lCurrenTime = lDuration;
+                lCurrentTime = lDuration;
             }
 
             // This position uses timeSize from the previous call. The first draw uses a zero size,
@@ -900,7 +900,7 @@ namespace Alreno.Forms
 
             newGraphics.DrawImage(ConfigurationManager.ConfigurationManagerInstance.ApplySkin, 0, 0);
 
-            playbackTime = new DateTime(lCurrenTime * TimeSpan.TicksPerSecond).ToString("mm:ss");
+            playbackTime = new DateTime(lCurrentTime * TimeSpan.TicksPerSecond).ToString("mm:ss");
             duration = new DateTime(lDuration * TimeSpan.TicksPerSecond).ToString("mm:ss");
  
             string time = playbackTime + "/" + duration;
@@ -1260,7 +1260,7 @@ namespace Alreno.Forms
             get
             {
                 //get the list of storage cards
-                DirectoryInfo dlfInfo = null;
+                DirectoryInfo folderInfo = null;
                 List<string> list = new List<string>();
 
                 string mainPath = @"\";
@@ -1269,11 +1269,11 @@ namespace Alreno.Forms
                 // If the configured card is not found, the path stays at the root of main memory.
                 if (!ConfigurationManager.personalization.prefMemory.Memory.ToLower().Equals(Resources.MainMemory))
                 {
-                    string[] scArr = MediaManager.MediaManagerInstance().StorageCards;
+                    string[] storageCards = MediaManager.MediaManagerInstance().StorageCards;
 
-                    if (scArr != null)
+                    if (storageCards != null)
                     {
-                        foreach (string s in scArr)
+                        foreach (string s in storageCards)
                         {
                             if (Directory.Exists(s))
                             {
@@ -1294,7 +1294,7 @@ namespace Alreno.Forms
                 {
                     try
                     {
-                        dlfInfo = Directory.CreateDirectory(fullFileName);
+                        folderInfo = Directory.CreateDirectory(fullFileName);
                     }
                     catch (Exception)
                     {
@@ -1305,10 +1305,10 @@ namespace Alreno.Forms
                     }
                 }
 
-                dlfInfo = new DirectoryInfo(fullFileName);
-                FileInfo[] filesArr = dlfInfo.GetFiles("*.wmv".ToLower());
+                folderInfo = new DirectoryInfo(fullFileName);
+                FileInfo[] filesArr = folderInfo.GetFiles("*.wmv".ToLower());
 
-                //Iterate through each file in dlfInfo, if they have the same file extension add them to the list
+                //Iterate through each file in folderInfo, if they have the same file extension add them to the list
                 if (filesArr.Length > 0)
                 {
                     foreach (FileInfo fi in filesArr)
@@ -1535,11 +1535,11 @@ namespace Alreno.Forms
 
         private void mnuAbout_Click(object sender, System.EventArgs e)
         {
-            About aF = new About();
-            aF = (About)UIManager.GetForm(aF);
-            if (aF != null)
+            About aboutForm = new About();
+            aboutForm = (About)UIManager.GetForm(aboutForm);
+            if (aboutForm != null)
             {
-                aF.Visible = true;
+                aboutForm.Visible = true;
                 this.Visible = false;
             }
         }

@@ -70,15 +70,15 @@ namespace Alreno.Classes.Media
             /// </summary>
             public static MEMORY_DIFF operator -(MEMORYSTATUS m1, MEMORYSTATUS m2)
             {
-                MEMORY_DIFF mmm = new MEMORY_DIFF();
-                mmm.dwMemoryLoad = (int)(m1.dwMemoryLoad - m2.dwMemoryLoad);
-                mmm.dwTotalPhys = (int)(m1.dwTotalPhys - m2.dwTotalPhys);
-                mmm.dwAvailPhys = (int)(m1.dwAvailPhys - m2.dwAvailPhys);
-                mmm.dwTotalPageFile = (int)(m1.dwTotalPageFile - m2.dwTotalPageFile);
-                mmm.dwAvailPageFile = (int)(m1.dwAvailPageFile - m2.dwAvailPageFile);
-                mmm.dwTotalVirtual = (int)(m1.dwTotalVirtual - m2.dwTotalVirtual);
-                mmm.dwAvailVirtual = (int)(m1.dwAvailVirtual - m2.dwAvailVirtual);
-                return mmm;
+                MEMORY_DIFF diff = new MEMORY_DIFF();
+                diff.dwMemoryLoad = (int)(m1.dwMemoryLoad - m2.dwMemoryLoad);
+                diff.dwTotalPhys = (int)(m1.dwTotalPhys - m2.dwTotalPhys);
+                diff.dwAvailPhys = (int)(m1.dwAvailPhys - m2.dwAvailPhys);
+                diff.dwTotalPageFile = (int)(m1.dwTotalPageFile - m2.dwTotalPageFile);
+                diff.dwAvailPageFile = (int)(m1.dwAvailPageFile - m2.dwAvailPageFile);
+                diff.dwTotalVirtual = (int)(m1.dwTotalVirtual - m2.dwTotalVirtual);
+                diff.dwAvailVirtual = (int)(m1.dwAvailVirtual - m2.dwAvailVirtual);
+                return diff;
             }
 
             #endregion

@@ -71,7 +71,7 @@ namespace Alreno.Classes.Talmedor
         /// <returns></returns>
         public WLibWrapper.TalmedorMediaInfo GetMediaInfo(WLibWrapper.TALMEDOR_MEDIA_TYPE mediaType, int width, int height, int numFrames, int nRate, int nFormat)
         {
-            WLibWrapper.TalmedorMediaInfo MediaInfo = new WLibWrapper.TalmedorMediaInfo();
+            WLibWrapper.TalmedorMediaInfo mediaInfo = new WLibWrapper.TalmedorMediaInfo();
 
             WLibWrapper.TalmedorMediaTimeStamp ts = new WLibWrapper.TalmedorMediaTimeStamp();
 
@@ -84,15 +84,15 @@ namespace Alreno.Classes.Talmedor
                 ts.ulMediaDate = Convert.ToUInt32(DateTime.Now.ToString("yyyyMMdd"));
                 ts.ulMediaTime = Convert.ToUInt32(DateTime.Now.ToString("HHmmss"));
                 
-                MediaInfo.iTimeStamp = ts;
-                MediaInfo.nMediaType = (int)mediaType;
-                MediaInfo.nDim1 = width;
-                MediaInfo.nDim2 = height;
-                MediaInfo.nDim3 = numFrames;
-                MediaInfo.nRate = nRate;
-                MediaInfo.nFormat = nFormat;
+                mediaInfo.iTimeStamp = ts;
+                mediaInfo.nMediaType = (int)mediaType;
+                mediaInfo.nDim1 = width;
+                mediaInfo.nDim2 = height;
+                mediaInfo.nDim3 = numFrames;
+                mediaInfo.nRate = nRate;
+                mediaInfo.nFormat = nFormat;
                                             
-                return MediaInfo;
+                return mediaInfo;
             }
             catch (Exception ex)
             {
@@ -100,7 +100,7 @@ namespace Alreno.Classes.Talmedor
                 System.Console.WriteLine("ERROR in GetMediaInfo(WLibWrapper.TALMEDOR_MEDIA_TYPE MediaType, FileInfo MediaFile): " + ex.Message);
             }
 
-            return MediaInfo;
+            return mediaInfo;
         }                
 
         /// <summary>
@@ -527,9 +527,9 @@ namespace Alreno.Classes.Talmedor
             
             try
             {
-                int style=0;
+                int duration=0;
                 
-                returnValue = WLibWrapper.TalmedorMake(pHandle, 0, ref style);
+                returnValue = WLibWrapper.TalmedorMake(pHandle, 0, ref duration);
 
                 return returnValue;
             }

@@ -324,42 +324,42 @@ namespace Alreno.Classes.Media.Fetches
         /// </summary>
         public static Bitmap GenerateThumbNail(String filePath, int width, int height)
         {
-            Bitmap bitmp = new Bitmap(width, height);
-            BitmapData bmpData = bitmp.LockBits(new Rectangle(0, 0, bitmp.Width, bitmp.Height), ImageLockMode.WriteOnly, PixelFormat.Format32bppRgb);
+            Bitmap bitmap = new Bitmap(width, height);
+            BitmapData bmpData = bitmap.LockBits(new Rectangle(0, 0, bitmap.Width, bitmap.Height), ImageLockMode.WriteOnly, PixelFormat.Format32bppRgb);
 
             IntPtr pDest = bmpData.Scan0;
             int stride = bmpData.Stride;
             
-            int pNumFrames = 0;
+            int strideAlpha = 0;
             TalmedorFrameSize sz;
             sz.nWidth = width;
             sz.nHeight = height;
-            TalmedorFrameType FrameType = TalmedorFrameType.TALMEDOR_FRAMETYPE_BESTFIT;
+            TalmedorFrameType frameType = TalmedorFrameType.TALMEDOR_FRAMETYPE_BESTFIT;
 
 
 
             if (!File.Exists(filePath))
             {
-                bitmp.UnlockBits(bmpData);
-                bitmp.Dispose();
+                bitmap.UnlockBits(bmpData);
+                bitmap.Dispose();
                 return null;
             }
 
             // get image data
-            Int32 retValue = WLibWrapper.GetImage(filePath, ref pDest, ref stride, ref pNumFrames, ref sz, ref FrameType);
+            Int32 retValue = WLibWrapper.GetImage(filePath, ref pDest, ref stride, ref strideAlpha, ref sz, ref frameType);
             // A negative result is a failure. The bitmap must be unlocked before it is disposed.
             if (retValue < 0)
             {
-                bitmp.UnlockBits(bmpData);
-                bitmp.Dispose();
-                bitmp = null;
+                bitmap.UnlockBits(bmpData);
+                bitmap.Dispose();
+                bitmap = null;
             }
             else
             {
-                bitmp.UnlockBits(bmpData);
+                bitmap.UnlockBits(bmpData);
             }
 
-            return bitmp;
+            return bitmap;
 
         }
 
@@ -369,30 +369,30 @@ namespace Alreno.Classes.Media.Fetches
         /// </summary>
         public static Bitmap GenerateThumbNail_Stretch(String filePath, int width, int height)
         {
-            Bitmap bitmp = new Bitmap(width, height);
-            BitmapData bmpData = bitmp.LockBits(new Rectangle(0, 0, bitmp.Width, bitmp.Height), ImageLockMode.WriteOnly, PixelFormat.Format32bppRgb);
+            Bitmap bitmap = new Bitmap(width, height);
+            BitmapData bmpData = bitmap.LockBits(new Rectangle(0, 0, bitmap.Width, bitmap.Height), ImageLockMode.WriteOnly, PixelFormat.Format32bppRgb);
 
             IntPtr pDest = bmpData.Scan0;
             int stride = bmpData.Stride;
             
-            int pNumFrames = 0;
+            int strideAlpha = 0;
             TalmedorFrameSize sz;
             sz.nWidth = width;
             sz.nHeight = height;
-            TalmedorFrameType FrameType = TalmedorFrameType.TALMEDOR_FRAMETYPE_BESTFIT;
+            TalmedorFrameType frameType = TalmedorFrameType.TALMEDOR_FRAMETYPE_BESTFIT;
 
-            int retValue = WLibWrapper.GetImage_Stretch(filePath, ref pDest, ref stride, ref pNumFrames, ref sz, ref FrameType);
+            int retValue = WLibWrapper.GetImage_Stretch(filePath, ref pDest, ref stride, ref strideAlpha, ref sz, ref frameType);
             if (retValue < 0)
             {
-                bitmp.UnlockBits(bmpData);
-                bitmp.Dispose();
-                bitmp = null;
+                bitmap.UnlockBits(bmpData);
+                bitmap.Dispose();
+                bitmap = null;
             }
             else
             {
-                bitmp.UnlockBits(bmpData);
+                bitmap.UnlockBits(bmpData);
             }
-            return bitmp;
+            return bitmap;
         }
 
 
