@@ -4,6 +4,7 @@ using System.Windows.Forms;
 using System.Drawing;
 using Microsoft.Win32;
 using Alreno.Controls;
+using Alreno.Classes;
 using Alreno.Classes.Media;
 using Alreno.Classes.Media.Fetches;
 using Alreno.Properties;
@@ -82,9 +83,9 @@ namespace Alreno.Controls
                 foreach (string musicFilename in musicLoader.musicList)
                 {
                     filename = System.IO.Path.GetFileName(musicFilename);
-                    if (filename.Length > 16) //USER INTERFACE ENHANCEMENT: long filename will cause the UI to display messy. trim to max. 16chars
+                    if (filename.Length > Constants.MAX_MUSICNAME_LENGTH) //USER INTERFACE ENHANCEMENT: long filename will cause the UI to display messy. trim to max. 16chars
                     {
-                        filename = filename.Substring(0, 16) + "...";
+                        filename = filename.Substring(0, Constants.MAX_MUSICNAME_LENGTH) + Constants.ELLIPSIS;
                     }
 
                     IMediaReader mediaReader = AudioReader.Create(musicFilename);
@@ -159,7 +160,7 @@ namespace Alreno.Controls
             noTracksFound.Location = new System.Drawing.Point(5, trvMusic.Location.Y + 10);
             pnlMusic.Controls.Add(noTracksFound);
 
-            Forms.ChangeMusic frm = (Forms.ChangeMusic)UIManager.GetForm("ChangeMusic");
+            Forms.ChangeMusic frm = (Forms.ChangeMusic)UIManager.GetForm(Constants.FORM_CHANGE_MUSIC);
             if (frm != null)
             {
                 frm.ResetMenu();

@@ -247,7 +247,7 @@ namespace Alreno.Controls
                 chkSelect.Name = "chkMedia";
                 chkSelect.Font = new Font("Tahoma", 8, FontStyle.Regular);
                 chkSelect.Text = fileName;
-                chkSelect.Size = new Size(imageLoader.ThumbNailWidth, 16);
+                chkSelect.Size = new Size(imageLoader.ThumbNailWidth, Constants.CHECKBOX_HEIGHT);
                 chkSelect.Visible = true;
                 // Protected items get a disabled checkbox, so they cannot be ticked from the grid.
                 chkSelect.Enabled = !image.IsProtected;
@@ -301,7 +301,7 @@ namespace Alreno.Controls
             int xPos = 5 + (col * (imageLoader.ThumbNailWidth + HorizontalSpacing));
             // Each row holds the thumbnail, a 3-pixel gap and the 16-pixel checkbox, then the
             // vertical spacing.
-            int yPos = 5 + (row * (imageLoader.ThumbNailHeight + 3 + 16 + VerticalSpacing));
+            int yPos = 5 + (row * (imageLoader.ThumbNailHeight + 3 + Constants.CHECKBOX_HEIGHT + VerticalSpacing));
 
             // AutoScrollPosition.Y is zero or negative once the panel has scrolled, so adding it
             // maps grid coordinates into the panel's current visible coordinates.
@@ -327,8 +327,8 @@ namespace Alreno.Controls
                 // Long paths are shortened to their first 14 characters plus the file name. For
                 // example, a 40-character path becomes 14 characters, then "...", then the text
                 // from the last directory separator on.
-                lblMessage = (image.FileName.Length > 30) ?
-                    image.FileName.Substring(0, 14) + "..." + image.FileName.Substring(image.FileName.LastIndexOf(Path.DirectorySeparatorChar)) :
+                lblMessage = (image.FileName.Length > Constants.MAX_DISPLAY_FILENAME_FOOTER) ?
+                    image.FileName.Substring(0, Constants.LEN_DISPLAY_FILENAME_FOOTER) + Constants.ELLIPSIS + image.FileName.Substring(image.FileName.LastIndexOf(Path.DirectorySeparatorChar)) :
                     image.FileName;
 
                 lblFooter.Text = lblMessage;
@@ -718,9 +718,9 @@ namespace Alreno.Controls
             string fileName = Path.GetFileNameWithoutExtension(filePath);
             // Names longer than 6 characters are cut to their first 3 characters plus "...", so
             // they fit under a thumbnail. For example, "holiday" becomes "hol...".
-            if (fileName.Length > 6)
+            if (fileName.Length > Constants.MAX_DISPLAY_FILENAME)
             {
-                fileName = fileName.Substring(0, 3) + "...";
+                fileName = fileName.Substring(0, Constants.MAX_DISPLAY_FILENAME_STOP) + Constants.ELLIPSIS;
             }
             return fileName;
         }

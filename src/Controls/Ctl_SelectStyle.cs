@@ -120,11 +120,11 @@ namespace Alreno.Controls
             int vOffset = 42;
 
             //if the selected box is beyond the visible area sctoll the screen
-            if (y+32+vOffset+ScrollY >= this.Height)
+            if (y+Constants.STYLE_ICON_HEIGHT+vOffset+ScrollY >= this.Height)
             {
                 // Scrolls once the box would sit under the bottom edge, so that it ends one row
-                // above it; 42 matches the row pitch used in GetStyles and 32 the box height.
-                ScrollPosition = new Point(0, y + 32 + vOffset - this.Height);
+                // above it; 42 matches the row pitch used in GetStyles.
+                ScrollPosition = new Point(0, y + Constants.STYLE_ICON_HEIGHT + vOffset - this.Height);
             }
             else if (y+ScrollY < 0)
             {
@@ -164,7 +164,7 @@ namespace Alreno.Controls
                 PictureBox pbStyle = new PictureBox();
                 if(File.Exists(style.Icon))
                 {
-                    thumb = ImageLoader.GenerateThumbNail(style.Icon, 32, 32);
+                    thumb = ImageLoader.GenerateThumbNail(style.Icon, Constants.STYLE_ICON_WIDTH, Constants.STYLE_ICON_HEIGHT);
                     pbStyle.Image = thumb;
                     pbStyle.SizeMode = PictureBoxSizeMode.CenterImage;
                     pbStyle.Location = new Point(10, 5+vOffset);
@@ -172,7 +172,7 @@ namespace Alreno.Controls
                     // becomes the position in styleList, which click handling then uses as the
                     // selected index.
                     pbStyle.Name = style.Id.ToString();
-                    pbStyle.Size = new Size(32, 32);
+                    pbStyle.Size = new Size(Constants.STYLE_ICON_WIDTH, Constants.STYLE_ICON_HEIGHT);
                     pbStyle.Click += new EventHandler(styleBox_Click);
                     // Id is written into the shared Style object, so it holds its position in the
                     // last list loaded.

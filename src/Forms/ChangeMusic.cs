@@ -4,6 +4,7 @@ using System.Windows.Forms;
 using Microsoft.Win32;
 using System.Runtime.InteropServices;
 using Alreno.Controls;
+using Alreno.Classes;
 using Alreno.Classes.Talmedor;
 using static Alreno.Classes.Talmedor.WLibWrapper;
 using Alreno.Classes.Media;
@@ -114,7 +115,7 @@ namespace Alreno.Forms
             {
                 MessageBox.Show(Properties.Resources.FileNotFound, Properties.Resources.GalneVex, MessageBoxButtons.OK, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button1);
             }
-            else if ((music.MusicDuration < (long)10000000 * 15) || (music.MusicDuration > (long)10000000 * 300))
+            else if ((music.MusicDuration < Constants.MIN_MUSIC_DURATION) || (music.MusicDuration > Constants.MAX_MUSIC_DURATION))
             {
                 MessageBox.Show(Properties.Resources.DurationOutOfRange, Properties.Resources.GalneVex, MessageBoxButtons.OK, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button1);
             }
@@ -141,7 +142,7 @@ namespace Alreno.Forms
         /// </summary>
         private void DisplayForm()
         {
-            SelectStyle form = (SelectStyle)UIManager.GetForm("SelectStyle");
+            SelectStyle form = (SelectStyle)UIManager.GetForm(Constants.FORM_SELECT_STYLE);
             if (form != null)
             {
                 form.Visible = true;

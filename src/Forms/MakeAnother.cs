@@ -4,6 +4,7 @@ using System.IO;
 
 using Alreno.Properties;
 using Alreno.Classes.UI;
+using Alreno.Classes;
 using Alreno.Controls;
 using System.Diagnostics;
 using System.Drawing;
@@ -145,7 +146,7 @@ namespace Alreno.Forms
                 this.lnkFolder.Height = this.lnkFolder.Height * 2;
                 // This assumes the path contains '\'. Without one, LastIndexOf returns -1 and
                 // Substring throws.
-                this.lnkFolder.Text = this.absFilePath.Substring(0, this.absFilePath.LastIndexOf('\\')) + " " + this.absFilePath.Substring(this.absFilePath.LastIndexOf('\\'));
+                this.lnkFolder.Text = this.absFilePath.Substring(0, this.absFilePath.LastIndexOf(Constants.SEPARATOR)) + " " + this.absFilePath.Substring(this.absFilePath.LastIndexOf(Constants.SEPARATOR));
             }
         }
 
@@ -165,7 +166,7 @@ namespace Alreno.Forms
             {
                 // The split runs again on each resize, so rotating the screen switches between the
                 // one-line and two-line forms.
-                this.lnkFolder.Text = this.absFilePath.Substring(0, this.absFilePath.LastIndexOf('\\')) + " " + this.absFilePath.Substring(this.absFilePath.LastIndexOf('\\'));
+                this.lnkFolder.Text = this.absFilePath.Substring(0, this.absFilePath.LastIndexOf(Constants.SEPARATOR)) + " " + this.absFilePath.Substring(this.absFilePath.LastIndexOf(Constants.SEPARATOR));
             }
             else
             {
@@ -230,7 +231,7 @@ namespace Alreno.Forms
 
         private void mnuYes_Click(object sender, EventArgs e)
         {
-            SelectMedia form = (SelectMedia)UIManager.GetForm("SelectMedia");
+            SelectMedia form = (SelectMedia)UIManager.GetForm(Constants.FORM_SELECT_MEDIA);
 
             if (form != null)
             {

@@ -47,7 +47,7 @@ namespace Alreno.Forms
                 IntPtr p = MVMutex.CreateMutex(IntPtr.Zero, false, "galneVex_Mutex");
                 if (((p != IntPtr.Zero) && (p != ((IntPtr)(-1)))) && (MVSemaphore.WaitForSingleObject(p, 0) != 0))
                 {
-                    Logger.LogInfo("talmedor-info.txt", "galneVex exists.");
+                    Logger.LogInfo(Constants.INFO_LOG, "galneVex exists.");
                 }
                 else
                 {
@@ -57,9 +57,9 @@ namespace Alreno.Forms
                     try
                     {
                         File.Delete(@"\My Documents\muveelog.txt");
-                        File.Delete("talmedor-debug.txt");
-                        File.Delete("talmedor-error.txt");
-                        File.Delete("talmedor-info.txt");
+                        File.Delete(Constants.DEBUG_LOG);
+                        File.Delete(Constants.ERROR_LOG);
+                        File.Delete(Constants.INFO_LOG);
                         File.Delete("log_mp.txt");
                         File.Delete("log_msf.txt");
                         File.Delete("log_fsrf.txt");
@@ -79,15 +79,15 @@ namespace Alreno.Forms
                     ulong totalNumberOfBytes;
                     ulong totalNumberOfFreeBytes;
                     MediaManager.GetDiskFreeSpaceEx(Helper.ExecutingAssembly(), out freeBytesAvailable, out totalNumberOfBytes, out totalNumberOfFreeBytes);
-                    // Both free virtual and free physical memory must reach 0x7a1200 bytes; if
+                    // Both free virtual and free physical memory must reach MIN_PROGRAM_MEM_APP_START bytes; if
                     // either is short the app logs and leaves Main without showing any form.
-                    if ((lpBuffer.dwAvailVirtual < 0x7a1200L) || (lpBuffer.dwAvailPhys < 0x7a1200L))
+                    if ((lpBuffer.dwAvailVirtual < Constants.MIN_PROGRAM_MEM_APP_START) || (lpBuffer.dwAvailPhys < Constants.MIN_PROGRAM_MEM_APP_START))
                     {
-                        Logger.LogError("talmedor-debug.txt", "SelectMedia", "Main()", 0x191, null, "Found (Physical): " + lpBuffer.dwAvailPhys + "; Required: " + 0x7a1200);
+                        Logger.LogError(Constants.DEBUG_LOG, "SelectMedia", "Main()", Constants.ERR_INSUFFICIENT_MAIN_MEMORY, null, "Found (Physical): " + lpBuffer.dwAvailPhys + "; Required: " + Constants.MIN_PROGRAM_MEM_APP_START);
                     }
-                    else if (freeBytesAvailable < 0x2710L)
+                    else if (freeBytesAvailable < Constants.MIN_STORAGE_MEM_APP_START)
                     {
-                        Logger.LogError("talmedor-debug.txt", "SelectMedia", "Main()", 0x192, null, "Found: " + freeBytesAvailable + "; Required: " + 0x2710);
+                        Logger.LogError(Constants.DEBUG_LOG, "SelectMedia", "Main()", Constants.ERR_INSUFFICIENT_STORAGE_MEMORY, null, "Found: " + freeBytesAvailable + "; Required: " + Constants.MIN_STORAGE_MEM_APP_START);
                     }
                     else
                     {
@@ -101,7 +101,7 @@ namespace Alreno.Forms
                             library = TalmedorPlayerWrapper.LoadLibrary(libraries[i]);
                             if (library == IntPtr.Zero)
                             {
-                                Logger.LogDebug("talmedor-debug.txt", "SelectMedia", "Main()", "Unable to load library: " + libraries[i]);
+                                Logger.LogDebug(Constants.DEBUG_LOG, "SelectMedia", "Main()", "Unable to load library: " + libraries[i]);
                                 return;
                             }
                         }
@@ -185,13 +185,13 @@ namespace Alreno.Forms
                     // message and ends the message loop.
                     if ((exception is OutOfMemoryException) || (exception is NullReferenceException))
                     {
-                        Logger.LogDebug("talmedor-debug.txt", "SelectMedia", "DisplayMediaForm(bool isTrial, int currentTries)", exception.Message);
+                        Logger.LogDebug(Constants.DEBUG_LOG, "SelectMedia", "DisplayMediaForm(bool isTrial, int currentTries)", exception.Message);
                         MessageBox.Show(Resources.OutOfMemory, Resources.GalneVex, MessageBoxButtons.OK, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button1);
                         Application.Exit();
                     }
                     else
                     {
-                        Logger.LogDebug("talmedor-debug.txt", "SelectMedia", "DisplayMediaForm(bool isTrial, int currentTries)", exception.Message);
+                        Logger.LogDebug(Constants.DEBUG_LOG, "SelectMedia", "DisplayMediaForm(bool isTrial, int currentTries)", exception.Message);
                         MessageBox.Show(Resources.GenericErrorMessage, Resources.GalneVex, MessageBoxButtons.OK, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button1);
                     }
                 }
@@ -210,7 +210,7 @@ namespace Alreno.Forms
                 }
                 catch (OutOfMemoryException exception)
                 {
-                    Logger.LogDebug("talmedor-debug.txt", "SelectMedia", "DisplayTrialForm()", exception.Message);
+                    Logger.LogDebug(Constants.DEBUG_LOG, "SelectMedia", "DisplayTrialForm()", exception.Message);
                     MessageBox.Show(Resources.OutOfMemory, Resources.GalneVex, MessageBoxButtons.OK, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button1);
                     Application.Exit();
                 }
@@ -280,16 +280,16 @@ namespace Alreno.Forms
             this.pbox.AutoValidate = AutoValidate.Disable;
             this.pbox.BackColor = SystemColors.ActiveCaptionText;
             this.pbox.Dock = DockStyle.Fill;
-            this.pbox.HorizontalSpacing = 0x0f;
+            this.pbox.HorizontalSpacing = 15;
             this.pbox.Location = new Point(0, 0);
             this.pbox.Name = "pbox";
-            this.pbox.Size = new Size(240, 0x10c);
+            this.pbox.Size = new Size(240, 268);
             this.pbox.TabIndex = 0;
             this.pbox.VerticalSpacing = 30;
             base.AutoScaleDimensions = new SizeF(96f, 96f);
             base.AutoScaleMode = AutoScaleMode.Dpi;
             this.AutoScroll = true;
-            base.ClientSize = new Size(240, 0x10c);
+            base.ClientSize = new Size(240, 268);
             base.Controls.Add(this.pbox);
             base.KeyPreview = true;
             base.Menu = this.mnuSelectMedia;
@@ -349,7 +349,7 @@ namespace Alreno.Forms
                     {
                         MessageBox.Show(Resources.NoMediaForTalmedor, Resources.SelectMedia, MessageBoxButtons.OK, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button1);
                     }
-                    else if (MediaManager.talmedorSettings.SelectedMedia.Count > 50)
+                    else if (MediaManager.talmedorSettings.SelectedMedia.Count > Constants.MAX_PICTURES)
                     {
                         MessageBox.Show(Resources.MaxPictures, Resources.SelectMedia, MessageBoxButtons.OK, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button1);
                     }
@@ -539,7 +539,7 @@ namespace Alreno.Forms
                 {
                     this.pbox.PreviewImage(this.pbox.selectedImage);
                 }
-                else if (Path.GetExtension(fileName.ToLower()).Equals(".wmv".ToLower()))
+                else if (Path.GetExtension(fileName.ToLower()).Equals(Constants.WMV_EXT))
                 {
                     // A .wmv file is passed to the shell to open it with the handler registered
                     // for the file type; this form does not play video itself.

@@ -4,6 +4,7 @@ using System.Windows.Forms;
 using Microsoft.WindowsMobile.Status;
 
 using Alreno.Properties;
+using Alreno.Classes;
 using Alreno.Classes.Media;
 using Alreno.Classes.UI;
 using Alreno.Classes.Talmedor;
@@ -281,7 +282,7 @@ namespace Alreno.Forms
 
                 this.timerProgress.Enabled = false;
 
-                TalmedorPlayer playerForm = (TalmedorPlayer)UIManager.GetForm("TalmedorPlayer");
+                TalmedorPlayer playerForm = (TalmedorPlayer)UIManager.GetForm(Constants.FORM_TALMEDOR_PLAYER);
 
                 if (playerForm == null)
                     playerForm = (TalmedorPlayer)UIManager.GetForm(new TalmedorPlayer());
@@ -363,15 +364,15 @@ namespace Alreno.Forms
                     this.selectStyles1.Music = style.MusicPath;
 
                     // This value is always replaced by TalmedorInit before it is read.
-                    int hr = 99;
+                    int hr = Constants.DEFAULT_VALUE;
 
                     hr = TalmedorManager.TalmedorManagerInstance.TalmedorInit();
-                    Logger.LogDebug("talmedor-debug.txt", this.GetType().FullName, "StartMakeTalmedor()", "TalmedorInit, hr = " + hr);
+                    Logger.LogDebug(Constants.DEBUG_LOG, this.GetType().FullName, "StartMakeTalmedor()", "TalmedorInit, hr = " + hr);
 
                     if (hr == TALMEDOR_SUCCESS && TalmedorManager.callback.TalmedorStatus != TalmedorStatus.STOPED)
                     {
                         hr = TalmedorManager.TalmedorManagerInstance.TalmedorAddMediaFileUnicode();
-                        Logger.LogDebug("talmedor-debug.txt", this.GetType().FullName, "StartMakeTalmedor()", "TalmedorAddMediaFileUnicode, hr = " + hr);
+                        Logger.LogDebug(Constants.DEBUG_LOG, this.GetType().FullName, "StartMakeTalmedor()", "TalmedorAddMediaFileUnicode, hr = " + hr);
                     }
 
                     // When the style file is missing, this step is skipped and hr stays at
@@ -388,7 +389,7 @@ namespace Alreno.Forms
                         fixed (Byte* p = b)
                         {
                             hr = TalmedorManager.TalmedorManagerInstance.TalmedorSetStyle(style.Folder, (IntPtr)p, b.Length);
-                            Logger.LogDebug("talmedor-debug.txt", this.GetType().FullName, "StartMakeTalmedor()", "TalmedorSetStyle, hr = " + hr);
+                            Logger.LogDebug(Constants.DEBUG_LOG, this.GetType().FullName, "StartMakeTalmedor()", "TalmedorSetStyle, hr = " + hr);
                         }
                     }
 
@@ -396,24 +397,24 @@ namespace Alreno.Forms
                     {
                         // The parameters are set in a fixed order, and each one only if the one
                         // before it succeeded. hr holds the first failure code.
-                        if ((hr = TalmedorManager.TalmedorManagerInstance.TalmedorSetParam(3, 144)) == TALMEDOR_SUCCESS)
+                        if ((hr = TalmedorManager.TalmedorManagerInstance.TalmedorSetParam((int)WLibWrapper.TALMEDOR_PARAM_TYPE.TALMEDOR_PARAM_FRAME_HEIGHT, Constants.SIZE_QCIF_HEIGHT)) == TALMEDOR_SUCCESS)
                         {
-                            if ((hr = TalmedorManager.TalmedorManagerInstance.TalmedorSetParam(2, 176)) == TALMEDOR_SUCCESS)
+                            if ((hr = TalmedorManager.TalmedorManagerInstance.TalmedorSetParam((int)WLibWrapper.TALMEDOR_PARAM_TYPE.TALMEDOR_PARAM_FRAME_WIDTH, Constants.SIZE_QCIF_WIDTH)) == TALMEDOR_SUCCESS)
                             {
-                                if ((hr = TalmedorManager.TalmedorManagerInstance.TalmedorSetParam(5, 240)) == TALMEDOR_SUCCESS)
+                                if ((hr = TalmedorManager.TalmedorManagerInstance.TalmedorSetParam((int)WLibWrapper.TALMEDOR_PARAM_TYPE.TALMEDOR_PARAM_INPUT_HEIGHT, Constants.TALMEDOR_MEDIA_HEIGHT)) == TALMEDOR_SUCCESS)
                                 {
-                                    hr = TalmedorManager.TalmedorManagerInstance.TalmedorSetParam(4, 320);
+                                    hr = TalmedorManager.TalmedorManagerInstance.TalmedorSetParam((int)WLibWrapper.TALMEDOR_PARAM_TYPE.TALMEDOR_PARAM_INPUT_WIDTH, Constants.TALMEDOR_MEDIA_WIDTH);
                                 }
                             }
                         }
 
-                        Logger.LogDebug("talmedor-debug.txt", this.GetType().FullName, "StartMakeTalmedor()", "TalmedorSetParam, hr = " + hr);
+                        Logger.LogDebug(Constants.DEBUG_LOG, this.GetType().FullName, "StartMakeTalmedor()", "TalmedorSetParam, hr = " + hr);
                     }
 
                     if (hr == TALMEDOR_SUCCESS && TalmedorManager.callback.TalmedorStatus != TalmedorStatus.STOPED)
                     {
                         hr = TalmedorManager.TalmedorManagerInstance.TalmedorMake();
-                        Logger.LogDebug("talmedor-debug.txt", this.GetType().FullName, "StartMakeTalmedor()", "TalmedorMake, hr = " + hr);
+                        Logger.LogDebug(Constants.DEBUG_LOG, this.GetType().FullName, "StartMakeTalmedor()", "TalmedorMake, hr = " + hr);
                     }
 
                     if (hr != TALMEDOR_SUCCESS || TalmedorManager.callback.TalmedorStatus == TalmedorStatus.STOPED)
@@ -575,7 +576,7 @@ namespace Alreno.Forms
 
         private void mnuBack_Click(object sender, EventArgs e)
         {
-            SelectMedia selectMediaForm = (SelectMedia)UIManager.GetForm("SelectMedia");
+            SelectMedia selectMediaForm = (SelectMedia)UIManager.GetForm(Constants.FORM_SELECT_MEDIA);
 
             if (selectMediaForm != null)
             {

@@ -7,6 +7,7 @@ using System.IO;
 using System.Runtime.InteropServices;
 
 using Alreno.Controls;
+using Alreno.Classes;
 using Alreno.Classes.Talmedor;
 using Alreno.Classes.Media;
 using Alreno.Classes.Buffer;
@@ -305,7 +306,7 @@ namespace Alreno.Forms
             this.ctl_TalmedorPlayer.BackColor = Color.Black;
             this.ctl_TalmedorPlayer.Width = Width;
             this.ctl_TalmedorPlayer.Height = 164;
-            this.ctl_TalmedorPlayer.Location = new Point(0, (Height - 144) / 2 - 20);
+            this.ctl_TalmedorPlayer.Location = new Point(0, (Height - Constants.SIZE_QCIF_HEIGHT) / 2 - 20);
 
             this.lblSave.Location = new Point(0, Height - lblSave.Height);
             this.lblSave.Width = Width;
@@ -392,15 +393,15 @@ namespace Alreno.Forms
 
             if (Player == null) { return; }
 
-            if ((ConfigurationManager.personalization.prefQuality.QualityWidth == 176 && ConfigurationManager.personalization.prefQuality.QualityHeight == 144))
+            if ((ConfigurationManager.personalization.prefQuality.QualityWidth == Constants.SIZE_QCIF_WIDTH && ConfigurationManager.personalization.prefQuality.QualityHeight == Constants.SIZE_QCIF_HEIGHT))
             {
                 Player.Left = 0;
                 Player.Top = 0;
                 Player.Width = this.ctl_TalmedorPlayer.Width;
                 Player.Height = this.ctl_TalmedorPlayer.Height;
                 // center the preview pic
-                int player_Width = 176;
-                int player_Height = 144;
+                int player_Width = Constants.SIZE_QCIF_WIDTH;
+                int player_Height = Constants.SIZE_QCIF_HEIGHT;
                 int newPlayer_x = (Player.Width - player_Width) >> 1;
                 int newPlayer_y = (Player.Height - player_Height) >> 1;
                 Player.Left = newPlayer_x;
@@ -520,7 +521,7 @@ namespace Alreno.Forms
         private void ResetTalmedorEngine()
         {
             int hr = TalmedorManager.TalmedorManagerInstance.TalmedorClose();
-            Logger.LogDebug("talmedor-debug.txt", this.GetType().FullName.ToString(), "ResetTalmedorEngine()", "TalmedorManager.TalmedorManagerInstance.TalmedorClose(), hr = " + hr);
+            Logger.LogDebug(Constants.DEBUG_LOG, this.GetType().FullName.ToString(), "ResetTalmedorEngine()", "TalmedorManager.TalmedorManagerInstance.TalmedorClose(), hr = " + hr);
             TalmedorPlayerWrapper.MP_Delete(mp);
             mp = IntPtr.Zero;
 
@@ -1036,13 +1037,13 @@ namespace Alreno.Forms
             mp = TalmedorPlayerWrapper.MP_Create();
 
             Alreno.Classes.Error.Logger.LogMem("After MP_Create: ", true, "Diff: ", true);
-            Logger.LogDebug("talmedor-debug.txt", this.GetType().FullName, "Saving()", "TalmedorPlayerWrapper.MP_Create(), mp = " + mp);
+            Logger.LogDebug(Constants.DEBUG_LOG, this.GetType().FullName, "Saving()", "TalmedorPlayerWrapper.MP_Create(), mp = " + mp);
 
             if (mp != IntPtr.Zero)
             {
                 hr = (int)TalmedorPlayerWrapper.MP_Init(mp);
                 Alreno.Classes.Error.Logger.LogMem("After MP_Init: ", true, "Diff: ", true);
-                Logger.LogDebug("talmedor-debug.txt", this.GetType().FullName, "Saving()", "TalmedorPlayerWrapper.MP_Init, hr = " + hr);
+                Logger.LogDebug(Constants.DEBUG_LOG, this.GetType().FullName, "Saving()", "TalmedorPlayerWrapper.MP_Init, hr = " + hr);
 
                 if (hr >= 0)
                 {
@@ -1051,15 +1052,15 @@ namespace Alreno.Forms
                     
                     IntPtr callbackptr = Marshal.GetFunctionPointerForDelegate(pfnGetFrame);
 
-                    int videoQuality = 75;
+                    int videoQuality = Constants.QCIF_SAVING_QUALITY;
                     VIDEOINFO videoInfo = new VIDEOINFO(ConfigurationManager.personalization.prefQuality.QualityWidth,
                                                         ConfigurationManager.personalization.prefQuality.QualityHeight,
                                                         VIDEOINFO.INTERVAL_FPS15);
 
-                    if (ConfigurationManager.personalization.prefQuality.QualityWidth == 320 &&
-                        ConfigurationManager.personalization.prefQuality.QualityHeight == 240)
+                    if (ConfigurationManager.personalization.prefQuality.QualityWidth == Constants.SIZE_QVGA_WIDTH &&
+                        ConfigurationManager.personalization.prefQuality.QualityHeight == Constants.SIZE_QVGA_HEIGHT)
                     {
-                        videoQuality = 90;
+                        videoQuality = Constants.QVGA_SAVING_QUALITY;
                     }
 
                     hr = (int)TalmedorPlayerWrapper.CreateTalmedorSourceFilter(ref videoFilter, callbackptr, ref videoInfo);
@@ -1067,12 +1068,12 @@ namespace Alreno.Forms
                     if (hr >= 0)
                     {
                         Alreno.Classes.Error.Logger.LogMem("After CreateTalmedorSourceFilter: ", true, "Diff: ", true);
-                        Logger.LogDebug("talmedor-debug.txt", this.GetType().FullName, "Saving()", "TalmedorPlayerWrapper.CreateTalmedorSourceFilter, hr = " + hr);
+                        Logger.LogDebug(Constants.DEBUG_LOG, this.GetType().FullName, "Saving()", "TalmedorPlayerWrapper.CreateTalmedorSourceFilter, hr = " + hr);
 
                         hr = TalmedorPlayerWrapper.MP_SetInput(mp, videoFilter, this.saveAsFilePath, MediaManager.talmedorSettings.SelectedMusic, videoQuality);
                         Alreno.Classes.Error.Logger.LogMem("After MP_SetInput: ", true, "Diff: ", true);
 
-                        Logger.LogDebug("talmedor-debug.txt", this.GetType().FullName, "Saving()", "MP_SetInput, hr = " + hr + ", quality = " + videoQuality);
+                        Logger.LogDebug(Constants.DEBUG_LOG, this.GetType().FullName, "Saving()", "MP_SetInput, hr = " + hr + ", quality = " + videoQuality);
                         
                         if (hr >= 0)
                         {
@@ -1085,7 +1086,7 @@ namespace Alreno.Forms
                             hr = TalmedorPlayerWrapper.MP_StartGraph(mp);
 
                             Alreno.Classes.Error.Logger.LogMem("After MP_StartGraph: ", false, "Diff: ", true);
-                            Logger.LogDebug("talmedor-debug.txt", this.GetType().FullName, "Saving()", "MP_StartGraph, hr = " + hr);
+                            Logger.LogDebug(Constants.DEBUG_LOG, this.GetType().FullName, "Saving()", "MP_StartGraph, hr = " + hr);
                         }
                     }
                 }
@@ -1134,7 +1135,7 @@ namespace Alreno.Forms
             {
                 stopSem.Release();
                 int hrDelete = TalmedorPlayerWrapper.MP_Delete(mp);
-                Logger.LogDebug("talmedor-debug.txt", this.GetType().FullName, "SaveToFile()", "MP_Delete, hr = " + hrDelete);
+                Logger.LogDebug(Constants.DEBUG_LOG, this.GetType().FullName, "SaveToFile()", "MP_Delete, hr = " + hrDelete);
                 mp = IntPtr.Zero;
                 UpdateMenuItem();
                 TalmedorCallbackFunctions.finishTime = 0;
@@ -1213,8 +1214,8 @@ namespace Alreno.Forms
         {
             switch (evt)
             {
-                // On native event 259 the graph is stopped immediately.
-                case 259:
+                // When the graph ends it is stopped immediately.
+                case (int)TalmedorPlayerWrapper.TALMEDOR_EVENT.STOP:
                     {
                         int hr;
                         int dw = 10000;
@@ -1263,7 +1264,7 @@ namespace Alreno.Forms
                 DirectoryInfo folderInfo = null;
                 List<string> list = new List<string>();
 
-                string mainPath = @"\";
+                string mainPath = Constants.MAIN_MEMORY_ROOT;
                 string fullFileName = string.Empty;
 
                 // If the configured card is not found, the path stays at the root of main memory.
@@ -1298,15 +1299,15 @@ namespace Alreno.Forms
                     }
                     catch (Exception)
                     {
-                        filePath = Path.Combine(@"\", Resources.TalmedorFolder);
-                        filePath = Path.Combine(filePath, "talmedor000");
+                        filePath = Path.Combine(Constants.MAIN_MEMORY_ROOT, Resources.TalmedorFolder);
+                        filePath = Path.Combine(filePath, Constants.DEFAULT_FILENAME_PREFIX + "000");
 
                         return filePath;
                     }
                 }
 
                 folderInfo = new DirectoryInfo(fullFileName);
-                FileInfo[] filesArr = folderInfo.GetFiles("*.wmv".ToLower());
+                FileInfo[] filesArr = folderInfo.GetFiles(Constants.WMV_EXT_ALL);
 
                 //Iterate through each file in folderInfo, if they have the same file extension add them to the list
                 if (filesArr.Length > 0)
@@ -1314,7 +1315,7 @@ namespace Alreno.Forms
                     foreach (FileInfo fi in filesArr)
                     {
                         //turn filename to lowercase before checking
-                        if (fi.Name.ToLower().StartsWith("talmedor".ToLower()))
+                        if (fi.Name.ToLower().StartsWith(Constants.DEFAULT_FILENAME_PREFIX))
                         {
                             list.Add(fi.Name.ToLower());
                         }
@@ -1324,19 +1325,19 @@ namespace Alreno.Forms
                 string newFileName = string.Empty;
 
                 //Supports 3 character numerical. e.g. talmedor001 to talmedor999
-                for (int i = 1; i < 1000; i++)
+                for (int i = 1; i <= Constants.MAX_POSTFIX_FILENAME; i++)
                 {
                     if (i < 10)
                     {
-                        newFileName = "talmedor00" + i + ".wmv";
+                        newFileName = Constants.DEFAULT_FILENAME_PREFIX + "00" + i + Constants.WMV_EXT;
                     }
                     else if (i < 100)
                     {
-                        newFileName = "talmedor0" + i + ".wmv";
+                        newFileName = Constants.DEFAULT_FILENAME_PREFIX + "0" + i + Constants.WMV_EXT;
                     }
                     else
                     {
-                        newFileName = "talmedor" + i + ".wmv";
+                        newFileName = Constants.DEFAULT_FILENAME_PREFIX + i + Constants.WMV_EXT;
                     }
 
                     // Names were lowercased when collected, so the comparison ignores case.
@@ -1347,7 +1348,7 @@ namespace Alreno.Forms
                     }
                 }
 
-                return Path.Combine(fullFileName, "talmedor001.wmv");
+                return Path.Combine(fullFileName, Constants.DEFAULT_FILENAME_PREFIX + Constants.MIN_POSTFIX_FILENAME + Constants.WMV_EXT);
             }
         }
 
@@ -1427,7 +1428,7 @@ namespace Alreno.Forms
         {
             Ctl_ProgressBar.totalLoadTime = 0;
 
-            SelectStyle selectStyle = (SelectStyle)UIManager.GetForm("SelectStyle");
+            SelectStyle selectStyle = (SelectStyle)UIManager.GetForm(Constants.FORM_SELECT_STYLE);
             if (selectStyle != null)
             {
                 selectStyle.Visible = true;

@@ -60,14 +60,14 @@ namespace Alreno.Classes.Error
         public static void LogMem(string msg, Boolean push, string msg_pop, Boolean pop)
         {
             MediaManager.GlobalMemoryStatus(ref status);
-            if (msg != null) LogInfo("talmedor-info.txt", msg + status);
+            if (msg != null) LogInfo(Constants.INFO_LOG, msg + status);
             // With an empty stack, msg_pop and pop are ignored and no difference is logged.
             if (mem_log.Count > 0)
             {
                 if (msg_pop != null)
                 {
                     MediaManager.MEMORY_DIFF diff = status - mem_log.Peek();
-                    LogInfo("talmedor-info.txt", msg_pop + diff);
+                    LogInfo(Constants.INFO_LOG, msg_pop + diff);
                 }
                 if (pop) mem_log.Pop();
             }

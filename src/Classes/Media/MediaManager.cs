@@ -364,7 +364,7 @@ namespace Alreno.Classes.Media
             {
                 // Defaults to the device root unless the preferred memory matches a card that
                 // exists.
-                string rootStorageDevice = @"\";
+                string rootStorageDevice = Constants.MAIN_MEMORY_ROOT;
 
                 if (!ConfigurationManager.personalization.prefMemory.Memory.Equals(Resources.MainMemory))
                 {
@@ -397,7 +397,7 @@ namespace Alreno.Classes.Media
                 // Needs 100000 bytes for each whole second of show duration. For example, a
                 // duration of 45500 gives 45 seconds, which needs 4500000 bytes. The integer
                 // division by 1000 drops the leftover part of a second.
-                ulong minimumStorage = (ulong)((TalmedorManager.TalmedorManagerInstance.TalmedorGetDuration() / 1000) * 100000) * 1;
+                ulong minimumStorage = (ulong)((TalmedorManager.TalmedorManagerInstance.TalmedorGetDuration() / 1000) * 100000);
                 if (TotalNumberOfFreeBytes > minimumStorage)
                 {
                     return true;
@@ -416,7 +416,7 @@ namespace Alreno.Classes.Media
         {
             get
             {
-                string rootStorageDevice = @"\";
+                string rootStorageDevice = Constants.MAIN_MEMORY_ROOT;
 
                 string[] existingMem = MediaManager.MediaManagerInstance().StorageCards;
 
@@ -443,7 +443,7 @@ namespace Alreno.Classes.Media
                             out TotalNumberOfFreeBytes);
 
                 // A fixed floor of 10000 free bytes, independent of the show length.
-                ulong minimumStorage = 10000;
+                ulong minimumStorage = Constants.MIN_STORAGE_MEM_APP_START;
 
                 if (TotalNumberOfFreeBytes > minimumStorage)
                 {

@@ -15,7 +15,7 @@ namespace Alreno.Classes.Talmedor
 		/// Lazy singleton with no locking, so the first access must not race across threads.
 		/// </summary>
 		private static AnalysisManager analysisManager;
-		private string anaExtension = ".ana";
+		private string anaExtension = Constants.ANALYSIS_EXT;
 		/// <summary>
 		/// The cache folder is taken from resources and placed under the program folder.
 		/// </summary>
@@ -77,14 +77,14 @@ namespace Alreno.Classes.Talmedor
 			ulong freeBytes, totalBytes, totalFreeBytes;
 			MediaManager.GetDiskFreeSpaceEx(analysisPath, out freeBytes, out totalBytes, out totalFreeBytes);
 			// Below about 10 MB free, the whole cache is cleared before writing.
-			if (totalFreeBytes < 10000000UL)
+			if (totalFreeBytes < Constants.MIN_STORAGE_FOR_ANALYSIS)
 			{
 				ClearAnalysisData();
 			}
 			// Free space is read again after clearing. If there is still no more than 10 MB,
 			// nothing is saved.
 			MediaManager.GetDiskFreeSpaceEx(analysisPath, out freeBytes, out totalBytes, out totalFreeBytes);
-			if (totalFreeBytes > 10000000UL)
+			if (totalFreeBytes > Constants.MIN_STORAGE_FOR_ANALYSIS)
 			{
 				FileInfo fileInfo = new FileInfo(filePath);
 				string anaFilePath = Path.Combine(analysisPath, GetAnalysisFileName(fileInfo));

@@ -109,12 +109,12 @@ namespace Alreno.Classes.Talmedor
         /// <returns></returns>
         public int TalmedorInit()
         {
-            // 99 is the value left when no engine call has run, distinct from both 0 and -1.
-            int returnValue = 99;
+            // DEFAULT_VALUE is what is left when no engine call has run, distinct from both 0 and -1.
+            int returnValue = Constants.DEFAULT_VALUE;
             // Up to three tries for the 3 MB (3 * 1024 * 1024) work area; an area left from an
             // earlier unclosed init is reused rather than allocated again.
             for (int i = 0; i < 3 && pWorkArea == IntPtr.Zero; i++)
-                pWorkArea = WLibWrapper.AllocMem(3145728 );
+                pWorkArea = WLibWrapper.AllocMem(Constants.SIZE_WORK_AREA);
             if (pWorkArea == IntPtr.Zero)
                 throw new OutOfMemoryException("AllocMem failed.");
             try
@@ -140,7 +140,7 @@ namespace Alreno.Classes.Talmedor
                     piCallback.pfnDisplayFrame = Marshal.GetFunctionPointerForDelegate(callback.pfnDisplayFrame);
                 }
 
-                returnValue = WLibWrapper.TalmedorInit(ref pHandle, pWorkArea, 3145728, ref piCallback);
+                returnValue = WLibWrapper.TalmedorInit(ref pHandle, pWorkArea, (int)Constants.SIZE_WORK_AREA, ref piCallback);
 
                 return returnValue;
             }
@@ -160,7 +160,7 @@ namespace Alreno.Classes.Talmedor
         {
             FileInfo file = null;
             WLibWrapper.TalmedorMediaInfo mediaInfo;
-            int returnValue = 99;
+            int returnValue = Constants.DEFAULT_VALUE;
 
             try
             {
@@ -175,7 +175,7 @@ namespace Alreno.Classes.Talmedor
                         {
                             // Pictures are always described as one 320x240 frame, whatever the
                             // file's real size.
-                            mediaInfo = GetMediaInfo(WLibWrapper.TALMEDOR_MEDIA_TYPE.TALMEDOR_IMAGE, 320, 240, 1, 0, 1);
+                            mediaInfo = GetMediaInfo(WLibWrapper.TALMEDOR_MEDIA_TYPE.TALMEDOR_IMAGE, Constants.TALMEDOR_MEDIA_WIDTH, Constants.TALMEDOR_MEDIA_HEIGHT, 1, 0, 1);
 
                             if (StartAddMediaHandler != null)
                                 StartAddMediaHandler(path);
@@ -217,7 +217,7 @@ namespace Alreno.Classes.Talmedor
                             }
                                 #endregion
 
-                            mediaInfo = GetMediaInfo(WLibWrapper.TALMEDOR_MEDIA_TYPE.TALMEDOR_VIDEO, 320, 240, frames, vFramerate, 0);
+                            mediaInfo = GetMediaInfo(WLibWrapper.TALMEDOR_MEDIA_TYPE.TALMEDOR_VIDEO, Constants.TALMEDOR_MEDIA_WIDTH, Constants.TALMEDOR_MEDIA_HEIGHT, frames, vFramerate, (int)WLibWrapper.TALMEDOR_MEDIA_FORMAT.TALMEDOR_VIDEO_WMV);
 
                             if (StartAddMediaHandler != null)
                             {
@@ -282,7 +282,7 @@ namespace Alreno.Classes.Talmedor
 
                         // For music the dimension fields carry duration and sample count instead
                         // of width and height; both are narrowed to int.
-                        mediaInfo = GetMediaInfo(WLibWrapper.TALMEDOR_MEDIA_TYPE.TALMEDOR_MUSIC, (int)duration, (int)numSamples, 0, (int)nRate, 5);
+                        mediaInfo = GetMediaInfo(WLibWrapper.TALMEDOR_MEDIA_TYPE.TALMEDOR_MUSIC, (int)duration, (int)numSamples, 0, (int)nRate, (int)WLibWrapper.TALMEDOR_MEDIA_FORMAT.TALMEDOR_MUSIC_WAV);
 
                         if (callback.TalmedorStatus != (int)WLibWrapper.TALMEDOR_STATUS.TALMEDOR_STATUS_EXIT)
                         {
@@ -317,17 +317,17 @@ namespace Alreno.Classes.Talmedor
         /// <returns></returns>
         private int AnalyseAndAddImage(string filePath, WLibWrapper.TalmedorMediaInfo mediaInfo)
         {
-            int returnValue = 99;
-            // 81920 / 2 is 40960 bytes, the size of the buffer offered; the engine writes back in
+            int returnValue = Constants.DEFAULT_VALUE;
+            // SIZE_ANALYSIS_DATA is the size of the buffer offered; the engine writes back in
             // anaSize how much it used.
-            int anaSize = 81920 / 2;
+            int anaSize = Constants.SIZE_ANALYSIS_DATA;
             byte[] anaData = null;
 
             anaData = AnalysisManager.AnalysisManagerInstance.GetAnalysisData(filePath);
 
             if (anaData == null)
             {
-                anaData = new byte[81920 / 2];
+                anaData = new byte[Constants.SIZE_ANALYSIS_DATA];
 
                 unsafe
                 {
@@ -335,7 +335,7 @@ namespace Alreno.Classes.Talmedor
                     // native call writes into it.
                     fixed (byte* pAnaData = anaData)
                     {
-                        returnValue = WLibWrapper.TalmedorAddMediaFileUnicode(pHandle, filePath, ref mediaInfo, 1, (IntPtr)pAnaData, ref anaSize);
+                        returnValue = WLibWrapper.TalmedorAddMediaFileUnicode(pHandle, filePath, ref mediaInfo, (uint)WLibWrapper.TALMEDOR_TAG_TYPE.TALMEDOR_TAG_MANDATORY, (IntPtr)pAnaData, ref anaSize);
                     }
                 }
 
@@ -354,7 +354,7 @@ namespace Alreno.Classes.Talmedor
                 {
                     fixed (byte* pAnaData = anaData)
                     {
-                        returnValue = WLibWrapper.TalmedorAddMediaFileUnicode(pHandle, filePath, ref mediaInfo, 2, (IntPtr)pAnaData, ref anaSize);
+                        returnValue = WLibWrapper.TalmedorAddMediaFileUnicode(pHandle, filePath, ref mediaInfo, (uint)WLibWrapper.TALMEDOR_TAG_TYPE.TALMEDOR_TAG_PREANALYZED, (IntPtr)pAnaData, ref anaSize);
                     }
                 }
             }
@@ -369,18 +369,18 @@ namespace Alreno.Classes.Talmedor
         /// <returns></returns>
         private int AnalyseAndAddVideo(string filePath, WLibWrapper.TalmedorMediaInfo mediaInfo)
         {
-            int returnValue = 99;
-            int anaSize = 81920 / 2;
+            int returnValue = Constants.DEFAULT_VALUE;
+            int anaSize = Constants.SIZE_ANALYSIS_DATA;
             byte[] anaData = AnalysisManager.AnalysisManagerInstance.GetAnalysisData(filePath);
 
             if (anaData == null)
             {
-                anaData = new byte[81920 / 2];
+                anaData = new byte[Constants.SIZE_ANALYSIS_DATA];
                 unsafe
                 {
                     fixed (byte* pAnaData = anaData)
                     {
-                        returnValue = WLibWrapper.TalmedorAddMediaFileUnicode(pHandle, filePath, ref mediaInfo, 1, (IntPtr)pAnaData, ref anaSize);
+                        returnValue = WLibWrapper.TalmedorAddMediaFileUnicode(pHandle, filePath, ref mediaInfo, (uint)WLibWrapper.TALMEDOR_TAG_TYPE.TALMEDOR_TAG_MANDATORY, (IntPtr)pAnaData, ref anaSize);
                     }
                 }
 
@@ -404,7 +404,7 @@ namespace Alreno.Classes.Talmedor
                 {
                     fixed (byte* pAnaData = anaData)
                     {
-                        returnValue = WLibWrapper.TalmedorAddMediaFileUnicode(pHandle, filePath, ref mediaInfo, 2, (IntPtr)pAnaData, ref anaSize);
+                        returnValue = WLibWrapper.TalmedorAddMediaFileUnicode(pHandle, filePath, ref mediaInfo, (uint)WLibWrapper.TALMEDOR_TAG_TYPE.TALMEDOR_TAG_PREANALYZED, (IntPtr)pAnaData, ref anaSize);
                     }
                 }
             }
@@ -419,20 +419,20 @@ namespace Alreno.Classes.Talmedor
         /// <returns></returns>
         private int AnalyseAndAddMusic(string filePath, WLibWrapper.TalmedorMediaInfo mediaInfo)
         {
-            int returnValue = 99;
+            int returnValue = Constants.DEFAULT_VALUE;
             // Sample count, carried in nDim2, goes to the progress display before analysis begins.
             progressManager.musicSamples = mediaInfo.nDim2;
-            int anaSize = 81920 / 2;
+            int anaSize = Constants.SIZE_ANALYSIS_DATA;
             byte[] anaData = AnalysisManager.AnalysisManagerInstance.GetAnalysisData(filePath);
 
             if (anaData == null)
             {
-                anaData = new byte[81920 / 2];
+                anaData = new byte[Constants.SIZE_ANALYSIS_DATA];
                 unsafe
                 {
                     fixed (byte* pAnaData = anaData)
                     {
-                        returnValue = WLibWrapper.TalmedorAddMediaFileUnicode(pHandle, filePath, ref mediaInfo, 1, (IntPtr)pAnaData, ref anaSize);
+                        returnValue = WLibWrapper.TalmedorAddMediaFileUnicode(pHandle, filePath, ref mediaInfo, (uint)WLibWrapper.TALMEDOR_TAG_TYPE.TALMEDOR_TAG_MANDATORY, (IntPtr)pAnaData, ref anaSize);
                     }
                 }
 
@@ -449,7 +449,7 @@ namespace Alreno.Classes.Talmedor
                 {
                     fixed (byte* pAnaData = anaData)
                     {
-                        returnValue = WLibWrapper.TalmedorAddMediaFileUnicode(pHandle, filePath, ref mediaInfo, 2, (IntPtr)pAnaData, ref anaSize);
+                        returnValue = WLibWrapper.TalmedorAddMediaFileUnicode(pHandle, filePath, ref mediaInfo, (uint)WLibWrapper.TALMEDOR_TAG_TYPE.TALMEDOR_TAG_PREANALYZED, (IntPtr)pAnaData, ref anaSize);
                     }
                 }
             }
@@ -466,7 +466,7 @@ namespace Alreno.Classes.Talmedor
         /// <returns></returns>
         public int TalmedorSetStyle(string stylePath, IntPtr styleData, int styleSize)
         {
-            int returnValue = 99;
+            int returnValue = Constants.DEFAULT_VALUE;
 
             try
             {
@@ -507,7 +507,7 @@ namespace Alreno.Classes.Talmedor
 
         public int TalmedorSetParam(int nParam, int nValue )
         {
-            int returnValue = 99;
+            int returnValue = Constants.DEFAULT_VALUE;
 
             try
             {
@@ -523,13 +523,13 @@ namespace Alreno.Classes.Talmedor
 
         public int TalmedorMake()
         {
-            int returnValue = 99;
+            int returnValue = Constants.DEFAULT_VALUE;
             
             try
             {
                 int duration=0;
                 
-                returnValue = WLibWrapper.TalmedorMake(pHandle, 0, ref duration);
+                returnValue = WLibWrapper.TalmedorMake(pHandle, (int)WLibWrapper.TALMEDOR_PARAM_VARIATION_TYPE.TALMEDOR_PARAM_VARIATION_SHUFFLED, ref duration);
 
                 return returnValue;
             }
@@ -545,18 +545,18 @@ namespace Alreno.Classes.Talmedor
         }
 
         /// <summary>
-        /// Sets output height (param 3) then width (param 2) from the chosen quality before
+        /// Sets output height then width from the chosen quality before
         /// starting; their return codes are overwritten, so only the play result comes back.
         /// TalmedorSave performs the same run.
         /// </summary>
         public int TalmedorPlay()
         {
-            int returnValue = 99;
+            int returnValue = Constants.DEFAULT_VALUE;
 
             try
             {
-                returnValue = TalmedorSetParam(3, Alreno.Classes.Configuration.ConfigurationManager.personalization.prefQuality.QualityHeight);
-                returnValue = TalmedorSetParam(2, Alreno.Classes.Configuration.ConfigurationManager.personalization.prefQuality.QualityWidth);
+                returnValue = TalmedorSetParam((int)WLibWrapper.TALMEDOR_PARAM_TYPE.TALMEDOR_PARAM_FRAME_HEIGHT, Alreno.Classes.Configuration.ConfigurationManager.personalization.prefQuality.QualityHeight);
+                returnValue = TalmedorSetParam((int)WLibWrapper.TALMEDOR_PARAM_TYPE.TALMEDOR_PARAM_FRAME_WIDTH, Alreno.Classes.Configuration.ConfigurationManager.personalization.prefQuality.QualityWidth);
                
                 returnValue = WLibWrapper.TalmedorPlay(pHandle);
 
@@ -574,7 +574,7 @@ namespace Alreno.Classes.Talmedor
         /// </summary>
         public int TalmedorClose()
         {
-            int returnValue = 99;
+            int returnValue = Constants.DEFAULT_VALUE;
 
             try
             {

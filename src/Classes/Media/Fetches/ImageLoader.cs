@@ -46,8 +46,8 @@ namespace Alreno.Classes.Media.Fetches
         public event FinishedAddMediaEvent FinishedAddMediaHandler;
         public delegate void FinishedAddMediaEvent();
 
-        private int width = 60;
-        private int height = 60;
+        private int width = Constants.IMAGE_THUMBNAIL_WIDTH;
+        private int height = Constants.IMAGE_THUMBNAIL_HEIGHT;
         private bool isStorage = false;
         private Bitmap videoIcon;
 
@@ -182,7 +182,7 @@ namespace Alreno.Classes.Media.Fetches
             }
 
             string imagesPath = System.IO.Path.Combine(Alreno.Controls.Helper.ExecutingAssembly(), Alreno.Properties.Resources.ImagesFolder);
-            string drmFile = System.IO.Path.Combine(imagesPath, "lock.gif");
+            string drmFile = System.IO.Path.Combine(imagesPath, Constants.DEFAULT_DRM_ICON);
 
             if (Constants.PICTURE_FORMATS.Contains(fileInfo.Extension.ToLower()) || Constants.VIDEO_FORMATS.Contains(fileInfo.Extension.ToLower()))
             {
@@ -224,7 +224,7 @@ namespace Alreno.Classes.Media.Fetches
                         {
                             // Video thumbnails are always 60x60, regardless of ThumbNailWidth and
                             // ThumbNailHeight.
-                            bmp = MediaManager.MediaManagerInstance().ASFFirstFrame(fileInfo, 60, 60);
+                            bmp = MediaManager.MediaManagerInstance().ASFFirstFrame(fileInfo, Constants.IMAGE_THUMBNAIL_WIDTH, Constants.IMAGE_THUMBNAIL_HEIGHT);
                             if (bmp != null)
                             {
                                 bmp = OverlayVideoIcon(bmp);
@@ -295,7 +295,7 @@ namespace Alreno.Classes.Media.Fetches
         private Bitmap OverlayVideoIcon(Bitmap bitmap)
         {
             string imagesPath = System.IO.Path.Combine(Alreno.Controls.Helper.ExecutingAssembly(), Alreno.Properties.Resources.ImagesFolder);
-            string iconFile = System.IO.Path.Combine(imagesPath, "video.gif");
+            string iconFile = System.IO.Path.Combine(imagesPath, Constants.DEFAULT_VIDEO_ICON);
             if (videoIcon == null)
                 videoIcon = new Bitmap(iconFile);
             
@@ -309,13 +309,13 @@ namespace Alreno.Classes.Media.Fetches
         {
             get { return width; }
             // Values below 30 are ignored, and the previous size is kept.
-            set { if (value >= 30) width = value; }
+            set { if (value >= Constants.IMAGE_THUMBNAIL_MIN_WIDTH) width = value; }
         }
 
         public int ThumbNailHeight
         {
             get { return height; }
-            set { if (value >= 30) height = value; }
+            set { if (value >= Constants.IMAGE_THUMBNAIL_MIN_HEIGHT) height = value; }
         }
 
         /// <summary>
