@@ -3,13 +3,11 @@ using System.Collections.Generic;
 using System.Windows.Forms;
 using System.Drawing;
 using Microsoft.Win32;
-using Alreno.Controls;
 using Alreno.Classes;
 using Alreno.Classes.Media;
 using Alreno.Classes.Media.Fetches;
 using Alreno.Properties;
 using Alreno.Classes.UI;
-using Alreno.Classes.Media.Fetches;
 using Alreno.Classes.Media.Fetches.Helper;
 using Alreno.Classes.Talmedor;
 
@@ -96,7 +94,7 @@ namespace Alreno.Controls
                         AudioReader audioReader = (AudioReader)mediaReader;
                         // The media time is used directly as DateTime ticks. For example,
                         // 1,850,000,000 shows as 03:05.
-                        Int64 duration = (Int64)audioReader.Duration[Duration.TIME_FORMAT_MEDIA_TIME];
+                        Int64 duration = audioReader.Duration[Duration.TIME_FORMAT_MEDIA_TIME];
                         DateTime dt = new DateTime(duration);
 
                         filename = filename + " [" + dt.ToString("mm:ss") + "]";

@@ -261,7 +261,7 @@ namespace Alreno.Controls
                     {
                         PictureBox pb = (PictureBox)ctrl;
                         if (pb.Tag != null)
-                            g.DrawString(((Style)pb.Tag).Name.ToString (), Helper.DefaultFont, Helper.DefaultBrush, pb.Location.X + 42, pb.Location.Y + 4);
+                            g.DrawString(((Style)pb.Tag).Name, Helper.DefaultFont, Helper.DefaultBrush, pb.Location.X + 42, pb.Location.Y + 4);
                     }
                 }
              }

@@ -11,8 +11,6 @@ using Alreno.Classes.Media;
 using Alreno.Classes.Media.Fetches.Helper;
 using Alreno.Classes.Media.Fetches;
 using Alreno.Classes.UI;
-using Alreno.Forms;
-using Alreno.Controls;
 
 
 namespace Alreno.Forms
@@ -147,7 +145,7 @@ namespace Alreno.Forms
             {
                 form.Visible = true;
                 this.Visible = false;
-                UIManager.RemoveForm((Form)this);
+                UIManager.RemoveForm(this);
             }
         }
 

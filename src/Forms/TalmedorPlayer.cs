@@ -521,7 +521,7 @@ namespace Alreno.Forms
         private void ResetTalmedorEngine()
         {
             int hr = TalmedorManager.TalmedorManagerInstance.TalmedorClose();
-            Logger.LogDebug(Constants.DEBUG_LOG, this.GetType().FullName.ToString(), "ResetTalmedorEngine()", "TalmedorManager.TalmedorManagerInstance.TalmedorClose(), hr = " + hr);
+            Logger.LogDebug(Constants.DEBUG_LOG, this.GetType().FullName, "ResetTalmedorEngine()", "TalmedorManager.TalmedorManagerInstance.TalmedorClose(), hr = " + hr);
             TalmedorPlayerWrapper.MP_Delete(mp);
             mp = IntPtr.Zero;
 
@@ -727,7 +727,7 @@ namespace Alreno.Forms
             {
                 Alreno.Classes.Error.Logger.LogMem("Before MP_Init: ", true, "Diff: ", true);
 
-                hr = (int)TalmedorPlayerWrapper.MP_Init(mp);
+                hr = TalmedorPlayerWrapper.MP_Init(mp);
                 Alreno.Classes.Error.Logger.LogMem("After MP_Init: ", true, "Diff: ", true);
 
                 if (hr >= 0)
@@ -741,7 +741,7 @@ namespace Alreno.Forms
                                                         ConfigurationManager.personalization.prefQuality.QualityHeight,
                                                         VIDEOINFO.INTERVAL_FPS15);
                     Alreno.Classes.Error.Logger.LogMem("Before CreateTalmedorSourceFilter: ", true, "Diff: ", true);
-                    hr = (int)TalmedorPlayerWrapper.CreateTalmedorSourceFilter(ref videoFilter, callbackptr, ref videoInfo);
+                    hr = TalmedorPlayerWrapper.CreateTalmedorSourceFilter(ref videoFilter, callbackptr, ref videoInfo);
                     Alreno.Classes.Error.Logger.LogMem("After CreateTalmedorSourceFilter: ", true, "Diff: ", true);
                     if (hr >= 0)
                         hr = TalmedorPlayerWrapper.MP_SetInput_Preview(mp, videoFilter, MediaManager.talmedorSettings.SelectedMusic);
@@ -1041,7 +1041,7 @@ namespace Alreno.Forms
 
             if (mp != IntPtr.Zero)
             {
-                hr = (int)TalmedorPlayerWrapper.MP_Init(mp);
+                hr = TalmedorPlayerWrapper.MP_Init(mp);
                 Alreno.Classes.Error.Logger.LogMem("After MP_Init: ", true, "Diff: ", true);
                 Logger.LogDebug(Constants.DEBUG_LOG, this.GetType().FullName, "Saving()", "TalmedorPlayerWrapper.MP_Init, hr = " + hr);
 
@@ -1063,7 +1063,7 @@ namespace Alreno.Forms
                         videoQuality = Constants.QVGA_SAVING_QUALITY;
                     }
 
-                    hr = (int)TalmedorPlayerWrapper.CreateTalmedorSourceFilter(ref videoFilter, callbackptr, ref videoInfo);
+                    hr = TalmedorPlayerWrapper.CreateTalmedorSourceFilter(ref videoFilter, callbackptr, ref videoInfo);
                     
                     if (hr >= 0)
                     {

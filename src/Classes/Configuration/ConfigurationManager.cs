@@ -79,7 +79,7 @@ namespace Alreno.Classes.Configuration
             XmlTextReader reader = new XmlTextReader(configPath);
             configFileDataSet.ReadXml(reader);
 
-            skinBackground = configFileDataSet.Tables[Constants.SKIN_PREFERRED].Rows[0]["SkinBackground"].ToString();
+            skinBackground = configFileDataSet.Tables[Constants.SKIN_PREFERRED].Rows[0][Constants.SKIN_BACKGROUND].ToString();
             memory = configFileDataSet.Tables[Constants.OPTIONS_OUTPUT].Rows[0][Constants.OPTIONS_MEMORY].ToString();
             preview = configFileDataSet.Tables[Constants.OPTIONS_OUTPUT].Rows[0][Constants.OPTIONS_PREVIEW].ToString();
             quality = configFileDataSet.Tables[Constants.OPTIONS_OUTPUT].Rows[0][Constants.OPTIONS_QUALITY].ToString();

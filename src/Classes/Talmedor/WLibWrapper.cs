@@ -4,7 +4,6 @@ using System.Text;
 
 using Alreno.Classes.Configuration;
 using Alreno.Classes.Media;
-using Alreno.Classes.Talmedor;
 
 namespace Alreno.Classes.Talmedor
 {
