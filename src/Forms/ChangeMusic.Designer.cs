@@ -9,7 +9,7 @@ namespace Alreno.Forms
         private System.Windows.Forms.MenuItem mnuMenu;
         private System.Windows.Forms.MenuItem mnuSave;
         private System.Windows.Forms.MenuItem mnuBack;
-        private System.Windows.Forms.MenuItem menuItem1;
+        private System.Windows.Forms.MenuItem mnuLine;
 
         protected override void Dispose(bool disposing)
         {
@@ -26,7 +26,7 @@ namespace Alreno.Forms
             this.mnuPlayback = new System.Windows.Forms.MenuItem();
             this.mnuMenu = new System.Windows.Forms.MenuItem();
             this.mnuSave = new System.Windows.Forms.MenuItem();
-            this.menuItem1 = new System.Windows.Forms.MenuItem();
+            this.mnuLine = new System.Windows.Forms.MenuItem();
             this.mnuBack = new System.Windows.Forms.MenuItem();
             this.musicListing = new Alreno.Controls.Ctl_ChangeMusic();
             this.SuspendLayout();
@@ -44,7 +44,7 @@ namespace Alreno.Forms
             // mnuMenu
             // 
             this.mnuMenu.MenuItems.Add(this.mnuSave);
-            this.mnuMenu.MenuItems.Add(this.menuItem1);
+            this.mnuMenu.MenuItems.Add(this.mnuLine);
             this.mnuMenu.MenuItems.Add(this.mnuBack);
             this.mnuMenu.Text = "";
             // 
@@ -53,9 +53,9 @@ namespace Alreno.Forms
             this.mnuSave.Text = "";
             this.mnuSave.Click += new System.EventHandler(this.mnuSave_Click);
             // 
-            // menuItem1
+            // mnuLine
             // 
-            this.menuItem1.Text = "-";
+            this.mnuLine.Text = "-";
             // 
             // mnuBack
             // 

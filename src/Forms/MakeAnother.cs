@@ -27,7 +27,7 @@ namespace Alreno.Forms
         #region Designer
 
         private System.ComponentModel.IContainer components = null;
-        private System.Windows.Forms.MainMenu mainMenu1;
+        private System.Windows.Forms.MainMenu mnuMain;
         private System.Windows.Forms.MenuItem mnuYes;
         private System.Windows.Forms.MenuItem mnuQuit;
         private System.Windows.Forms.Label lblSuccess;
@@ -45,7 +45,7 @@ namespace Alreno.Forms
 
         private void InitializeComponent()
         {
-            this.mainMenu1 = new System.Windows.Forms.MainMenu();
+            this.mnuMain = new System.Windows.Forms.MainMenu();
             this.mnuYes = new System.Windows.Forms.MenuItem();
             this.mnuQuit = new System.Windows.Forms.MenuItem();
             this.lblSuccess = new System.Windows.Forms.Label();
@@ -53,10 +53,10 @@ namespace Alreno.Forms
             this.lblAnother = new System.Windows.Forms.Label();
             this.SuspendLayout();
             // 
-            // mainMenu1
+            // mnuMain
             // 
-            this.mainMenu1.MenuItems.Add(this.mnuYes);
-            this.mainMenu1.MenuItems.Add(this.mnuQuit);
+            this.mnuMain.MenuItems.Add(this.mnuYes);
+            this.mnuMain.MenuItems.Add(this.mnuQuit);
             // 
             // mnuYes
             // 
@@ -103,7 +103,7 @@ namespace Alreno.Forms
             this.Controls.Add(this.lblAnother);
             this.Controls.Add(this.lnkFolder);
             this.Controls.Add(this.lblSuccess);
-            this.Menu = this.mainMenu1;
+            this.Menu = this.mnuMain;
             this.Name = "MakeAnother";
             this.Load += new System.EventHandler(this.MakeAnother_Load);
             this.ResumeLayout(false);

@@ -223,7 +223,7 @@ namespace Alreno.Forms
             this.mnuNext = new MenuItem();
             this.mnuMenu = new MenuItem();
             this.mnuRefresh = new MenuItem();
-            this.menuItem1 = new MenuItem();
+            this.mnuLine = new MenuItem();
             this.mnuView = new MenuItem();
             this.mnuSort = new MenuItem();
             this.mnuName = new MenuItem();
@@ -241,7 +241,7 @@ namespace Alreno.Forms
             this.mnuNext.Text = "";
             this.mnuNext.Click += new EventHandler(this.mnuNext_Click);
             this.mnuMenu.MenuItems.Add(this.mnuRefresh);
-            this.mnuMenu.MenuItems.Add(this.menuItem1);
+            this.mnuMenu.MenuItems.Add(this.mnuLine);
             this.mnuMenu.MenuItems.Add(this.mnuView);
             this.mnuMenu.MenuItems.Add(this.mnuSort);
             this.mnuMenu.MenuItems.Add(this.mnuStorage);
@@ -252,7 +252,7 @@ namespace Alreno.Forms
             this.mnuMenu.Popup += new EventHandler(this.mnuMenu_Popup);
             this.mnuRefresh.Text = "";
             this.mnuRefresh.Click += new EventHandler(this.mnuRefresh_Click);
-            this.menuItem1.Text = "-";
+            this.mnuLine.Text = "-";
             this.mnuView.Text = "";
             this.mnuView.Click += new EventHandler(this.mnuView_Click);
             this.mnuSort.MenuItems.Add(this.mnuName);
@@ -723,7 +723,7 @@ namespace Alreno.Forms
         private MenuItem mnuExit;
         private MenuItem mnuRefresh;
         private MenuItem mnuStorage;
-        private MenuItem menuItem1;
+        private MenuItem mnuLine;
 
         public delegate void UpdateMenuEvent();
     }

@@ -40,7 +40,7 @@ namespace Alreno.Forms
 
         private void InitializeComponent()
         {
-            this.mainMenu1 = new System.Windows.Forms.MainMenu();
+            this.mnuMain = new System.Windows.Forms.MainMenu();
             this.mnuPause = new System.Windows.Forms.MenuItem();
             this.mnuMenu = new System.Windows.Forms.MenuItem();
             this.mnuBack = new System.Windows.Forms.MenuItem();
@@ -59,10 +59,10 @@ namespace Alreno.Forms
             this.timerSuspend = new System.Windows.Forms.Timer();
             this.SuspendLayout();
             // 
-            // mainMenu1
+            // mnuMain
             // 
-            this.mainMenu1.MenuItems.Add(this.mnuPause);
-            this.mainMenu1.MenuItems.Add(this.mnuMenu);
+            this.mnuMain.MenuItems.Add(this.mnuPause);
+            this.mnuMain.MenuItems.Add(this.mnuMenu);
             // 
             // mnuPause
             // 
@@ -176,7 +176,7 @@ namespace Alreno.Forms
             this.Controls.Add(this.lblSave);
             this.Controls.Add(this.pboxBg);
             this.KeyPreview = true;
-            this.Menu = this.mainMenu1;
+            this.Menu = this.mnuMain;
             this.Name = "TalmedorPlayer";
             this.Click += new System.EventHandler(this.TalmedorPlayer_Click);
             this.GotFocus += new System.EventHandler(this.TalmedorPlayer_GotFocus);
@@ -208,7 +208,7 @@ namespace Alreno.Forms
         private MVSemaphore stopSem = new MVSemaphore(0, 1);
         private int talmedorDuration;
         private TalmedorPlayerWrapper.GetEventCallBack mp_pfnGetEvent;
-        private MainMenu mainMenu1;
+        private MainMenu mnuMain;
         private MenuItem mnuPause;
         private MenuItem mnuMenu;
         private MenuItem mnuAbout;
@@ -584,9 +584,9 @@ namespace Alreno.Forms
                     UpdateDisplay(TalmedorCallbackFunctions.finishTime);
                 }
             }
-            catch (Exception Ex)
+            catch (Exception ex)
             {
-                if (Ex is OutOfMemoryException || Ex is NullReferenceException)
+                if (ex is OutOfMemoryException || ex is NullReferenceException)
                 {
                     MessageBox.Show(Resources.OutOfMemory, Resources.GalneVex,
                                      MessageBoxButtons.OK, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button1);
@@ -665,9 +665,9 @@ namespace Alreno.Forms
                 // changed by the callee.
                 TalmedorPlayerWrapper.MP_StopGraph(mp, -1, ref dwProgress);
             }
-            catch (Exception Ex)
+            catch (Exception ex)
             {
-                if (Ex is OutOfMemoryException || Ex is NullReferenceException)
+                if (ex is OutOfMemoryException || ex is NullReferenceException)
                 {
                     MessageBox.Show(Resources.OutOfMemory, Resources.GalneVex,
                                      MessageBoxButtons.OK, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button1);
@@ -863,7 +863,7 @@ namespace Alreno.Forms
 
                                     TalmedorPlayerWrapper.SetWindowPos(this.Handle, -2, 0, 0, rect.right - rect.left, rect.bottom - rect.top, TalmedorPlayerWrapper.SWP_SHOWWINDOW); 
 
-                                    this.Menu = this.mainMenu1;
+                                    this.Menu = this.mnuMain;
                                     this.ctl_TalmedorPlayer.Show();
                                     this.pboxBg.Show();
                             }
