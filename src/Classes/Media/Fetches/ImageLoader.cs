@@ -197,7 +197,7 @@ namespace Alreno.Classes.Media.Fetches
 
                     Bitmap bmp = null;
                     CustomImage customImage = null;
-                    string fileInfoOri = fileInfo.FullName;
+                    string thumbnailFile = fileInfo.FullName;
 
                     int isDRMFile = 0;
                     // If the DRM query fails, the file is flagged as DRM. Only the picture branch
@@ -207,14 +207,14 @@ namespace Alreno.Classes.Media.Fetches
                     if (err < 0)
                     {
                         isDRMFile = 1;
-                        fileInfoOri = drmFile;
+                        thumbnailFile = drmFile;
                     }
 
                     try
                     {
                         if (Constants.PICTURE_FORMATS.Contains(fileInfo.Extension.ToLower()))
                         {
-                            bmp = GenerateThumbNail(fileInfoOri, ThumbNailWidth, ThumbNailHeight);
+                            bmp = GenerateThumbNail(thumbnailFile, ThumbNailWidth, ThumbNailHeight);
                             if (bmp != null)
                             {
                                 customImage = new CustomImage(bmp, fileInfo.FullName, fileInfo.CreationTime, fileInfo.Length, isDRMFile == 1);
